@@ -262,7 +262,7 @@ internal static class Barrage380
     }
 
     /// <summary>A point light without shadows.</summary>
-    internal static Light PointLight(Transform parent, Vector3 at, Color color, float range, float intensity)
+    internal static Light PointLight(Transform parent, Vector3 at, Color color, float range, float intensity = 0f)
     {
         GameObject go = new("Light");
         go.transform.SetParent(parent, false);

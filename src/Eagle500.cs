@@ -21,7 +21,7 @@ static class Eagle500
     internal static void Dress(Burst2Flame.ActionInfo strike, int radius)
     {
         // A failure in the custom look is logged and leaves the action as the game built it.
-        try { EagleStrike.Dress(strike, EagleRunKind.Bomb500, radius, ImpactAt, "Eagle500", "HD_500kg Strike", "HD_Eagle 500kg Bomb"); }
+        try { EagleStrike.Dress(strike, EagleRunKind.Fiveten, radius, ImpactAt, "Eagle500", "HD_500kg Strike", "HD_Eagle 500kg Bomb"); }
         catch (Exception e) { Plugin.ModLog.LogWarning($"Eagle500: custom look failed, keeping the vanilla one: {e}"); }
     }
 }

@@ -110,7 +110,7 @@ namespace HelldiverTree
             // gives two nodes the same registry key.
             skill.Guid = new Guid(guid);
             skill.SkillName = displayName;
-            skill.SkillType = SkillType.HD_SkillType;
+            skill.SkillType = Registry.Tree;
             skill.Tier = tier;
             skill.xVal = column;
             skill.Level = 0;
@@ -130,10 +130,9 @@ namespace HelldiverTree
 
             skill.Icon = IconTint.SuperEarth(src.Icon);
 
-            // A new list copied from the template's, so removing the tag below leaves the
-            // template's list untouched; a null list becomes empty.
+            // A new list copied from the template's, so the clone's tags never reach the
+            // template's list; a null list becomes empty.
             skill.SkillTags = new(src.SkillTags ?? []);
-            skill.SkillTags.Remove(SkillTag.HD_Finish);
 
             // Each node owns its actions: one clone per granted action.
             var src_actions = src.ActionsGranted ?? [];
@@ -160,14 +159,13 @@ namespace HelldiverTree
             action.name = name;
             action.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-            action.SkillType = SkillType.HD_ActionType;
+            action.SkillType = Registry.Tree;
             action.OverrideActionName = false;
             action.OverrideSkillType = false;
             action.TooltipDamageInfoRefAction = null;
             action.TooltipDamageInfoRefStatus = null;
 
             action.SkillTags = new(source.SkillTags ?? []);
-            action.SkillTags.Remove(SkillTag.HD_Finish);
             // A template's weapon requirement would block the action for other weapons.
             action.RequiredWeaponTags = [];
             action.RequiredWeaponTypes = [];

@@ -110,7 +110,7 @@ namespace HelldiverTree
                 if (tick == null) return;
                 tick.AddComponent<GasStrikeLauncher>().Radius = radius;
                 Barrage380.TickVisual(strike, tick, "HD_Orbital Gas Strike", ImpactAt);
-                if (SentryModel.Boom != null) Pop = Barrage380.Silenced(SentryModel.Boom, "HD_Gas Pop", linger: true);
+                if (SentryModel.Boom != null) Pop = Barrage380.Silenced(SentryModel.Boom, "HD_Gas Pop", keepSound: true);
             }
             catch (Exception e)
             {

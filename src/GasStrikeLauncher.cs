@@ -198,7 +198,7 @@ namespace HelldiverTree
         {
             _hit = true;
             Destroy(_reticle.gameObject);
-            CameraController.instance?.Shake(ShakeIntensity.WEAK);
+            CameraController.instance?.Shake(ShakeIntensity.Low);
             // The cloud sound plays only if the impact sound was found; otherwise the burst effect
             // stands in.
             if (Sfx.Play("gas_impact", 1f))

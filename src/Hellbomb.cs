@@ -81,7 +81,7 @@ namespace HelldiverTree
                 blast.projectileEffect = new ActionVisual();
                 blast.applyEffect = new ActionVisual();
                 blast.endEffectSource = new ActionVisual();
-                blast.endEffectTarget = new ActionVisual { effect = boom, spawnPos = VisualEffectPosition.Weapon };
+                blast.endEffectTarget = new ActionVisual { effect = boom, spawnPos = VisualEffectPosition.Target };
                 blast.endEffectDelay = 0f;
                 // the game's apply delay is the fuse
                 blast.applyEffectDelay = FuseAt.ToString(CultureInfo.InvariantCulture);

@@ -81,10 +81,10 @@ namespace HelldiverTree
             Transform bomb = SentryModel.Group(transform, "Bomb", new Vector3(0f, -0.06f, 0f),
                 new Vector3(0f, _yaw, 0f));
             _model = HellbombModel.Build(bomb, layer);
-            _warnMat = Barrage380.Glow("HellbombWarn", new Color(1f, 0.12f, 0.06f, 0f), layer: 3050);
+            _warnMat = Barrage380.Glow("HellbombWarn", new Color(1f, 0.12f, 0.06f, 0f), queue: 3050);
             _warn = Barrage380.Piece(transform, "Warn", Barrage380.Ring, _warnMat, new Vector3(0f, 0.1f, 0f),
                 new Vector3(_r, 1f, _r));
-            _chargeMat = Barrage380.Glow("HellbombCharge", new Color(1f, 0.95f, 0.85f, 0f), layer: 3050);
+            _chargeMat = Barrage380.Glow("HellbombCharge", new Color(1f, 0.95f, 0.85f, 0f), queue: 3050);
             _charge = Barrage380.Piece(transform, "Charge", SentryModel.Sphere, _chargeMat, new Vector3(0f, 0.9f, 0f),
                 Vector3.one * 0.01f);
             _charge.gameObject.SetActive(false);
@@ -148,7 +148,7 @@ namespace HelldiverTree
             _model = null;
             Destroy(_warn.gameObject); // the ring was the telemetry ping — the bomb draws its own scorch now
             Destroy(_charge.gameObject);
-            CameraController.instance?.Shake(ShakeIntensity.LARGE); // heavy rumble when the bomb lands
+            CameraController.instance?.Shake(ShakeIntensity.Large); // heavy rumble when the bomb lands
             _flash = Barrage380.PointLight(transform, new Vector3(0f, 3f, 0f), new Color(1f, 0.95f, 0.85f),
                 _r * 1.3f, 10f);
             _scorchMat = Barrage380.Glow("HellbombScorch", new Color(0.09f, 0.07f, 0.05f, 0.92f), HellpodDrop.SmokeTex, 3005);
@@ -158,39 +158,39 @@ namespace HelldiverTree
             _emberMat = Barrage380.Glow("HellbombEmbers", new Color(1f, 0.45f, 0.1f, 0.9f), HellpodDrop.SmokeTex, 3006);
             _embers = Barrage380.Piece(transform, "Embers", Barrage380.Disc, _emberMat, new Vector3(0f, 0.1f, 0f),
                 new Vector3(_r * 0.45f, 1f, _r * 0.45f), Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
-            _waveMat = Barrage380.Glow("HellbombWave", new Color(1f, 0.9f, 0.7f, 0.8f), layer: 3050);
+            _waveMat = Barrage380.Glow("HellbombWave", new Color(1f, 0.9f, 0.7f, 0.8f), queue: 3050);
             _wave = Barrage380.Piece(transform, "Wave", Barrage380.Ring, _waveMat, new Vector3(0f, 0.15f, 0f),
                 Vector3.one * 0.5f);
-            _dustMat = Barrage380.Glow("HellbombDustWave", new Color(0.6f, 0.53f, 0.45f, 0.45f), layer: 3050);
+            _dustMat = Barrage380.Glow("HellbombDustWave", new Color(0.6f, 0.53f, 0.45f, 0.45f), queue: 3050);
             _dust = Barrage380.Piece(transform, "DustWave", Barrage380.Ring, _dustMat, new Vector3(0f, 0.12f, 0f),
                 Vector3.one * 0.5f);
             _fireMat = Barrage380.Glow("HellbombFire", new Color(1f, 0.55f, 0.15f, 0.85f), HellpodDrop.SmokeTex, 3050);
             // A hot core just above the ground, the fireball riding up out of it.
             _fire = Barrage380.Piece(transform, "Fireball", SentryModel.Sphere, _fireMat, new Vector3(0f, 0.8f, 0f),
                 Vector3.one * 0.01f);
-            _coreMat = Barrage380.Glow("HellbombCore", new Color(1f, 0.97f, 0.88f, 1f), layer: 3050);
+            _coreMat = Barrage380.Glow("HellbombCore", new Color(1f, 0.97f, 0.88f, 1f), queue: 3050);
             _core = Barrage380.Piece(transform, "Core", SentryModel.Sphere, _coreMat, new Vector3(0f, 0.8f, 0f),
                 Vector3.one * 0.01f);
             // The condensation ring ballooning off the top of the column.
-            _condMat = Barrage380.Glow("HellbombCondensation", new Color(1f, 1f, 1f, 0f), layer: 3050);
+            _condMat = Barrage380.Glow("HellbombCondensation", new Color(1f, 1f, 1f, 0f), queue: 3050);
             _cond = Barrage380.Piece(transform, "Condensation", Barrage380.Ring, _condMat, new Vector3(0f, 3.6f, 0f),
                 Vector3.one * 2f);
             _cond.gameObject.SetActive(false);
-            _wave2Mat = Barrage380.Glow("HellbombWave2", new Color(1f, 0.5f, 0.12f, 0f), layer: 3050);
+            _wave2Mat = Barrage380.Glow("HellbombWave2", new Color(1f, 0.5f, 0.12f, 0f), queue: 3050);
             _wave2 = Barrage380.Piece(transform, "Wave2", Barrage380.Ring, _wave2Mat, new Vector3(0f, 0.17f, 0f),
                 Vector3.one * 0.5f);
             _wave2.gameObject.SetActive(false);
             _fireRingMat = Barrage380.Glow("HellbombFireRing", new Color(1f, 0.4f, 0.08f, 0.85f), HellpodDrop.SmokeTex, 3050);
             _fireRing = Barrage380.Piece(transform, "FireRing", Barrage380.Ring, _fireRingMat, new Vector3(0f, 0.2f, 0f),
                 Vector3.one * 0.5f);
-            _pillarMat = Barrage380.Glow("HellbombPillar", new Color(1f, 0.92f, 0.75f, 0.9f), layer: 3050);
+            _pillarMat = Barrage380.Glow("HellbombPillar", new Color(1f, 0.92f, 0.75f, 0.9f), queue: 3050);
             _pillar = Barrage380.Piece(transform, "Pillar", SentryModel.Prism(8), _pillarMat, new Vector3(0f, 30f, 0f),
                 new Vector3(0.01f, 60f, 0.01f));
             _flareMat = Barrage380.Glow("HellbombFlare", new Color(1f, 0.95f, 0.85f, 1f), HellpodDrop.SmokeTex, 3060);
             _flare = Barrage380.Piece(transform, "Flare", HellpodDrop.Quad, _flareMat, new Vector3(0f, 1.2f, 0f),
                 Vector3.one * 0.01f);
             // Sparks flung up and out of the blast.
-            _sparkMat = Barrage380.Glow("HellbombSparks", new Color(1f, 0.8f, 0.35f, 1f), layer: 3050);
+            _sparkMat = Barrage380.Glow("HellbombSparks", new Color(1f, 0.8f, 0.35f, 1f), queue: 3050);
             _sparks = new Transform[SparkCount];
             _sparkV = new Vector3[SparkCount];
             for (int i = 0; i < SparkCount; i++)
@@ -263,8 +263,8 @@ namespace HelldiverTree
             }
 
             // A big second shake when the flame comes up; a third through the climb.
-            if (!_secondShake && k >= Charge) { _secondShake = true; CameraController.instance?.Shake(ShakeIntensity.LARGE); }
-            if (!_thirdShake && k >= 0.9f) { _thirdShake = true; CameraController.instance?.Shake(ShakeIntensity.MEDIUM); }
+            if (!_secondShake && k >= Charge) { _secondShake = true; CameraController.instance?.Shake(ShakeIntensity.Large); }
+            if (!_thirdShake && k >= 0.9f) { _thirdShake = true; CameraController.instance?.Shake(ShakeIntensity.Medium); }
             if (!_cap && k >= CapAt) Cap();
 
             // The column: rises off the ground, then boils away.

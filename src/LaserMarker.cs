@@ -270,8 +270,8 @@ namespace HelldiverTree
             float r = (Radius + 0.5f) * 1.47f;
             _edgeMesh = new Mesh { name = "HD_LaserEdge" };
             _haloMesh = new Mesh { name = "HD_LaserHalo" };
-            Barrage380.Piece(_fx, "Edge", _edgeMesh, _edge);
-            Barrage380.Piece(_fx, "Halo", _haloMesh, _halo);
+            Barrage380.Piece(_fx, "Edge", _edgeMesh, _edge, Vector3.zero, Vector3.one);
+            Barrage380.Piece(_fx, "Halo", _haloMesh, _halo, Vector3.zero, Vector3.one);
             Barrage380.Piece(_fx, "Wash", Barrage380.Disc, _wash, new Vector3(0f, 0.05f, 0f), new Vector3(r, 1f, r));
             float len = (r - 0.45f) / SweepSegs;                 // the segment length LaySweep lays them out at
             _sweeps = new Transform[Afterimages + 1][];

@@ -273,7 +273,7 @@ namespace HelldiverTree
             Destroy(_aimMat); Destroy(_reticleMat); Destroy(_fillMat);
             // Nulled so OnDestroy does not destroy these materials a second time.
             _aimMat = _reticleMat = _fillMat = null;
-            CameraController.instance?.Shake(ShakeIntensity.Mid);
+            CameraController.instance?.Shake(ShakeIntensity.Medium);
 
             _beam = new GameObject("Beam").transform;
             _beam.SetParent(transform, false);

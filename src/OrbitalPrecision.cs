@@ -29,7 +29,7 @@ namespace HelldiverTree
                 // keeps the vanilla shell.
                 if (painted == null) return;                               // its own message already fired
                 painted.AddComponent<PrecisionStrike>().Radius = blastRadius;
-                Barrage380.TickVisual(strike, painted, "HD_Orbital Precision Strike Shell");
+                Barrage380.TickVisual(strike, painted, "HD_Orbital Precision Strike Shell", ImpactAt);
             }
             catch (Exception ex) { Plugin.ModLog.LogWarning($"Precision Strike: custom look failed, keeping the vanilla one: {ex}"); }
         }

@@ -234,7 +234,7 @@ internal class PrecisionRun : MonoBehaviour
         // afterward.
         _beam = null;
 
-        CameraController.instance?.Shake(ShakeIntensity.Weak);
+        CameraController.instance?.Shake(ShakeIntensity.Low);
         Hellbomb.GameBoom(_at, Sfx.Play("orbital_impact", 1f, 0f, 1f, "precision_impact"));
 
         var flip = Quaternion.FromToRotation(Vector3.up, _up);
@@ -304,7 +304,7 @@ internal class PrecisionRun : MonoBehaviour
         if (!_secondShake && k >= 0.25f)
         {
             _secondShake = true;
-            CameraController.instance?.Shake(ShakeIntensity.Light);
+            CameraController.instance?.Shake(ShakeIntensity.Low);
         }
 
         float vt = Mathf.Clamp01(k / 0.22f);

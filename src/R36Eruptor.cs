@@ -215,7 +215,7 @@ static class Eruptor
         // description says.
         Stratagems.Radius(action, BlastRadius);
         Stratagems.DangerClose(action);
-        TurretShots.Dress(action, SentryKind.Rocket, VisualEffectPosition.ItemHeldInHand, "Eruptor", true);
+        TurretShots.Dress(action, SentryKind.Rocket, VisualEffectPosition.WeaponOrCasterHand, "Eruptor", true);
 
         skill.ActionsGranted = [action];
 

@@ -369,7 +369,7 @@ internal class RailcannonRun : EagleRun
 		}
 		// The reticle is destroyed here, and UpdateReticle never runs again because _hit is set.
 		Object.Destroy(((Component)_reticle).gameObject);
-		CameraController.instance?.Shake(ShakeIntensity.Heavy);
+		CameraController.instance?.Shake(ShakeIntensity.Large);
 		Hellbomb.GameBoom(new Vector3(_at.x, Ground(_at), _at.z), Sfx.Play("rail_impact"));
 		// The point light reaches 2.4 times the footprint radius.
 		_light = Barrage380.PointLight(base.transform, new Vector3(0f, 1.5f, 0f), Hot, _r * 2.4f, 10f);

@@ -82,9 +82,9 @@ internal static class TurretShots
             custom.shakeIntensity = ShakeIntensity.None;
             // The game's gun sound, unless the mod ships its own for this gun.
             string gun = rifle ? "eruptor_shot" : kind == SentryKind.Gatling ? "gatling_fire" : "mg_fire";
-            // Basic and gatling sentries always get a gun sound, other kinds only when asked; it
+            // Machine gun and gatling sentries always get a gun sound, other kinds only when asked; it
             // is skipped when the mod has its own file for that gun.
-            if (gunSound || kind == SentryKind.Basic || kind == SentryKind.Gatling)
+            if (gunSound || kind == SentryKind.MachineGun || kind == SentryKind.Gatling)
             {
                 if (!Sfx.Ships(gun))
                 {

@@ -20,12 +20,12 @@ class ShellRun : MonoBehaviour
     static readonly Caliber Heavy = new()
     {
         ImpactAt = 1.1f, Size = 1.0f, Trail = 18f, Life = 9f, Flash = 10f, Throw = 1.4f,
-        Reticle = 24, Dust = 16, Column = 10, Rocks = 12, Shake = ShakeIntensity.BIGEXPLOSION,
+        Reticle = 24, Dust = 16, Column = 10, Rocks = 12, Shake = ShakeIntensity.Large,
     };
     static readonly Caliber Small = new()
     {
         ImpactAt = 0.7f, Size = 0.55f, Trail = 14f, Life = 6f, Flash = 6f, Throw = 1.0f,
-        Reticle = 14, Dust = 8, Column = 4, Rocks = 5, Shake = ShakeIntensity.MEDIUMEXPLOSION,
+        Reticle = 14, Dust = 8, Column = 4, Rocks = 5, Shake = ShakeIntensity.Medium,
     };
 
     /// <summary>

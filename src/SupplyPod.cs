@@ -27,7 +27,7 @@ internal static class SupplyPod
 		// breaking the ability.
 		try
 		{
-			OrbitalPrecision.DressBeacon(beacon, "Supply", "Resupply Beacon", radius, Blue);
+			OrbitalPrecision.DressBeacon(beacon, "Supply", "Resupply Beacon", radius, Blue, true);
 			GameObject val = Barrage380.TickPrefab(drop, "HD_Resupply Pod", "Resupply");
 			// Without a prefab the drop keeps its default visual.
 			if (val != null)

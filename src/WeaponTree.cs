@@ -65,7 +65,7 @@ internal static class TreeUi
         }
 
         // The shelf the shower lives on, by however many kinds there are now.
-        int tabIndex = GlobalSettingsManager.instance.miscSettings.SkillTabTypes.IndexOf(Registry.Type);
+        int tabIndex = GlobalSettingsManager.instance.miscSettings.SkillTabTypes.IndexOf(Registry.Tree);
         var showers = Showers(manager);
         if (tabIndex < 0 || showers == null || showers.Length == 0)
         {
@@ -104,7 +104,7 @@ internal static class TreeUi
         // Fill an empty shower with its skills.
         if (ours.transform.childCount == 0)
         {
-            manager.PopulateTree(Registry.Type);
+            manager.PopulateTree(Registry.Tree);
         }
         SyncItems(manager);
     }
@@ -140,7 +140,7 @@ internal static class TreeUi
     internal static void SyncItems(SkillTreeManager manager)
     {
         var dict = ItemDict(manager);
-        int tabIndex = GlobalSettingsManager.instance.miscSettings.SkillTabTypes.IndexOf(Registry.Type);
+        int tabIndex = GlobalSettingsManager.instance.miscSettings.SkillTabTypes.IndexOf(Registry.Tree);
         var showers = Showers(manager);
         if (dict == null || tabIndex < 0 || showers == null || showers.Length <= tabIndex || showers[tabIndex] == null)
         {
@@ -149,7 +149,7 @@ internal static class TreeUi
         var shower = showers[tabIndex].transform;
         // Items are read straight from the shower's children, so the list matches the shower order
         // and skips children without an item.
-        dict[Registry.Type] = Enumerable.Range(0, shower.childCount).Select(i => shower.GetChild(i).GetComponent<SkillTreeItem>())
+        dict[Registry.Tree] = Enumerable.Range(0, shower.childCount).Select(i => shower.GetChild(i).GetComponent<SkillTreeItem>())
             .Where(x => x != null).ToList();
     }
 
@@ -169,9 +169,9 @@ internal static class TreeUi
         {
             tab.gameObject.SetActive(true);
         }
-        if (TabType(tab) != Registry.Type)
+        if (TabType(tab) != Registry.Tree)
         {
-            tab.Init(Registry.Type);
+            tab.Init(Registry.Tree);
         }
         if (DlcLinker(tab) != null)
         {
@@ -202,7 +202,7 @@ internal static class SkillTreeManager_PopulateTree_Patch
     private static void Postfix(SkillTreeManager __instance, SkillType skillType)
     {
         // Other trees keep the game's own list.
-        if (skillType == Registry.Type)
+        if (skillType == Registry.Tree)
         {
             TreeUi.SyncItems(__instance);
         }
@@ -219,7 +219,7 @@ internal static class SkillTreeTab_Init_Patch
     private static void Postfix(SkillTreeTab __instance, SkillType type)
     {
         var label = TreeUi.TabLabel(__instance);
-        if (type == Registry.Type && label != null)
+        if (type == Registry.Tree && label != null)
         {
             label.text = "Helldiver";
         }
@@ -237,7 +237,7 @@ internal static class SkillTreeTab_Init_Patch
 internal static class Tooltip_ShowSkillTooltip_Patch
 {
     private static readonly System.Text.RegularExpressions.Regex Number =
-        new System.Text.RegularExpressions.Regex(@"\b" + ((int)Registry.Type).ToString() + @"\b");
+        new System.Text.RegularExpressions.Regex(@"\b" + ((int)Registry.Tree).ToString() + @"\b");
     private static void Postfix(Tooltip __instance, Burst2Flame.SkillInfo skill)
     {
         if (!Registry.IsOurs(skill))
