@@ -770,12 +770,12 @@ internal static class SkillBook {
 		model.Guid = new System.Guid(bodyGuid);
 		Registry.Characters.Add(model);
 		model.hideFlags = HideFlags.DontUnloadUnusedAsset;
-		// MemberwiseClone gives a shallow copy, so the summoned body's own SkillAndAI is left
-		// untouched when Skill is reassigned below. Any reference fields stay shared with the
-		// vanilla entry, so only assign them; never mutate them in place.
+		// MemberwiseClone gives a shallow copy of the model's own (instantiated) SkillAndAI, so the
+		// summoned body's is left untouched when Skill is reassigned below, and the AI override
+		// SentryAim.Apply edits is the model's copy, not the vanilla entry's.
 		var program = (Burst2Flame.SkillAndAI)typeof(object)
 			.GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)
-			.Invoke(body.SkillsAndAI[0], null);
+			.Invoke(model.SkillsAndAI[0], null);
 		program.Skill = gun;
 		model.SkillsAndAI = new[] { program };
 		// This runs after the program holds the gun, since the aim is set up from the gun's first
