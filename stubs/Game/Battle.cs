@@ -1,9 +1,9 @@
 // Stand-in for the game's battle (global namespace): the hex board, characters and their players on
 // it, turns, performing an action the plain way (its visual set's effects instantiated where their
 // spawnPos says after their delays, projectiles flying from caster to target, statuses, summons, and
-// ground effects with their turn-start, expire and enter actions), the effect manager, the camera's
-// shake and the AI's turn. No expression evaluator: numbers in expressions are read, nothing else, and
-// the game's damage maths is not rebuilt.
+// ground effects with their turn-start, expire and enter actions), the effect manager and the sound
+// spawner effects carry, the camera's shake and the AI's turn. No expression evaluator: numbers in
+// expressions are read, nothing else, and the game's damage maths is not rebuilt.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -349,6 +349,13 @@ public class VisualEffect : MonoBehaviour
     {
         if (obj != null) Destroy(obj, 0.5f);
     }
+}
+
+/// <summary>The sound spawner some of the game's effects carry: plays its clip when the effect comes alive.</summary>
+public class PolygonSoundSpawn : MonoBehaviour
+{
+    public AudioClip clip;
+    private void OnEnable() { if (clip != null) AudioSource.Played.Add((Time.time, clip.name, 1f)); }
 }
 
 public class VisualEffectManager : MonoBehaviour

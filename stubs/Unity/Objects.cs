@@ -146,7 +146,8 @@ namespace UnityEngine
             return go;
         }
 
-        // Copies what Unity serialises: public fields and [SerializeField] ones. Objects inside the
+        // Copies what Unity serialises: public fields, [SerializeField] ones and the engine components'
+        // settings. Objects inside the
         // copied tree are swapped for their copies; other engine objects are shared; plain data
         // (arrays, lists, serialisable classes) is copied deep.
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
@@ -165,6 +166,10 @@ namespace UnityEngine
         {
             if (f.IsNotSerialized || f.IsInitOnly) return false;
             if (f.IsPublic || f.IsDefined(typeof(SerializeField)) || f.IsDefined(typeof(SerializeReference))) return true;
+            // The engine's own components keep their settings (mesh, materials, bones, clip ...) in
+            // properties, which Unity copies too; not the life-cycle bookkeeping of Component and Behaviour.
+            if (owner is Component && f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true
+                && f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Behaviour)) return true;
             // Plain data classes are copied whole, as a ScriptableObject's plain members are.
             return !(owner is Object);
         }
