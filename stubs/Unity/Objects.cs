@@ -147,9 +147,8 @@ namespace UnityEngine
         }
 
         // Copies what Unity serialises: public fields, [SerializeField] ones and the engine components'
-        // settings. Objects inside the
-        // copied tree are swapped for their copies; other engine objects are shared; plain data
-        // (arrays, lists, serialisable classes) is copied deep.
+        // settings. Objects inside the copied tree are swapped for their copies; other engine objects
+        // are shared; plain data (arrays, lists, serialisable classes) is copied deep.
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
             for (var type = src.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType)
