@@ -106,7 +106,9 @@ namespace UnityEngine
         /// <summary>
         /// Reads a bundle file: one line a GameObject, nested by two spaces a level:
         /// <c>name | px py pz | rx ry rz | sx sy sz | mesh</c> (the parts after the name optional;
-        /// a mesh part gives the object a MeshFilter and a MeshRenderer with a blank mesh).
+        /// a mesh part gives the object a MeshFilter and a MeshRenderer with a blank mesh); a top-level
+        /// <c>sprite: name | w h</c> line is a Sprite asset of that name on a blank w x h texture (64 x 64
+        /// without a size).
         /// </summary>
         public static AssetBundle LoadFromFile(string path)
         {
@@ -118,6 +120,13 @@ namespace UnityEngine
                 if (raw.Trim().Length == 0 || raw.TrimStart().StartsWith("#")) continue;
                 int depth = (raw.Length - raw.TrimStart().Length) / 2;
                 var parts = raw.Trim().Split('|').Select(p => p.Trim()).ToArray();
+                if (depth == 0 && parts[0].StartsWith("sprite:"))
+                {
+                    var n = parts.Length > 1 ? parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray() : new[] { 64, 64 };
+                    var tex = new Texture2D(n[0], n[1]) { name = parts[0].Substring(7).Trim() };
+                    bundle._assets[tex.name] = Sprite.Create(tex, new Rect(0, 0, n[0], n[1]), new Vector2(0.5f, 0.5f));
+                    continue;
+                }
                 var go = new GameObject(parts[0]);
                 var parent = depth == 0 ? Shelf : stack[depth - 1];
                 go.transform.SetParent(parent, false);

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's rendering types as plain data holders: meshes, shaders, materials,
 // textures, sprites, renderers, lights, line and trail renderers, particle systems, cameras, animators
-// and colliders. Nothing is drawn.
+// and colliders. Nothing is drawn; a render texture only holds the pixels Graphics.Blit copies into it,
+// for Texture2D.ReadPixels to read back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -194,6 +195,36 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         public bool LoadImage(byte[] data) => false;
+        /// <summary>Copies a block of RenderTexture.active's pixels into this texture.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt.pixels[Mathf.Clamp((int)source.y + y, 0, rt.height - 1) * rt.width + Mathf.Clamp((int)source.x + x, 0, rt.width - 1)]);
+        }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        internal readonly Color[] pixels;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Draws a texture into a render texture, stretched to its size (nearest pixel).</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (!(source is Texture2D src) || dest == null) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.pixels[y * dest.width + x] = src.GetPixel(x * src.width / dest.width, y * src.height / dest.height);
+        }
     }
 
     public struct Rect
