@@ -52,7 +52,7 @@ namespace HelldiverTree
         {
             var equipped = character?.EquippedItems;
             if (equipped == null) return null;
-            var armour = equipped.FirstOrDefault(i => i?.ItemInfo != null && i.ItemInfo.ItemType == ItemType.Armor);
+            var armour = equipped.FirstOrDefault(i => i?.ItemInfo != null && i.ItemInfo.ItemType == ItemType.Body);
             return armour?.CurrentVisualItemInfo;
         }
 

@@ -221,14 +221,14 @@ public class Character
         if (!Items.Contains(item)) Items.Add(item);
         EquippedItems.RemoveAll(i => i.ItemInfo != null && i.ItemInfo.ItemType == info.ItemType);
         EquippedItems.Add(item);
-        if (info.ItemType == ItemType.Armor || info.ItemType == ItemType.Body) EquipArmorVisually(info);
+        if (info.ItemType == ItemType.Body) EquipArmorVisually(info);
         return item;
     }
 
     public void Unequip(ItemInfo info)
     {
         EquippedItems.RemoveAll(i => i.ItemInfo == info);
-        if (info.ItemType == ItemType.Armor || info.ItemType == ItemType.Body) EquipArmorVisually(null);
+        if (info.ItemType == ItemType.Body) EquipArmorVisually(null);
     }
 
     public void SetHelmHidden(bool hidden) { HelmHidden = hidden; HelmHiddenDidSet(); }

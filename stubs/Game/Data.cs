@@ -212,7 +212,7 @@ public enum FullReleaseMode { None }
 public enum TriggerType { StartTurn, OnDeath, OnHit }
 public enum StackType { Refresh, Independent }
 public enum CharacterEffectMethod { Base, Add, PercentAdded, SetPermanentStat, SetToValue }
-public enum ItemType { Weapon, Armor, Body, Helm, Accessory }
+public enum ItemType { Weapon, Body }
 public enum ItemQuality { Common, Uncommon, Rare, Epic, Legendary, Divine }
 public enum EquipmentType { OneHanded, TwoHanded, OffHand }
 public enum VisualEffectPosition { Target, CasterEyes, Projectile, WeaponOrCasterHand }
