@@ -69,6 +69,22 @@ public static class StandInGame
         return c;
     }
 
+    /// <summary>Clears the board for a new battle: nobody on it, no ground effects, turn 0, every effect gone.</summary>
+    public static void NewBattle()
+    {
+        foreach (var g in Logic.GroundEffects.ToList()) Logic.RemoveGroundEffect(g);
+        foreach (var c in Logic.CharactersInBattle.ToList())
+        {
+            if (c.Cell != null && c.Cell.Player == c) c.Cell.Player = null;
+            if (c.PlayerMovement != null) UnityEngine.Object.Destroy(c.PlayerMovement.gameObject);
+        }
+        Logic.CharactersInBattle.Clear();
+        Logic.MyCharacters.Clear();
+        Logic.CurrentTeam = 0;
+        Logic.Turn = 0;
+        Engine.Run(10f);
+    }
+
     /// <summary>The party is loaded into the battle (the game's LoadCharacters).</summary>
     public static void LoadParty() => Logic.LoadCharacters();
 
