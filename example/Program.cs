@@ -38,6 +38,7 @@ namespace Example
   ready on|off               whether ModNet knows every player's mods
   join NAME [VERSION|none]   another player joins, with the mod at a version, or without it
   receive X|Y                a Hellpod drop arriving from the host
+  sent                       what ModNet has sent to the other players
   help | quit";
 
         private static Character _selected;
@@ -190,6 +191,9 @@ namespace Example
                     break;
                 }
                 case "receive": ModNetApi.Receive("hd-hellpod", w[1], ModNetApi.Players.FirstOrDefault(p => !p.IsMe)); break;
+                case "sent":
+                    foreach (var m in ModNetApi.Sent) Console.WriteLine($"  {m.Channel}: {m.Payload}");
+                    break;
                 default: Console.WriteLine("  Unknown command; type 'help'."); break;
             }
         }

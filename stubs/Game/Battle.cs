@@ -1,9 +1,9 @@
 // Stand-in for the game's battle (global namespace): the hex board, characters and their players on
 // it, turns, performing an action the plain way (its visual set's effects instantiated where their
 // spawnPos says after their delays, projectiles flying from caster to target, statuses, summons, and
-// ground effects with their turn-start, expire and enter actions), the effect manager and the sound
-// spawner effects carry, the camera's shake and the AI's turn. No expression evaluator: numbers in
-// expressions are read, nothing else, and the game's damage maths is not rebuilt.
+// ground effects with their turn-start, expire and enter actions), skills' death triggers, the effect
+// manager and the sound spawner effects carry, the camera's shake and the AI's turn. No expression
+// evaluator: numbers in expressions are read, nothing else, and the game's damage maths is not rebuilt.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -127,6 +127,8 @@ public class Character
     public readonly List<StatusInstance> Statuses = new List<StatusInstance>();
     /// <summary>Uses of each charged action this battle.</summary>
     public readonly Dictionary<ActionInfo, int> ChargesUsed = new Dictionary<ActionInfo, int>();
+    /// <summary>Uses of each skill trigger this battle.</summary>
+    public readonly Dictionary<SkillTrigger, int> TriggerUses = new Dictionary<SkillTrigger, int>();
 
     public float this[string attribute]
     {
@@ -136,8 +138,14 @@ public class Character
 
     public bool IsDead => this["Health"] <= 0f && !_downButAlive;
     private bool _downButAlive;
-    /// <summary>Knocks the character down below 1 health without killing it.</summary>
-    public void SetHealth(float health) { _downButAlive = health > 0f; this["Health"] = health; }
+    /// <summary>Knocks the character down below 1 health without killing it; falling below 1 sets off its team's death triggers.</summary>
+    public void SetHealth(float health)
+    {
+        bool fell = this["Health"] >= 1f && health < 1f;
+        _downButAlive = health > 0f;
+        this["Health"] = health;
+        if (fell) GameLogic.Instance?.Fall(this);
+    }
 
     public bool IsEnemy(Character other) => other != null && other.TeamIndex != TeamIndex;
 
@@ -147,14 +155,17 @@ public class Character
         get => this["AbilityPower"];
     }
 
-    /// <summary>Every action this character can perform: its skills' and the tree's (SavedMap).</summary>
-    public IEnumerable<ActionInfo> KnownActions()
+    /// <summary>Every skill this character knows: its own, the tree's (SavedMap) and its weapon's.</summary>
+    public IEnumerable<SkillInfo> KnownSkills()
     {
         var known = Skills.Concat(Game.Instance.Skills.Where(s => s != null && SavedMap.TryGetValue(s.Guid, out var v) && v >= 1f));
         foreach (var item in EquippedItems)
             if (item.ItemInfo is WeaponInfo w) known = known.Concat(w.GrantedSkills ?? new List<SkillInfo>());
-        return known.Where(s => s != null).SelectMany(s => s.ActionsGranted ?? Array.Empty<ActionInfo>()).Distinct();
+        return known.Where(s => s != null).Distinct();
     }
+
+    /// <summary>Every action this character can perform: its known skills'.</summary>
+    public IEnumerable<ActionInfo> KnownActions() => KnownSkills().SelectMany(s => s.ActionsGranted ?? Array.Empty<ActionInfo>()).Distinct();
 
     // ---- actions ----
 
@@ -517,6 +528,24 @@ public class GameLogic : MonoBehaviour
         if (!CharactersInBattle.Contains(c)) CharactersInBattle.Add(c);
         Place(c, cell);
         return c;
+    }
+
+    /// <summary>A character fell below 1 health: the death triggers of the skills it and its living allies know are
+    /// performed on its hex by whoever knows them, each up to its MaxNumUses (a number) a battle. Conditions are not evaluated.</summary>
+    public void Fall(Character fallen)
+    {
+        if (fallen.Cell == null) return;
+        foreach (var ally in CharactersInBattle.Where(a => a == fallen || !a.IsDead && a.TeamIndex == fallen.TeamIndex).ToList())
+            foreach (var (skill, trigger) in ally.KnownSkills().SelectMany(s => (s.SkillTriggers ?? Array.Empty<SkillTrigger>()).Select(t => (s, t)))
+                .Where(st => st.t?.TriggerType == TriggerType.OnDeath).ToList())
+            {
+                ally.TriggerUses.TryGetValue(trigger, out int used);
+                if (used >= ExprValue.Number(trigger.MaxNumUses, int.MaxValue)) continue;
+                ally.TriggerUses[trigger] = used + 1;
+                Log($"{ally.CharacterName}'s {skill.SkillName} goes off for {fallen.CharacterName}.");
+                foreach (var action in trigger.Actions ?? Array.Empty<ActionInfo>())
+                    ally.PerformAction(action, fallen.Cell, null, false, false, true, false, trigger.VisuallyPerformAction, null, 0f, -1);
+            }
     }
 
     public void Kill(Character c)
