@@ -136,10 +136,10 @@ namespace Example
                     StandInGame.LoadParty();
                     break;
                 }
-                case "equip": Find(w, 1).Equip(Item(w, 2)); break;
-                case "unequip": Find(w, 1).Unequip(Item(w, 2)); break;
+                case "equip": Find(w, 1).Equip(Item(w, 2)); Gear(Find(w, 1)); break;
+                case "unequip": Find(w, 1).Unequip(Item(w, 2)); Gear(Find(w, 1)); break;
                 case "helm": Find(w, 1).SetHelmHidden(w[2] == "off"); break;
-                case "level": Find(w, 1).SetLevel(int.Parse(w[2])); break;
+                case "level": Find(w, 1).SetLevel(int.Parse(w[2])); Gear(Find(w, 1)); break;
                 case "portrait":
                     StandInGame.IconMaker.SyncCharacter(Find(w, 1), w[2] == "inventory" ? ModelType.Mannequin_kneeled : ModelType.Portrait);
                     Print((w[2] == "inventory" ? StandInGame.IconMaker.characterPortraitModelForInventory : StandInGame.IconMaker.characterPortraitModelForIcons).transform, 0, 3);
@@ -200,6 +200,13 @@ namespace Example
             Console.WriteLine($"  {new string(' ', depth * 2)}{t.name}{(parts.Length > 0 ? " [" + parts + "]" : "")}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position}");
             if (depth + 1 >= max) { if (t.childCount > 0) Console.WriteLine($"  {new string(' ', depth * 2 + 2)}... {t.childCount} children"); return; }
             foreach (Transform child in t) Print(child, depth + 1, max);
+        }
+
+        /// <summary>The character's equipped items as the inventory shows them: level and icon.</summary>
+        private static void Gear(Character c)
+        {
+            foreach (var i in c.EquippedItems)
+                Console.WriteLine($"  {c.CharacterName} (level {c.Level}) wears {i.ItemInfo.name}: level {i.EffectiveLevel}, icon '{IconSettings.GetItemIcon(i.ItemInfo).icon?.texture?.name}'");
         }
 
         private static Character Find(string[] w, int i) =>

@@ -222,6 +222,7 @@ public class Character
         EquippedItems.RemoveAll(i => i.ItemInfo != null && i.ItemInfo.ItemType == info.ItemType);
         EquippedItems.Add(item);
         if (info.ItemType == ItemType.Body) EquipArmorVisually(info);
+        if (info is WeaponInfo) ShowWeapon();
         return item;
     }
 
@@ -229,6 +230,19 @@ public class Character
     {
         EquippedItems.RemoveAll(i => i.ItemInfo == info);
         if (info.ItemType == ItemType.Body) EquipArmorVisually(null);
+        if (info is WeaponInfo) ShowWeapon();
+    }
+
+    private GameObject _held;
+
+    /// <summary>The weapon's model (ItemPrefab) in the right hand, in place of the one held before.</summary>
+    internal void ShowWeapon()
+    {
+        if (_held != null) UnityEngine.Object.DestroyImmediate(_held);
+        var prefab = EquippedItems.Select(i => i.ItemInfo).OfType<WeaponInfo>().FirstOrDefault()?.ItemPrefab;
+        if (PlayerMovement == null || prefab == null) return;
+        var hand = PlayerMovement.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "Hand_R");
+        _held = UnityEngine.Object.Instantiate(prefab, hand != null ? hand : PlayerMovement.transform, false);
     }
 
     public void SetHelmHidden(bool hidden) { HelmHidden = hidden; HelmHiddenDidSet(); }
@@ -514,6 +528,9 @@ public class GameLogic : MonoBehaviour
         c.PlayerMovement = pm;
         GameContentRig.Wire(pm);
         go.SetActive(true);
+        // Dressed in what it wears: the body armour's look and the weapon in hand.
+        c.EquipArmorVisually(c.EquippedItems.FirstOrDefault(i => i.ItemInfo?.ItemType == ItemType.Body)?.CurrentVisualItemInfo);
+        c.ShowWeapon();
         if (!CharactersInBattle.Contains(c)) CharactersInBattle.Add(c);
         Place(c, cell);
         return c;
@@ -698,6 +715,9 @@ public class GameLogic : MonoBehaviour
     private Vector3 Where(Character caster, HexCell target, VisualEffectPosition pos) =>
         pos == VisualEffectPosition.Target ? target.transform.position
         : caster?.PlayerMovement == null ? target.transform.position
+        // The held weapon's muzzle, when it has one; else the hand's height.
+        : pos == VisualEffectPosition.WeaponOrCasterHand && caster.PlayerMovement.GetComponentInChildren<WeaponEffectSpawn>() is WeaponEffectSpawn muzzle
+            ? muzzle.transform.position
         : caster.PlayerMovement.transform.position + Vector3.up * (pos == VisualEffectPosition.CasterEyes ? 1.6f : 1.1f);
 
     private GameObject Spawn(ActionVisual v, Character caster, HexCell target)
@@ -717,7 +737,7 @@ public class GameLogic : MonoBehaviour
             Spawn(set.startCastEffect, caster, target);
             if (set.projectileEffect?.effect != null && caster?.PlayerMovement != null)
             {
-                var from = Where(caster, target, VisualEffectPosition.CasterEyes);
+                var from = Where(caster, target, set.projectileEffect.spawnPos == VisualEffectPosition.WeaponOrCasterHand ? VisualEffectPosition.WeaponOrCasterHand : VisualEffectPosition.CasterEyes);
                 var shot = Effects.CreateVisualEffect(set.projectileEffect.effect, from, false);
                 bool arrived = false;
                 shot.AddComponent<Projectile>().Launch(caster.PlayerMovement, target.transform.position, set.projectileSpeed, () => arrived = true);

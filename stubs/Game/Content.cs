@@ -280,9 +280,11 @@ public static class GameContent
         Bone("Chest", "Spine", 0f, .2f);
         Bone("Neck", "Chest", 0f, .22f);
         Bone("Head", "Neck", 0f, .1f);
-        foreach (var (s, k) in new[] { ("L", 1f), ("R", -1f) })
+        // Facing +Z, so the left side is at -X.
+        foreach (var (s, k) in new[] { ("L", -1f), ("R", 1f) })
         {
-            Bone("UpperArm_" + s, "Chest", .2f * k, .15f);
+            Bone("Shoulder_" + s, "Chest", .08f * k, .15f);
+            Bone("UpperArm_" + s, "Shoulder_" + s, .12f * k, 0f);
             Bone("LowerArm_" + s, "UpperArm_" + s, .28f * k, 0f);
             Bone("Hand_" + s, "LowerArm_" + s, .25f * k, 0f);
             Bone("UpperLeg_" + s, "Hips", .1f * k, -.05f);
@@ -300,7 +302,7 @@ public static class GameContent
             smr.sharedMaterial = skin;
         }
         Skin(body, "Chr_Head_Male_01", "Neck", "Head");
-        Skin(body, "Chr_Torso_Male_01", "Hips", "Spine", "Chest");
+        Skin(body, "Chr_Torso_Male_01", "Hips", "Spine", "Chest", "Shoulder_L", "Shoulder_R");
         Skin(body, "Chr_Hips_Male_01", "Hips", "UpperLeg_L", "UpperLeg_R");
         foreach (var (s, side) in new[] { ("L", "Left"), ("R", "Right") })
         {
