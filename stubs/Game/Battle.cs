@@ -724,27 +724,30 @@ public class GameLogic : MonoBehaviour
                 float limit = Time.time + 10f;
                 while (!arrived && Time.time < limit) yield return null;
             }
+            // The end effects keep their own delay, counted beside the apply delay, not after it.
+            StartCoroutine(EndEffects(set, caster, target));
             float apply = ExprValue.Float(set.applyEffectDelay);
             if (apply > 0f) yield return new WaitForSeconds(apply);
             Spawn(set.applyEffect, caster, target);
             if (set.shakeIntensity != ShakeIntensity.None && CameraController.instance != null) CameraController.instance.Shake(set.shakeIntensity);
         }
         Apply(caster, action, target, hitIndex);
-        if (set != null)
-        {
-            if (set.endEffectDelay > 0f) yield return new WaitForSeconds(set.endEffectDelay);
-            Spawn(set.endEffectSource, caster, target);
-            Spawn(set.endEffectTarget, caster, target);
-        }
     }
 
-    /// <summary>What a hit does: statuses on the characters in its blast, summons, its ground effect.</summary>
+    private IEnumerator EndEffects(ActionVisualSet set, Character caster, HexCell target)
+    {
+        if (set.endEffectDelay > 0f) yield return new WaitForSeconds(set.endEffectDelay);
+        Spawn(set.endEffectSource, caster, target);
+        Spawn(set.endEffectTarget, caster, target);
+    }
+
+    /// <summary>What a hit does: statuses on the characters in its blast (those its blast flags take), summons, its ground effect.</summary>
     private void Apply(Character caster, ActionInfo action, HexCell target, int hitIndex)
     {
         var hit = BlastCells(action, target).Where(c => c.Player != null).Select(c => c.Player).Distinct().ToList();
         var t = action.Targets?.OfType<TargetInfo>().FirstOrDefault();
         if (t != null)
-            hit = hit.Where(h => h == caster ? t.TargetSelfBlast || t.TargetSelf : caster != null && caster.IsEnemy(h) ? t.TargetEnemiesBlast || t.TargetEnemies : t.TargetAlliesBlast || t.TargetAllies).ToList();
+            hit = hit.Where(h => h == caster ? t.TargetSelfBlast : caster != null && caster.IsEnemy(h) ? t.TargetEnemiesBlast : t.TargetAlliesBlast).ToList();
         if (hit.Count > 0 && action.Effects?.Length > 0) Log($"{action.name} hits {string.Join(", ", hit)}.");
         foreach (var h in hit)
             foreach (var status in action.StatusEffects ?? Array.Empty<ActionStatusInfo>())
