@@ -22,6 +22,8 @@ public class Game : MonoBehaviour
     public List<ActionStatusInfo> ActionStatuses = new List<ActionStatusInfo>();
     public List<CharacterInfo> Characters = new List<CharacterInfo>();
     public List<ItemInfo> Items = new List<ItemInfo>();
+    /// <summary>The skill assets the game shipped with, as loaded.</summary>
+    public List<SkillInfo> SkillAssets = new List<SkillInfo>();
     public List<CharacterAttribute> AttributesToCheckItemRecalculationFor = new List<CharacterAttribute>();
 
     private Dictionary<Guid, SkillInfo> _SkillInfo_Dict = new Dictionary<Guid, SkillInfo>();
@@ -45,7 +47,8 @@ public class Game : MonoBehaviour
     public void Load(IEnumerable<SkillInfo> skills, IEnumerable<ActionInfo> actions, IEnumerable<ActionStatusInfo> statuses,
         IEnumerable<CharacterInfo> characters, IEnumerable<ItemInfo> items, IEnumerable<CharacterAttribute> attributes, IEnumerable<CharacterPresetFile> presets)
     {
-        Skills.AddRange(skills); Actions.AddRange(actions); ActionStatuses.AddRange(statuses);
+        SkillAssets = skills.ToList();
+        Skills.AddRange(SkillAssets); Actions.AddRange(actions); ActionStatuses.AddRange(statuses);
         Characters.AddRange(characters); Items.AddRange(items);
         foreach (var s in Skills) { _SkillInfo_Dict[s.Guid] = s; skillGuidDict[s.Guid.ToString()] = s; }
         foreach (var c in Characters) _Character_Dict[c.Guid] = c;
@@ -208,11 +211,11 @@ public class SkillTreeManager : MonoBehaviour
     public SkillTreeShower[] Showers => skillTreeShowers;
     public Dictionary<SkillType, List<SkillTreeItem>> Items => skillTreeItemDict;
 
-    /// <summary>The skills the editor lists: every skill of the game.</summary>
+    /// <summary>The skills the editor lists: the game's own skill assets.</summary>
     public List<SkillInfo> EditorSkills
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => Game.Instance.Skills.Where(s => s != null && !s.DontIncludeInTree).ToList();
+        get => Game.Instance.SkillAssets.Where(s => s != null && !s.DontIncludeInTree).ToList();
     }
 
     /// <summary>Opens the screen: each tab is told its tree, and each tree's shower is filled.</summary>
