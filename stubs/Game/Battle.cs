@@ -547,14 +547,14 @@ public class GameLogic : MonoBehaviour
         return c;
     }
 
-    /// <summary>A character fell below 1 health: the death triggers of the skills it and its living allies know are
-    /// performed on its hex by whoever knows them, each up to its MaxNumUses (a number) a battle. Conditions are not evaluated.</summary>
+    /// <summary>A character fell below 1 health: its own death triggers, and the ally-death triggers of the skills it and
+    /// its living allies know, are performed on its hex by whoever knows them, each up to its MaxNumUses (a number) a battle. Conditions are not evaluated.</summary>
     public void Fall(Character fallen)
     {
         if (fallen.Cell == null) return;
         foreach (var ally in CharactersInBattle.Where(a => a == fallen || !a.IsDead && a.TeamIndex == fallen.TeamIndex).ToList())
             foreach (var (skill, trigger) in ally.KnownSkills().SelectMany(s => (s.SkillTriggers ?? Array.Empty<SkillTrigger>()).Select(t => (s, t)))
-                .Where(st => st.t?.TriggerType == TriggerType.OnDeath).ToList())
+                .Where(st => st.t?.TriggerType == TriggerType.OnAllyDeath || st.t?.TriggerType == TriggerType.OnDeath && ally == fallen).ToList())
             {
                 ally.TriggerUses.TryGetValue(trigger, out int used);
                 if (used >= ExprValue.Number(trigger.MaxNumUses, int.MaxValue)) continue;

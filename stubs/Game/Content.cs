@@ -153,7 +153,7 @@ public static class GameContent
         starter.AttributeEffects = new[] { Effect("DamageModFire", CharacterEffectMethod.Base, "5") };
         starter.SkillTriggers = new[] { new SkillTrigger { TriggerType = TriggerType.OnHit, Condition = "DamageType == DamageType.Fire",
             Targets = "Cell.IsCurrentHex(Target)", ActionStatuses = new[] { heat } } };
-        Skill("LGT_5_P1_Redemption").SkillTriggers = new[] { new SkillTrigger { TriggerType = TriggerType.OnDeath, Condition = "Target.TeamIndex == Source.TeamIndex",
+        Skill("LGT_5_P1_Redemption").SkillTriggers = new[] { new SkillTrigger { TriggerType = TriggerType.OnAllyDeath, Condition = "Target.TeamIndex == Source.TeamIndex",
             Targets = "Cell.IsCurrentHex(Target)", MaxNumUses = "1", Actions = new[] { revive }, VisuallyPerformAction = true } };
         Skill("COLD_1_P2_Crystalize I").AttributeEffects = new[] { Effect("Armor", CharacterEffectMethod.PercentAdded, "5") };
         Skill("THF_1_P2_Swiftness").AttributeEffects = new[] { Effect("MovementPoints", CharacterEffectMethod.Base, "1") };

@@ -209,7 +209,7 @@ public enum SkillType
 
 public enum SkillTag { }
 public enum FullReleaseMode { None }
-public enum TriggerType { StartTurn, OnDeath, OnHit }
+public enum TriggerType { StartTurn, OnDeath, OnAllyDeath, OnHit }
 public enum StackType { Refresh, Independent }
 public enum CharacterEffectMethod { Base, Add, PercentAdded, SetPermanentStat, SetToValue }
 public enum ItemType { Weapon, Body }
