@@ -711,6 +711,7 @@ public class GameLogic : MonoBehaviour
     private IEnumerator Perform(Character caster, ActionInfo action, HexCell target, int hitIndex)
     {
         var set = action.ActionVisualSet;
+        float apply = 0f;
         if (set != null)
         {
             Spawn(set.preCastEffect, caster, target);
@@ -724,18 +725,23 @@ public class GameLogic : MonoBehaviour
                 float limit = Time.time + 10f;
                 while (!arrived && Time.time < limit) yield return null;
             }
-            float apply = ExprValue.Float(set.applyEffectDelay);
+            // The end effects keep their own delay, counted from here as the apply delay is: with the
+            // shorter delay they show before the hit lands (a strike's run is under way while it falls).
+            apply = ExprValue.Float(set.applyEffectDelay);
+            if (set.endEffectDelay < apply) StartCoroutine(EndEffects(set, caster, target, set.endEffectDelay));
             if (apply > 0f) yield return new WaitForSeconds(apply);
             Spawn(set.applyEffect, caster, target);
             if (set.shakeIntensity != ShakeIntensity.None && CameraController.instance != null) CameraController.instance.Shake(set.shakeIntensity);
         }
         Apply(caster, action, target, hitIndex);
-        if (set != null)
-        {
-            if (set.endEffectDelay > 0f) yield return new WaitForSeconds(set.endEffectDelay);
-            Spawn(set.endEffectSource, caster, target);
-            Spawn(set.endEffectTarget, caster, target);
-        }
+        if (set != null && set.endEffectDelay >= apply) yield return EndEffects(set, caster, target, set.endEffectDelay - apply);
+    }
+
+    private IEnumerator EndEffects(ActionVisualSet set, Character caster, HexCell target, float delay)
+    {
+        if (delay > 0f) yield return new WaitForSeconds(delay);
+        Spawn(set.endEffectSource, caster, target);
+        Spawn(set.endEffectTarget, caster, target);
     }
 
     /// <summary>What a hit does: statuses on the characters in its blast, summons, its ground effect.</summary>
