@@ -35,9 +35,9 @@ static class Barrages
     internal static void EndPlacing() => _placing = Math.Max(0, _placing - 1);
 
     /// <summary>
-    /// Turns left for each caster's placement, keyed by the caster and the cell it was placed on.
+    /// Turns left for each caster's placement, keyed by the action, the caster and the cell it was placed on.
     /// </summary>
-    readonly static Dictionary<(Character, int, int), int> TurnsLeft = new();
+    readonly static Dictionary<(Burst2Flame.ActionInfo, Character, int, int), int> TurnsLeft = new();
 
     /// <summary>
     /// Handles a perform of a planned action. A placement resets the count to the plan's turns; any other
@@ -50,7 +50,7 @@ static class Barrages
         // instead of starting another barrage.
         if (_firing || action == null || !Plans.TryGetValue(action, out var plan)) return true;
         if (caster is null || origin == null) return true;
-        var key = (caster, origin.Coordinates.X, origin.Coordinates.Y);
+        var key = (action, caster, origin.Coordinates.X, origin.Coordinates.Y);
         // Placements can nest, since the counter is raised once per AddGroundEffect on the stack;
         // any depth above zero counts as a placement.
         if (_placing > 0)
