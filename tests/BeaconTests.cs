@@ -12,7 +12,6 @@ namespace Tests
         private static List<ShakeIntensity> Shakes => CameraController.instance.Shakes;
 
         /// <summary>The names of the sounds played since the mark.</summary>
-        private static List<string> Sounds(int since) => AudioSource.Played.Skip(since).Select(p => p.clip).ToList();
 
         private static bool Logged(int since, string line) => Host.Log.Skip(since).Contains(line);
 
@@ -38,7 +37,7 @@ namespace Tests
             var marker = Object.FindObjectsOfType<PrecisionMarker>().Single();
             Assert.True(marker.Placed);
             Assert.Equal(At(3, 2), marker.At);
-            Assert.Equal(new[] { "HD_beacon", "HD_vo_orbital" }, Sounds(sound));
+            Assert.Equal(new[] { "HD_beacon", "HD_vo_orbital" }, Host.SoundsSince(sound));
             Assert.NotNull(GameObject.Find("HD_PrecisionBeacon"));
 
             Host.EndRound();
@@ -49,11 +48,11 @@ namespace Tests
             Assert.Equal(At(3, 2), run.transform.position);
             int shakes = Shakes.Count;
             Host.Wait(0.8f);                                             // the shell falls for a second
-            Assert.DoesNotContain("HD_orbital_impact", Sounds(sound));
+            Assert.DoesNotContain("HD_orbital_impact", Host.SoundsSince(sound));
             Assert.False(Logged(log, "Orbital Precision Strike Shell hits Grunt."));
             Host.Wait(0.2f);                                             // the hit lands with the shell
-            Assert.Contains("HD_orbital_whistle", Sounds(sound));
-            Assert.Contains("HD_orbital_impact", Sounds(sound));
+            Assert.Contains("HD_orbital_whistle", Host.SoundsSince(sound));
+            Assert.Contains("HD_orbital_impact", Host.SoundsSince(sound));
             Assert.True(Logged(log, "Orbital Precision Strike Shell hits Grunt."));
             Assert.Equal(ShakeIntensity.Low, Shakes[shakes]);
 
@@ -75,7 +74,7 @@ namespace Tests
             Host.Wait(0.2f);
             var marker = Object.FindObjectsOfType<PrecisionMarker>().Single();
             Assert.True(marker.Supply);
-            Assert.Equal(new[] { "HD_beacon", "HD_vo_supplies" }, Sounds(sound));
+            Assert.Equal(new[] { "HD_beacon", "HD_vo_supplies" }, Host.SoundsSince(sound));
 
             Host.EndRound();
             Host.Wait(0.1f);
@@ -84,12 +83,12 @@ namespace Tests
             Assert.Equal(At(1, 0), pod.transform.position);
             int shakes = Shakes.Count;
             Host.Wait(0.9f);                                             // lands at 0.9 s
-            Assert.Contains("HD_hellpod_impact", Sounds(sound));
+            Assert.Contains("HD_hellpod_impact", Host.SoundsSince(sound));
             Assert.Equal(ShakeIntensity.Medium, Shakes[shakes]);
-            Assert.DoesNotContain("HD_supply_open", Sounds(sound));
+            Assert.DoesNotContain("HD_supply_open", Host.SoundsSince(sound));
             Assert.DoesNotContain(Host.Log.Skip(log), l => l.StartsWith("Resupply Pod hits"));
             Host.Wait(0.5f);                                             // opens, and heals, at 1.4 s
-            Assert.Contains("HD_supply_open", Sounds(sound));
+            Assert.Contains("HD_supply_open", Host.SoundsSince(sound));
             Assert.True(Logged(log, "Resupply Pod hits Tester, Bram."));
 
             Host.Wait(9f);
@@ -109,7 +108,7 @@ namespace Tests
             Host.Wait(2f);
             var bomb = Object.FindObjectsOfType<HellbombMarker>().Single();
             Assert.Equal(At(3, 1), bomb.At);
-            Assert.Equal(new[] { "HD_beacon", "HD_vo_hellbomb", "HD_hellpod_impact" }, Sounds(sound));
+            Assert.Equal(new[] { "HD_beacon", "HD_vo_hellbomb", "HD_hellpod_impact" }, Host.SoundsSince(sound));
 
             Host.EndRound();
             Host.Wait(1f);
@@ -122,13 +121,13 @@ namespace Tests
             Assert.True(bomb.Spent);
             Assert.Equal(At(3, 1), run.transform.position);
             Assert.Equal(At(3, 1), Object.FindObjectsOfType<HellbombStrike>().Single().transform.position);
-            Assert.Contains("HD_hellbomb_countdown", Sounds(sound));
+            Assert.Contains("HD_hellbomb_countdown", Host.SoundsSince(sound));
             int shakes = Shakes.Count;
             Host.Wait(1.2f);                                             // the fuse: 1.5 s
-            Assert.DoesNotContain("HD_hellbomb_blast", Sounds(sound));
+            Assert.DoesNotContain("HD_hellbomb_blast", Host.SoundsSince(sound));
             Assert.False(Logged(log, "Hellbomb Detonation hits Tester, Grunt."));
             Host.Wait(0.4f);
-            Assert.Contains("HD_hellbomb_blast", Sounds(sound));
+            Assert.Contains("HD_hellbomb_blast", Host.SoundsSince(sound));
             Assert.True(Logged(log, "Hellbomb Detonation hits Tester, Grunt."));
             Assert.Equal(ShakeIntensity.Large, Shakes[shakes]);
             Assert.False(Host.Cast(hero, "NUX-223 Hellbomb", 3, 1));     // once per battle
@@ -150,7 +149,7 @@ namespace Tests
             Assert.True(Host.Cast(hero, "Stim Pen", 1, 0));
             Host.Wait(0.45f);
             Assert.Single(Object.FindObjectsOfType<StimRun>());
-            Assert.Equal(new[] { "HD_stim" }, Sounds(sound));            // the jab
+            Assert.Equal(new[] { "HD_stim" }, Host.SoundsSince(sound));            // the jab
             Assert.False(Logged(log, "Stim Pen hits Bram."));
             Host.Wait(0.2f);                                             // the plunger is down at 0.55 s
             Assert.True(Logged(log, "Stim Pen hits Bram."));
@@ -185,21 +184,21 @@ namespace Tests
             var burn = grunt.Statuses.Single();
             Assert.Equal("Thermite", burn.Info.Name);
             Assert.NotNull(burn.Visual.GetComponent<ThermiteCharge>());
-            Assert.Equal(new[] { "HD_thermite_stick", "HD_thermite_burn" }, Sounds(sound));
+            Assert.Equal(new[] { "HD_thermite_stick", "HD_thermite_burn" }, Host.SoundsSince(sound));
 
             for (int turn = 1; turn <= 3; turn++)
             {
-                int burns = Sounds(sound).Count(s => s == "HD_thermite_burn");
+                int burns = Host.SoundsSince(sound).Count(s => s == "HD_thermite_burn");
                 Host.EndRound();
                 Host.Wait(0.5f);
-                Assert.Equal(burns + 1, Sounds(sound).Count(s => s == "HD_thermite_burn"));   // each tick flares
+                Assert.Equal(burns + 1, Host.SoundsSince(sound).Count(s => s == "HD_thermite_burn"));   // each tick flares
                 Assert.Equal(turn < 3, grunt.Statuses.Count == 1);
             }
             Assert.True(Logged(log, "Grunt's Thermite ends."));
             Assert.True(Logged(log, "Thermite Detonation hits Tester, Grunt."));
             var blast = Object.FindObjectsOfType<ThermiteBlast>().Single();
             Assert.Equal(At(1, 1), blast.transform.position);
-            Assert.Contains("HD_thermite_blast", Sounds(sound));
+            Assert.Contains("HD_thermite_blast", Host.SoundsSince(sound));
             Assert.Equal(0, Host.Live<ThermiteCharge>());
 
             Host.Wait(9f);

@@ -70,6 +70,9 @@ namespace Tests
 
         internal static void Wait(float seconds) => StandInGame.Wait(seconds);
 
+        /// <summary>The sounds played since the count given, by clip name.</summary>
+        internal static List<string> SoundsSince(int from) => AudioSource.Played.Skip(from).Select(p => p.clip).ToList();
+
         /// <summary>The live components of a type in the scene.</summary>
         internal static int Live<T>() where T : Component => Object.FindObjectsOfType<T>().Length;
     }

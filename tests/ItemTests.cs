@@ -78,7 +78,7 @@ namespace Tests
             Assert.Equal(1, Host.Live<ShotRun>());
             Host.Wait(3f);
 
-            Assert.Equal(new[] { "HD_eruptor_shot", "HD_eruptor_blast" }, AudioSource.Played.Skip(sounds).Select(p => p.clip));
+            Assert.Equal(new[] { "HD_eruptor_shot", "HD_eruptor_blast" }, Host.SoundsSince(sounds));
             var hit = Host.Log.Skip(log).Single(l => l.StartsWith("R-36 Eruptor Shot hits "));
             Assert.Equal(new[] { "Brute", "Buddy", "Grunt" }, hit.Substring(23).TrimEnd('.').Split(", ").OrderBy(n => n));
             Assert.Equal(0, Host.Live<ShotRun>() + Host.Live<TurretShot>() + Host.Live<Projectile>());

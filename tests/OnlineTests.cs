@@ -26,7 +26,6 @@ namespace Tests
 
         private static bool Dropping(Character c) => c.PlayerMovement.GetComponent<HellpodDrop>() != null;
 
-        private static string[] PlayedSince(int from) => AudioSource.Played.Skip(from).Select(p => p.clip).ToArray();
 
         private static ConfigFile Config => Chainloader.PluginInfos[Plugin.PluginGuid].Instance.Config;
 
@@ -49,7 +48,7 @@ namespace Tests
             Assert.All(body, r => Assert.False(r.forceRenderingOff));
             Assert.Contains(ShakeIntensity.Medium, CameraController.instance.Shakes.Skip(shakes));
             Assert.Equal(new[] { "HD_vo_reinforce", "HD_hellpod_incoming", "HD_hellpod_impact" },
-                PlayedSince(played).Where(c => c.Contains("reinforce") || c.Contains("hellpod")).Distinct());
+                Host.SoundsSince(played).Where(c => c.Contains("reinforce") || c.Contains("hellpod")).Distinct());
             Host.Wait(17f);
             Assert.Equal(0, Host.Live<HellpodDrop>());
             Assert.Equal(0, Host.Live<Scrap>());
@@ -178,7 +177,7 @@ namespace Tests
             int played = AudioSource.Played.Count;
             Assert.True(Host.Cast(hero, "Eagle 500kg Bomb", 3, 2));
             Host.Wait(8f);
-            var sounds = PlayedSince(played);
+            var sounds = Host.SoundsSince(played);
             Assert.Equal(new[] { "HD_beacon", "HD_vo_eagle", "HD_eagle_flyby", "HD_bomb500_fall", "HD_bomb500_blast" }, sounds.Where(c => !c.StartsWith("HD_pilot_")));
             Assert.Single(sounds, c => c.StartsWith("HD_pilot_"));
             var pool = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.gameObject.name == "HelldiverTree.Sfx").ToList();
@@ -199,7 +198,7 @@ namespace Tests
                 int played = AudioSource.Played.Count;
                 Assert.True(Host.Cast(hero, "Eagle 500kg Bomb", 3, 2));
                 Host.Wait(8f);
-                Assert.Equal(new[] { "HD_beacon", "HD_eagle_flyby", "HD_bomb500_fall", "HD_bomb500_blast" }, PlayedSince(played));
+                Assert.Equal(new[] { "HD_beacon", "HD_eagle_flyby", "HD_bomb500_fall", "HD_bomb500_blast" }, Host.SoundsSince(played));
 
                 hero = Host.NewBattle();
                 callouts.Value = true;
@@ -207,8 +206,8 @@ namespace Tests
                 played = AudioSource.Played.Count;
                 Assert.True(Host.Cast(hero, "Eagle 500kg Bomb", 3, 2));
                 Host.Wait(8f);
-                Assert.DoesNotContain(PlayedSince(played), c => c.StartsWith("HD_"));
-                Assert.Contains("Barrel Explosion", PlayedSince(played));
+                Assert.DoesNotContain(Host.SoundsSince(played), c => c.StartsWith("HD_"));
+                Assert.Contains("Barrel Explosion", Host.SoundsSince(played));
             }
             finally
             {
@@ -239,8 +238,8 @@ namespace Tests
                     Assert.True(Sfx.Play("hd_set"));
                     Host.Wait(0.2f);
                 }
-                var picks = PlayedSince(played);
-                Assert.Equal(12, picks.Length);
+                var picks = Host.SoundsSince(played);
+                Assert.Equal(12, picks.Count);
                 Assert.Subset(files.Select(f => "HD_" + Path.GetFileNameWithoutExtension(f)).ToHashSet(), picks.ToHashSet());
                 Assert.True(picks.Distinct().Count() > 1);
                 Assert.All(picks.Zip(picks.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));

@@ -12,7 +12,6 @@ namespace Tests
     {
         private static GameLogic Logic => StandInGame.Logic;
 
-        private static List<string> Heard(int from) => AudioSource.Played.Skip(from).Select(p => p.clip).ToList();
 
         private static int Hits(int from, string action, string who) =>
             Host.Log.Skip(from).Count(l => l.StartsWith(action + " hits ") && l.Contains(who));
@@ -46,8 +45,8 @@ namespace Tests
             Assert.DoesNotContain(mine, Logic.GroundEffects);
             Host.Wait(1f);
             Assert.Equal(1, Host.Live<MineBlastRun>());
-            Assert.Contains("HD_" + blast, Heard(heard));
-            Assert.Contains("HD_mine_dispense", Heard(heard));
+            Assert.Contains("HD_" + blast, Host.SoundsSince(heard));
+            Assert.Contains("HD_mine_dispense", Host.SoundsSince(heard));
             Assert.Equal(mines.Count - 1, Host.Live<MineMarker>());
             Host.Wait(16f);
             Assert.Equal(0, Host.Live<MineBlastRun>() + Host.Live<MineDispenser>() + Host.Live<Scrap>());
@@ -111,7 +110,7 @@ namespace Tests
             Host.Wait(4f);
             Assert.Null(sentry.PlayerMovement.GetComponent<HellpodDrop>());
             Assert.True(rig.enabled);
-            Assert.Contains(kind == "Tesla" ? "HD_vo_structure" : "HD_vo_sentry", Heard(heard));
+            Assert.Contains(kind == "Tesla" ? "HD_vo_structure" : "HD_vo_sentry", Host.SoundsSince(heard));
 
             // On its turn it aims at the foe, fires its burst and the shots hit.
             var gun = sentry.Skills[0].ActionsGranted[0];
@@ -122,8 +121,8 @@ namespace Tests
             Assert.True(Host.Live<ShotRun>() > 0);
             Host.Wait(3f);
             Assert.True(Hits(from, gun.name, "Foe") > 0);
-            Assert.Contains("HD_" + fire, Heard(heard));
-            if (hit != null) Assert.Contains("HD_" + hit, Heard(heard));
+            Assert.Contains("HD_" + fire, Host.SoundsSince(heard));
+            if (hit != null) Assert.Contains("HD_" + hit, Host.SoundsSince(heard));
             Host.Wait(10f);
             Assert.Equal(0, Host.Live<ShotRun>() + Host.Live<HellpodDrop>() + Host.Live<Scrap>());
         }
@@ -142,7 +141,7 @@ namespace Tests
             Host.Wait(1f);
             Assert.Equal(1, Host.Live<Scrap>());
             Assert.False(rig.Visual.gameObject.activeSelf);
-            Assert.Equal(new[] { "Barrel Explosion" }, Heard(heard));
+            Assert.Equal(new[] { "Barrel Explosion" }, Host.SoundsSince(heard));
             // Alive again, it stands again; the game's clear leaves its body alone.
             sentry.SetHealth(30f);
             Host.Wait(0.1f);

@@ -26,7 +26,7 @@ namespace Tests
 
         private static void Heard(int from, string names)
         {
-            var played = AudioSource.Played.Skip(from).Select(p => p.clip).ToList();
+            var played = Host.SoundsSince(from);
             foreach (var name in names.Split(' ')) Assert.Contains("HD_" + name, played);
         }
 
