@@ -179,7 +179,8 @@ public class Character
         {
             var targeted = new StructList<HexCell>();
             targeted.Add(hits[i]);
-            GameLogic.Instance.Run(Later(actionInfo.HitInterval * i, () => ExecutePerformAction(actionInfo, targeted, i)));
+            int hit = i;
+            GameLogic.Instance.Run(Later(actionInfo.HitInterval * i, () => ExecutePerformAction(actionInfo, targeted, hit)));
         }
     }
 
@@ -202,7 +203,7 @@ public class Character
     public void ExecutePerformAction(ActionInfo actionInfo, StructList<HexCell> targeted, int multipleHitIndex)
     {
         if (targeted == null || targeted.Count == 0 || targeted[0] == null) return;
-        GameLogic.Instance.Play(this, actionInfo, targeted[0], multipleHitIndex);
+        GameLogic.Instance.Play(this, actionInfo, targeted[0]);
     }
 
     // ---- turn and equipment hooks the game calls ----
@@ -739,7 +740,7 @@ public class GameLogic : MonoBehaviour
     }
 
     /// <summary>One hit of an action: visuals in their order and delays, then what it does on the board.</summary>
-    internal void Play(Character caster, ActionInfo action, HexCell target, int hitIndex) => StartCoroutine(Perform(caster, action, target, hitIndex));
+    internal void Play(Character caster, ActionInfo action, HexCell target) => StartCoroutine(Perform(caster, action, target));
 
     private Vector3 Where(Character caster, HexCell target, VisualEffectPosition pos) =>
         pos == VisualEffectPosition.Target ? target.transform.position
@@ -757,7 +758,7 @@ public class GameLogic : MonoBehaviour
         return fx;
     }
 
-    private IEnumerator Perform(Character caster, ActionInfo action, HexCell target, int hitIndex)
+    private IEnumerator Perform(Character caster, ActionInfo action, HexCell target)
     {
         var set = action.ActionVisualSet;
         if (set != null)
@@ -780,7 +781,7 @@ public class GameLogic : MonoBehaviour
             Spawn(set.applyEffect, caster, target);
             if (set.shakeIntensity != ShakeIntensity.None && CameraController.instance != null) CameraController.instance.Shake(set.shakeIntensity);
         }
-        Apply(caster, action, target, hitIndex);
+        Apply(caster, action, target);
     }
 
     private IEnumerator EndEffects(ActionVisualSet set, Character caster, HexCell target)
@@ -791,7 +792,7 @@ public class GameLogic : MonoBehaviour
     }
 
     /// <summary>What a hit does: statuses on the characters in its blast (those its blast flags take), summons, its ground effect.</summary>
-    private void Apply(Character caster, ActionInfo action, HexCell target, int hitIndex)
+    private void Apply(Character caster, ActionInfo action, HexCell target)
     {
         var hit = BlastCells(action, target).Where(c => c.Player != null).Select(c => c.Player).Distinct().ToList();
         var t = action.Targets?.OfType<TargetInfo>().FirstOrDefault();
