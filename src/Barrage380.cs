@@ -264,7 +264,7 @@ internal static class Barrage380
     /// <summary>A point light without shadows.</summary>
     internal static Light PointLight(Transform parent, Vector3 at, Color color, float range, float intensity = 0f)
     {
-        GameObject go = new("Light");
+        GameObject go = new("Light") { layer = parent.gameObject.layer };
         go.transform.SetParent(parent, false);
         go.transform.localPosition = at;
         Light l = go.AddComponent<Light>();

@@ -60,7 +60,7 @@ internal class Scrap : MonoBehaviour
             piece.gameObject.layer = src.gameObject.layer;
             // Each renderer must have a MeshFilter beside it, or this line throws.
             piece.gameObject.AddComponent<MeshFilter>().sharedMesh = src.GetComponent<MeshFilter>().sharedMesh;
-            piece.gameObject.AddComponent<MeshRenderer>().sharedMaterial = renderers[p].sharedMaterial;
+            piece.gameObject.AddComponent<MeshRenderer>().sharedMaterials = renderers[p].sharedMaterials;
 
             Vector3 outward = src.position - centre;
             outward.y = 0f;

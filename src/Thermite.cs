@@ -481,7 +481,7 @@ namespace HelldiverTree
         /// <summary>
         /// Resetting here makes a re-enabled charge ignite afresh.
         /// </summary>
-        private void OnEnable() { _t = 0f; _flareAt = -100f; Thermite.Track(this, true); }
+        private void OnEnable() { _t = 0f; _flareAt = -100f; _nextSmoke = _nextDrip = 0f; Thermite.Track(this, true); }
         private void OnDisable()
         {
             Thermite.Track(this, false);

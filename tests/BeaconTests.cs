@@ -70,6 +70,8 @@ namespace Tests
             var scene = Engine.Roots().ToArray();
             int sound = AudioSource.Played.Count, log = Host.Log.Count;
 
+            var drop = Host.Action(hero, "Resupply").GroundActionOnExpire.ActionVisualSet.endEffectTarget.effect;
+            drop.layer = 9;                                              // the pod takes its effect's layer
             Assert.True(Host.Cast(hero, "Resupply", 1, 0));
             Host.Wait(0.2f);
             var marker = Object.FindObjectsOfType<PrecisionMarker>().Single();
@@ -90,6 +92,8 @@ namespace Tests
             Host.Wait(0.5f);                                             // opens, and heals, at 1.4 s
             Assert.Contains("HD_supply_open", Host.SoundsSince(sound));
             Assert.True(Logged(log, "Resupply Pod hits Tester, Bram."));
+            Assert.All(pod.GetComponentsInChildren<Transform>(true), t => Assert.Equal(9, t.gameObject.layer));
+            drop.layer = 0;
 
             Host.Wait(9f);
             Assert.Equal(0, Host.Live<SupplyRun>() + Host.Live<PrecisionMarker>());
