@@ -19,10 +19,10 @@ namespace HelldiverTree
         /// <summary>The starting skills, looked up in the registry by guid.</summary>
         private static readonly string[] SkillGuids =
         {
-            "140e1d95-5845-4113-a773-4f2e7f4a8533", // Stratagem Master (data)
-            "bb7f60ce-0bd8-4d62-a0e9-53efc6313dc0", // Mobile Stratagems
-            "78ac5d89-3e76-4e06-883d-fb6974d67c31", // Reinforce
-            "4a088bfb-3eb5-4d6e-8b2e-7271a87e61fa"  // CHIP (Stratagem Hacking)
+            "140e1d95-5845-4113-a773-4f2e7f4a8533", // Reinforce
+            "bb7f60ce-0bd8-4d62-a0e9-53efc6313dc0", // Stim Pen
+            "78ac5d89-3e76-4e06-883d-fb6974d67c31", // Eagle Napalm Airstrike
+            "4a088bfb-3eb5-4d6e-8b2e-7271a87e61fa"  // Orbital Laser
         };
 
         private static readonly AccessTools.FieldRef<Game, CharacterPresetFile[]> PresetArray =
