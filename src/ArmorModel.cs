@@ -144,7 +144,7 @@ namespace HelldiverTree
             if (scale < 0.25f || scale > 4f) scale = 1f;
 
             var parts = new List<Renderer>();
-            var bound = new List<string>();
+            var unbound = new List<string>();
             var onHead = false;
             foreach (Transform t in model.transform)
             {
@@ -154,7 +154,7 @@ namespace HelldiverTree
                 if (isHelmet && !helmet) continue;
 
                 // Parts with no matching bone are only listed for the log.
-                if (!bind.TryGetValue(BoneName(t), out var to)) { bound.Add(t.name); continue; }
+                if (!bind.TryGetValue(BoneName(t), out var to)) { unbound.Add(t.name); continue; }
                 onHead |= isHelmet;
 
                 var copy = UnityEngine.Object.Instantiate(t.gameObject, to.at, false);
@@ -187,11 +187,11 @@ namespace HelldiverTree
 
             // Logs the first dressing, then only ones with unplaced parts or a pivot more than 2
             // cm off.
-            if (bound.Count > 0 || worst > 0.02f || !_logged)
+            if (unbound.Count > 0 || worst > 0.02f || !_logged)
             {
                 _logged = true;
                 Plugin.ModLog.LogInfo($"{who}: B-01 Tactical Armor plates on ({parts.Count} renderers, scale {scale:F3}, worst pivot "
-                    + $"{worst * 100:F1} cm off its bone{(bound.Count > 0 ? ", no bone for " + string.Join(", ", bound) : "")}).");
+                    + $"{worst * 100:F1} cm off its bone{(unbound.Count > 0 ? ", no bone for " + string.Join(", ", unbound) : "")}).");
             }
         }
 

@@ -135,10 +135,10 @@ namespace HelldiverTree
             skill.SkillTags = new(src.SkillTags ?? []);
 
             // Each node owns its actions: one clone per granted action.
-            var src_actions = src.ActionsGranted ?? [];
+            var srcActions = src.ActionsGranted ?? [];
             // One clone per granted action, named after the node; with several, they are numbered
             // from 1, e.g. "Gas Strike 1", "Gas Strike 2".
-            skill.ActionsGranted = src_actions.Select((a, i) => CloneAction(a, src_actions.Length == 1
+            skill.ActionsGranted = srcActions.Select((a, i) => CloneAction(a, srcActions.Length == 1
                 ? displayName : $"{displayName} {i + 1}")).ToArray();
             if (skill.ActionsGranted.Length != 0)
                 skill.xVal = column * ActiveColumnSpacing;

@@ -97,8 +97,8 @@ namespace HelldiverTree
         {
             // The armour itself is left out so a rebuild never uses its own clone as a template or
             // under-suit source.
-            var types = items.Where(i => i != null && i.ItemType == ItemType.Body && !ReferenceEquals(i, Info)).ToList();
-            var template = types.FirstOrDefault(i => i.name == TypeTemplate);
+            var bodies = items.Where(i => i != null && i.ItemType == ItemType.Body && !ReferenceEquals(i, Info)).ToList();
+            var template = bodies.FirstOrDefault(i => i.name == TypeTemplate);
             if (template == null)
             {
                 Plugin.ModLog.LogError($"No '{TypeTemplate}' (game update?): the {Name} isn't built.");
@@ -137,16 +137,16 @@ namespace HelldiverTree
             int dyed = 0;
             info.ArmorVisuals = new List<ArmorVisual>();
             var suits = new List<string>();
-            foreach (var (template2, parts) in UnderSuit)
+            foreach (var (sourceName, parts) in UnderSuit)
             {
-                var from = types.FirstOrDefault(i => i.name == template2);
+                var from = bodies.FirstOrDefault(i => i.name == sourceName);
                 // Visuals are matched by name prefix, ordinal and case-sensitive, so a part whose
                 // name no longer starts with a listed prefix is dropped silently rather than
                 // failing the build.
                 var under = from?.ArmorVisuals?.Where(v => v?.VisualName != null && parts.Any(p => v.VisualName.StartsWith(p, StringComparison.Ordinal))).ToList();
                 if (under == null || under.Count == 0)
                 {
-                    Plugin.ModLog.LogWarning($"{Name}: no '{template2}' parts (game update?): that part of the under-suit is bare.");
+                    Plugin.ModLog.LogWarning($"{Name}: no '{sourceName}' parts (game update?): that part of the under-suit is bare.");
                     continue;
                 }
                 // New ArmorVisual objects with their own material arrays, so dyeing never reaches
@@ -156,7 +156,7 @@ namespace HelldiverTree
                     VisualName = v.VisualName,
                     Materials = v.Materials?.Select(m => Dyed(m, ref dyed)).ToArray(),
                 }));
-                suits.Add($"{template2} ({under.Count})");
+                suits.Add($"{sourceName} ({under.Count})");
             }
             Plugin.ModLog.LogInfo($"{Name}: {info.Rarity}, armor {info.ArmorRatio}/{info.MagicArmorRatio}, M{info.Might} V{info.Vitality}, " +
                 $"levels with its wearer; under-suit of {string.Join(" + ", suits)}, {dyed} material(s) dyed.");
@@ -192,10 +192,10 @@ namespace HelldiverTree
             foreach (var item in items)
             {
                 if (item == null || !Is(item.ItemInfo)) continue;
-                int scale = item.EffectiveLevel;
+                int level = item.EffectiveLevel;
                 // Only owned characters get the stored itemLevel written; for others the level is
                 // still read through the patched getter.
-                if (character.Owned && item.itemLevel != scale) item.itemLevel = scale;
+                if (character.Owned && item.itemLevel != level) item.itemLevel = level;
                 if (character.EquippedItems != null && character.EquippedItems.Contains(item))
                 {
                     // GetOrCreateValue starts at 0, which no clamped level (1..30) equals, so the
@@ -203,7 +203,7 @@ namespace HelldiverTree
                     var at = RefreshedAt.GetOrCreateValue(item);
                     // Effects are rebuilt only when the level moved, so level-ups past 30 cost
                     // nothing.
-                    if (at.Value != scale) { at.Value = scale; item.RefreshCharacterEffects(); }
+                    if (at.Value != level) { at.Value = level; item.RefreshCharacterEffects(); }
                 }
             }
         }
@@ -262,8 +262,8 @@ namespace HelldiverTree
             var who = new List<Character>();
             for (int i = 0; i < targeted.Count; i++)
             {
-                var c = targeted[i];
-                if (c != null && c.Player != null) who.Add(c.Player);
+                var cell = targeted[i];
+                if (cell != null && cell.Player != null) who.Add(cell.Player);
             }
             // The caster is added after the targets; Distinct then removes them if they also stood
             // on a targeted hex.

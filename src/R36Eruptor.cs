@@ -117,17 +117,17 @@ static class Eruptor
         w.SkillTriggers = [];
         // Works on a clone so that re-pointing its effects to physical leaves the Excalibur's own
         // effects untouched.
-        var template2 = UnityEngine.Object.Instantiate(excalibur);
-        var effects = template2.AttributeEffects ?? [];
+        var excaliburCopy = UnityEngine.Object.Instantiate(excalibur);
+        var effects = excaliburCopy.AttributeEffects ?? [];
         
         // the Excalibur's DamageMod effects, all turned physical
         var physical = Factory.Attribute("DamageModPhysical");
-        var copies = 0;
+        var converted = 0;
         foreach (var e in effects)
             if (e?.CharacterAttribute != null && e.CharacterAttribute.name.StartsWith("DamageMod"))
-            { e.CharacterAttribute = physical; copies++; }
+            { e.CharacterAttribute = physical; converted++; }
 
-        if (copies == 0)
+        if (converted == 0)
         {
             Plugin.ModLog.LogWarning("Excalibur has no DamageMod effect (game update?): the R-36 Eruptor grows with Might by its own formula.");
             // Fallback growth: for example, 50 Might gives 50 * .2 = 10 physical damage mod.
@@ -137,8 +137,8 @@ static class Eruptor
         }
         else
         {
-            w.AttributeEffectsScaling = template2.AttributeEffectsScaling != null
-                ? [.. template2.AttributeEffectsScaling]
+            w.AttributeEffectsScaling = excaliburCopy.AttributeEffectsScaling != null
+                ? [.. excaliburCopy.AttributeEffectsScaling]
                 : [];
         }
 
@@ -153,7 +153,7 @@ static class Eruptor
         }
             
         // the growth effects are calculated on the first pass
-        foreach (var effect in effects.Where(e2 => e2?.CharacterAttribute != null && e2.CharacterAttribute.name.StartsWith("DamageMod")))
+        foreach (var effect in effects.Where(e => e?.CharacterAttribute != null && e.CharacterAttribute.name.StartsWith("DamageMod")))
         {
             Plugin.ModLog.LogInfo($"{Name} growth on {effect.CharacterAttribute.name}: '{effect.Amount}', second pass {effect.CalculateOnSecondPass} " +
                 $"(attribute NeedsSecondPass {effect.CharacterAttribute.NeedsSecondPass}) -> first pass.");
@@ -164,9 +164,9 @@ static class Eruptor
 
         w.AttributeEffects = effects;
 
-        UnityEngine.Object.Destroy(template2);
-        var will = Game.Instance?.AttributesToCheckItemRecalculationFor;
-        if (will != null && !will.Any(a => a != null && a.name == "Might"))
+        UnityEngine.Object.Destroy(excaliburCopy);
+        var recalcAttributes = Game.Instance?.AttributesToCheckItemRecalculationFor;
+        if (recalcAttributes != null && !recalcAttributes.Any(a => a != null && a.name == "Might"))
             Plugin.ModLog.LogWarning("Might isn't in AttributesToCheckItemRecalculationFor: the R-36 Eruptor's growth only updates on re-equip.");
 
         // the template's skills, its basic skill swapped for the shot
@@ -178,7 +178,7 @@ static class Eruptor
         // Runs after Factory.Attribute and Factory.Effect have been used above.
         Factory.ResetCaches();
         Plugin.ModLog.LogInfo($"{Name}: built on '{template.name}' with Excalibur's ratio {w.DamageRatio}, rarity {w.Rarity}, " +
-                              $"{copies} growth effect(s).");
+                              $"{converted} growth effect(s).");
         return w;
     }
 

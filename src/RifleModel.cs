@@ -77,28 +77,28 @@ static class EruptorModel
         var ejector = model.GetComponentInChildren<WeaponEffectSpawn>(true);
         // The template's muzzle direction in the clone's space; without a WeaponEffectSpawn our
         // own muzzle is used, which makes the rotation below the identity.
-        var mine = ejector != null ? model.transform.InverseTransformPoint(ejector.transform.position) : Muzzle;
+        var templateMuzzle = ejector != null ? model.transform.InverseTransformPoint(ejector.transform.position) : Muzzle;
 
         // turn our model so that its muzzle lies in the direction of the template's
-        var model2 = UnityEngine.Object.Instantiate(bundleModel, model.transform, false);
-        model2.name = "HD_Eruptor.Model";
-        model2.transform.localPosition = UnityEngine.Vector3.zero;
+        var ourModel = UnityEngine.Object.Instantiate(bundleModel, model.transform, false);
+        ourModel.name = "HD_Eruptor.Model";
+        ourModel.transform.localPosition = UnityEngine.Vector3.zero;
         // Rotating by the inverse of our muzzle's direction and then by the template's maps Muzzle
         // onto the template's line of fire, so shots leave from the barrel of the new model.
-        model2.transform.localRotation =
-            UnityEngine.Quaternion.LookRotation(mine.normalized, UnityEngine.Vector3.up) *
+        ourModel.transform.localRotation =
+            UnityEngine.Quaternion.LookRotation(templateMuzzle.normalized, UnityEngine.Vector3.up) *
             UnityEngine.Quaternion.Inverse(UnityEngine.Quaternion.LookRotation(Muzzle.normalized, UnityEngine.Vector3.up));
-        foreach (var col in model2.GetComponentsInChildren<Collider>(true))
+        foreach (var col in ourModel.GetComponentsInChildren<Collider>(true))
             UnityEngine.Object.DestroyImmediate(col);
-        foreach (var t in model2.GetComponentsInChildren<Transform>(true))
+        foreach (var t in ourModel.GetComponentsInChildren<Transform>(true))
             t.gameObject.layer = layer;
 
         // Moves the effect spawn to our muzzle so muzzle effects appear at the new barrel tip.
         if (ejector != null)
-            ejector.transform.position = model2.transform.TransformPoint(Muzzle);
+            ejector.transform.position = ourModel.transform.TransformPoint(Muzzle);
 
-        Plugin.ModLog.LogInfo($"{Eruptor.Name}: model on '{template.name}' (its muzzle at {mine}, ours at " +
-                              $"{model.transform.InverseTransformPoint(model2.transform.TransformPoint(Muzzle))}).");
+        Plugin.ModLog.LogInfo($"{Eruptor.Name}: model on '{template.name}' (its muzzle at {templateMuzzle}, ours at " +
+                              $"{model.transform.InverseTransformPoint(ourModel.transform.TransformPoint(Muzzle))}).");
         return model;
     }
 

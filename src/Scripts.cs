@@ -109,10 +109,10 @@ namespace HelldiverTree
                 // already filled gets our entries.
                 if (guidDict != null && guidDict.Count > 0) guidDict[skill.Guid.ToString()] = skill;
             }
-            foreach (SkillInfo researchable in HiddenSkills)
+            foreach (SkillInfo hidden in HiddenSkills)
             {
-                if (skillDict != null) skillDict[researchable.Guid] = researchable;
-                if (guidDict != null && guidDict.Count > 0) guidDict[researchable.Guid.ToString()] = researchable;
+                if (skillDict != null) skillDict[hidden.Guid] = hidden;
+                if (guidDict != null && guidDict.Count > 0) guidDict[hidden.Guid.ToString()] = hidden;
             }
 
             var characterDict = CharacterDict(game);
@@ -202,8 +202,8 @@ namespace HelldiverTree
 
         public override HexCell ChooseTarget(Character character, HexCell characterPosition)
         {
-            PlayerMovement seeker = character?.PlayerMovement;
-            if (seeker == null || gun == null) return null;
+            PlayerMovement movement = character?.PlayerMovement;
+            if (movement == null || gun == null) return null;
 
             // When no position is given, the sentry's current cell is used as the firing origin.
             HexCell origin = characterPosition != null ? characterPosition : character.Cell;
@@ -216,7 +216,7 @@ namespace HelldiverTree
             {
                 // A null entry or an enemy with no cell is dropped rather than tested.
                 HexCell cell = Candidates[i] is null ? null : Candidates[i].Cell;
-                if (cell == null || !seeker.CanCast(Single(cell), gun, false, origin, false).CanCast)
+                if (cell == null || !movement.CanCast(Single(cell), gun, false, origin, false).CanCast)
                     Candidates.RemoveAt(i);
             }
 

@@ -57,19 +57,19 @@ internal static class SkillBook {
         SentryModel.Boom = BlastEffect("Fire Barrel Explosion");
 
         // Orbital Precision Strike: a beacon, one physical shell on the next turn.
-        var orange = Factory.CloneSkill(Beacon, "c9c96ea7-64fb-46f1-a1e9-1096f10ddd7a",
+        var precision = Factory.CloneSkill(Beacon, "c9c96ea7-64fb-46f1-a1e9-1096f10ddd7a",
             "HD_1_A1_Orbital Precision Strike", "Orbital Precision Strike", 1, 1f);
-        orange.Icon = Factory.IconOf("Thunder Bolt");
+        precision.Icon = Factory.IconOf("Thunder Bolt");
         // Returns the shell that lands on the caller's next turn. Damage, cost and tooltip are
         // then tuned on the beacon and the shell separately.
-        var shell = Stratagems.CallIn(orange.ActionsGranted[0], "Orbital Precision Strike Shell", 1, 2);
-        Stratagems.Range(orange.ActionsGranted[0], 7);
+        var shell = Stratagems.CallIn(precision.ActionsGranted[0], "Orbital Precision Strike Shell", 1, 2);
+        Stratagems.Range(precision.ActionsGranted[0], 7);
         Stratagems.Hit(shell, Phys, 1.7f);
-        Stratagems.ZoneTooltip(orange.ActionsGranted[0], "Orbital Precision Strike: Beacon",
+        Stratagems.ZoneTooltip(precision.ActionsGranted[0], "Orbital Precision Strike: Beacon",
             "A stratagem beacon. At the start of its caller's next turn an orbital shell lands here: physical damage to every unit within 2 hexes, friend or foe.");
-        Stratagems.Cost(orange.ActionsGranted[0], 2, 2);
-        OrbitalPrecision.Dress(orange.ActionsGranted[0], shell, 2);
-        Factory.Describe(orange, Dc("Throw a beacon. At the start of your next turn a single orbital shell lands on it, dealing [0] physical damage within 2 hexes. Lead your target."),
+        Stratagems.Cost(precision.ActionsGranted[0], 2, 2);
+        OrbitalPrecision.Dress(precision.ActionsGranted[0], shell, 2);
+        Factory.Describe(precision, Dc("Throw a beacon. At the start of your next turn a single orbital shell lands on it, dealing [0] physical damage within 2 hexes. Lead your target."),
             Expr.HitText(Phys, 1.7f));
         // Stim Pen: a melee inject on yourself or an adjacent ally, three per battle.
         var hand = Factory.CloneSkill("LGT_1_A4_Healing Hand", "bb7f60ce-0bd8-4d62-a0e9-53efc6313dc0",
@@ -146,10 +146,10 @@ internal static class SkillBook {
         // MD-6 Anti-Personnel Minefield.
         var minefield = MineSkill("16b72dd8-c324-4146-a212-f16a8f8db9b0", "HD_2_A2_Anti-Personnel Mines",
             "MD-6 Anti-Personnel Minefield", 2, 2f, "Rune of Exploding");
-        var needles = Stratagems.Mine(minefield.ActionsGranted[0], "Anti-Personnel Mine Blast", 2, null);
-        Stratagems.Hit(needles, Phys, 1.4f, "GL-Bleeding");
+        var antiPersonnelBlast = Stratagems.Mine(minefield.ActionsGranted[0], "Anti-Personnel Mine Blast", 2, null);
+        Stratagems.Hit(antiPersonnelBlast, Phys, 1.4f, "GL-Bleeding");
         Stratagems.Minefield(minefield.ActionsGranted[0], 3, 7, BulletReach);
-        Mines.Dress(minefield.ActionsGranted[0], needles, MineKind.AntiPersonnel, 2);
+        Mines.Dress(minefield.ActionsGranted[0], antiPersonnelBlast, MineKind.AntiPersonnel, 2);
         Stratagems.UsesPerBattle(minefield.ActionsGranted[0], 2);
         Stratagems.Cost(minefield.ActionsGranted[0], 2, 1);
         Factory.Describe(minefield, Dc("Scatter 7 to 12 anti-personnel mines on random hexes within 3 hexes of the target (2 per battle). A mine that lands on a unit or on another mine sets it off at once. The first unit to step on a mine, friend or foe, sets it off: [0] physical damage within 2 hexes and {STA=Bleeding}."),
@@ -157,10 +157,10 @@ internal static class SkillBook {
         // MD-I4 Incendiary Mines.
         var incendiary = MineSkill("a88e79c8-e179-4ce3-aa95-dfe46997b424", "HD_2_A3_Incendiary Mines",
             "MD-I4 Incendiary Mines", 2, 3f, "Burning Ground");
-        var spitfire = Stratagems.Mine(incendiary.ActionsGranted[0], "Incendiary Mine Blast", 2, null);
-        Stratagems.Hit(spitfire, Fire, 1.1f, "GL-HeatStatus");
+        var incendiaryBlast = Stratagems.Mine(incendiary.ActionsGranted[0], "Incendiary Mine Blast", 2, null);
+        Stratagems.Hit(incendiaryBlast, Fire, 1.1f, "GL-HeatStatus");
         Stratagems.Minefield(incendiary.ActionsGranted[0], 3, 7, BulletReach);
-        Mines.Dress(incendiary.ActionsGranted[0], spitfire, MineKind.Incendiary, 2);
+        Mines.Dress(incendiary.ActionsGranted[0], incendiaryBlast, MineKind.Incendiary, 2);
         Stratagems.UsesPerBattle(incendiary.ActionsGranted[0], 2);
         Stratagems.Cost(incendiary.ActionsGranted[0], 2, 1);
         Factory.Describe(incendiary, Dc("Scatter 7 to 12 incendiary mines on random hexes within 3 hexes of the target (2 per battle). A mine that lands on a unit or on another mine sets it off at once. Whoever steps on a mine sets it off: [0] fire damage within 2 hexes and {STA=Heat}."),
@@ -362,10 +362,10 @@ internal static class SkillBook {
             Factory.Effect("CooldownModInnate", Base, "-1", true));
 
         // Eagle 500kg Bomb: a big single hit, once per battle.
-        var massive = Factory.CloneSkill(Bomb, "4c6fd942-439a-4fbb-99b8-079e1a08b73e",
+        var eagle500 = Factory.CloneSkill(Bomb, "4c6fd942-439a-4fbb-99b8-079e1a08b73e",
             "HD_4_A1_Eagle 500kg Bomb", "Eagle 500kg Bomb", 4, 1f);
-        massive.Icon = Factory.IconOf("Meteor");
-        var pay = massive.ActionsGranted[0];
+        eagle500.Icon = Factory.IconOf("Meteor");
+        var pay = eagle500.ActionsGranted[0];
         Stratagems.AimAnywhere(pay);
         Stratagems.Hit(pay, Phys, 3f);
         Stratagems.Radius(pay, 4);
@@ -377,7 +377,7 @@ internal static class SkillBook {
         Stratagems.UsesPerBattle(pay, 1);
         Stratagems.Cost(pay, 3, 1);
         Eagle500.Dress(pay, 4);
-        Factory.Describe(massive, Dc("Eagle-1 drops a 500kg bomb: [0] physical damage within 4 hexes. Once per battle."),
+        Factory.Describe(eagle500, Dc("Eagle-1 drops a 500kg bomb: [0] physical damage within 4 hexes. Once per battle."),
             Expr.HitText(Phys, 3f));
         // Orbital 120mm HE Barrage: 8 shells a turn for 3 turns.
         var barrage = Factory.CloneSkill(Zone, "0f25fdea-9bdb-4e56-81fd-9ee9cd5fc419",
@@ -434,15 +434,15 @@ internal static class SkillBook {
         // Mortar Sentry: shells a random enemy 5 to 9 hexes away.
         var mortarShell = TurretGun(Thrown, "a7c3e9d2-4b1f-4e8a-9c6d-2f5b8e1a3d70",
             "Mortar Sentry Shell", Phys, 1.4f, shots: 1);
-        var mortarChare = mortarShell.ActionsGranted[0];
-        Stratagems.AimAnywhere(mortarChare);
-        Stratagems.Radius(mortarChare, 4);
-        Stratagems.DangerClose(mortarChare);
-        foreach (var gun in mortarChare.Targets.OfType<Burst2Flame.TargetInfo>()) {
-            gun.UseSimpleTargetingRange = false;
+        var mortarShot = mortarShell.ActionsGranted[0];
+        Stratagems.AimAnywhere(mortarShot);
+        Stratagems.Radius(mortarShot, 4);
+        Stratagems.DangerClose(mortarShot);
+        foreach (var area in mortarShot.Targets.OfType<Burst2Flame.TargetInfo>()) {
+            area.UseSimpleTargetingRange = false;
             // This selects a ring, not a disc. Cells within 9 hexes but not within 4 leave targets
             // 5 to 9 hexes away, which matches the description's range.
-            gun.RangeSelection = Expr.Use("Source.Cell.InRange(Cell, 9) && !Source.Cell.InRange(Cell, 4)");
+            area.RangeSelection = Expr.Use("Source.Cell.InRange(Cell, 9) && !Source.Cell.InRange(Cell, 4)");
         }
         var mortar = SentrySkill("0fbb794d-2062-4887-8a69-27d93c35b4b9",
             "HD_4_A5_Mortar Sentry", "A/M-12 Mortar Sentry", 4, 5f, "Meteor Shower", "Mortar Sentry",
@@ -456,11 +456,11 @@ internal static class SkillBook {
         var rocket = rocketGun.ActionsGranted[0];
         Stratagems.Radius(rocket, 1);
         Stratagems.DangerClose(rocket);
-        foreach (var gun in rocket.Targets.OfType<Burst2Flame.TargetInfo>()) {
-            gun.UseSimpleTargetingRange = false;
+        foreach (var area in rocket.Targets.OfType<Burst2Flame.TargetInfo>()) {
+            area.UseSimpleTargetingRange = false;
             // Within 7 but not within 1 gives a ring of 2 to 7 hexes, so the rocket never targets
             // an adjacent hex.
-            gun.RangeSelection = Expr.Use("Source.Cell.InRange(Cell, 7) && !Source.Cell.InRange(Cell, 1)");
+            area.RangeSelection = Expr.Use("Source.Cell.InRange(Cell, 7) && !Source.Cell.InRange(Cell, 1)");
         }
         var rocketSentry = SentrySkill("4c661165-a8e1-4e41-bf05-cf6f496c01ad",
             "HD_2_A6_Rocket Sentry", "A/MLS-4X Rocket Sentry", 4, 6f, "Fireball", "Rocket Sentry",
@@ -482,11 +482,11 @@ internal static class SkillBook {
         // Pierce uses the same 3-hex reach as the bolt's range, so the line never reaches past
         // where it can aim.
         Stratagems.Pierce(bolt, TeslaReach);
-        var bolter = SentrySkill("067cfb43-83ed-4040-bffb-1f3e50beb18b",
+        var teslaTower = SentrySkill("067cfb43-83ed-4040-bffb-1f3e50beb18b",
             "HD_3_A5_Tesla Tower", "A/ARC-3 Tesla Tower", 4, 7f, "Discharge", "Tesla Tower",
             "b70e47ef-24de-4095-9fd5-305f72da0e55", tesla, mount, SentryKind.Tesla);
-        Stratagems.Cost(bolter.ActionsGranted[0], 2, 6);
-        Factory.Describe(bolter, Dc("Deploy a tesla tower on the target hex. It can't move and zaps a random enemy within 3 hexes for [0] lightning damage, and every unit on the bolt's line with it; the arc then jumps to up to 3 more units within 2 hexes, whoever they are. Keep your distance."),
+        Stratagems.Cost(teslaTower.ActionsGranted[0], 2, 6);
+        Factory.Describe(teslaTower, Dc("Deploy a tesla tower on the target hex. It can't move and zaps a random enemy within 3 hexes for [0] lightning damage, and every unit on the bolt's line with it; the arc then jumps to up to 3 more units within 2 hexes, whoever they are. Keep your distance."),
             Expr.HitText(Shock, 1f));
 
         // Flame Sentry: hoses enemies and leaves the ground burning.
@@ -514,30 +514,30 @@ internal static class SkillBook {
             Expr.HitText(Fire, 0.8f));
 
         // Hellbomb: once per battle, a huge blast two turns after landing.
-        var crown = Factory.CloneSkill(Beacon, "0a951592-6472-4354-b24d-26ee79f6fa51",
+        var hellbomb = Factory.CloneSkill(Beacon, "0a951592-6472-4354-b24d-26ee79f6fa51",
             "HD_5_A1_Hellbomb", "NUX-223 Hellbomb", 5, 1f);
-        crown.Icon = Factory.IconOf("Shatter");
-        var doomsday = Stratagems.CallIn(crown.ActionsGranted[0], "Hellbomb Detonation", 2, 6);
-        Stratagems.Range(crown.ActionsGranted[0], 5);
+        hellbomb.Icon = Factory.IconOf("Shatter");
+        var doomsday = Stratagems.CallIn(hellbomb.ActionsGranted[0], "Hellbomb Detonation", 2, 6);
+        Stratagems.Range(hellbomb.ActionsGranted[0], 5);
         Stratagems.Hit(doomsday, Phys, 6f);
-        Stratagems.UsesPerBattle(crown.ActionsGranted[0], 1);
-        Stratagems.Cost(crown.ActionsGranted[0], 3, 1);
-        Hellbomb.Dress(crown.ActionsGranted[0], doomsday, 6);
-        Factory.Describe(crown, Dc("Call down a Hellbomb by hellpod. It arms on landing and two turns later it detonates: [0] physical damage to every unit within 6 hexes. Run. Once per battle."),
+        Stratagems.UsesPerBattle(hellbomb.ActionsGranted[0], 1);
+        Stratagems.Cost(hellbomb.ActionsGranted[0], 3, 1);
+        Hellbomb.Dress(hellbomb.ActionsGranted[0], doomsday, 6);
+        Factory.Describe(hellbomb, Dc("Call down a Hellbomb by hellpod. It arms on landing and two turns later it detonates: [0] physical damage to every unit within 6 hexes. Run. Once per battle."),
             Expr.HitText(Phys, 6f));
         // Orbital 380mm HE Barrage: 3 heavy shells a turn for 4 turns.
         var longBarrage = Factory.CloneSkill(Zone, "eda4c17a-400c-4a1e-a26a-bc26a896f2a1",
             "HD_5_A2_Orbital 380mm HE Barrage", "Orbital 380mm HE Barrage", 5, 2f);
         longBarrage.Icon = Factory.IconOf("Meteor Shower");
-        var longBelly = Stratagems.Persistent(longBarrage.ActionsGranted[0], "Orbital 380mm Shell", 6, 4, false);
+        var heavyShell = Stratagems.Persistent(longBarrage.ActionsGranted[0], "Orbital 380mm Shell", 6, 4, false);
         Stratagems.Range(longBarrage.ActionsGranted[0], 9);
-        Stratagems.Hit(longBelly, Phys, 2.6f);
-        Stratagems.Barrage(longBelly, 3, 6, 3, 4, 0.6f);
+        Stratagems.Hit(heavyShell, Phys, 2.6f);
+        Stratagems.Barrage(heavyShell, 3, 6, 3, 4, 0.6f);
         Stratagems.ZoneTooltip(longBarrage.ActionsGranted[0], "Orbital 380mm HE Barrage",
             "Under heavy orbital bombardment. At the start of its caller's turn, 3 heavy shells land on random hexes here, each hitting everything within 3 hexes, friend or foe. Get clear.");
-        Stratagems.DangerClose(longBelly);
+        Stratagems.DangerClose(heavyShell);
         Stratagems.Cost(longBarrage.ActionsGranted[0], 4, 10);
-        Barrage380.Dress(longBarrage.ActionsGranted[0], longBelly, 6, 3);
+        Barrage380.Dress(longBarrage.ActionsGranted[0], heavyShell, 6, 3);
         Factory.Describe(longBarrage, Dc("Mark a huge area within 6 hexes. At the start of each of your next 4 turns, 3 heavy shells land on random hexes in it, each dealing [0] physical damage within 3 hexes."),
             Expr.HitText(Phys, 2.6f));
 
@@ -823,11 +823,11 @@ internal static class SkillBook {
 
 		shot.UseGroundEffect = true;
 		shot.GroundDuration = Expr.Use(turns.ToString());
-		var template_ = template.GroundEffectDescriptionActionStatusRef;
+		var describedStatus = template.GroundEffectDescriptionActionStatusRef;
 		// Swaps only the template's described burning status for the sentry's own, matched by
 		// name, and keeps any other ground statuses in place. A null array is treated as empty.
 		shot.GroundActionStatuses = (shot.GroundActionStatuses ?? System.Array.Empty<ActionStatusInfo>())
-			.Select(s => s != null && template_ != null && s.name == template_.name ? burn : s).ToArray();
+			.Select(s => s != null && describedStatus != null && s.name == describedStatus.name ? burn : s).ToArray();
 		// If nothing matched (no described status, or an empty list), the shot's ground statuses
 		// become just the sentry burn, so it always leaves fire.
 		if (!shot.GroundActionStatuses.Contains(burn)) {

@@ -52,30 +52,30 @@ internal static class Stratagems
 
 	internal static void Radius(Burst2Flame.ActionInfo a, int hexes)
 	{
-		foreach (Burst2Flame.TargetInfo item in TargetsOf(a))
+		foreach (Burst2Flame.TargetInfo target in TargetsOf(a))
 		{
-			item.UseSimpleTargetingBlast = true;
-			item.SimpleBlastRange = hexes;
+			target.UseSimpleTargetingBlast = true;
+			target.SimpleBlastRange = hexes;
 		}
 	}
 
 	internal static void Range(Burst2Flame.ActionInfo a, int hexes)
 	{
-		foreach (Burst2Flame.TargetInfo item in TargetsOf(a))
+		foreach (Burst2Flame.TargetInfo target in TargetsOf(a))
 		{
-			item.UseSimpleTargetingRange = true;
-			item.SimpleRange = hexes;
+			target.UseSimpleTargetingRange = true;
+			target.SimpleRange = hexes;
 		}
 	}
 
 	internal static void AimAnywhere(Burst2Flame.ActionInfo a)
 	{
-		foreach (Burst2Flame.TargetInfo item in TargetsOf(a))
+		foreach (Burst2Flame.TargetInfo target in TargetsOf(a))
 		{
-			item.TargetAllies = true;
-			item.TargetEnemies = true;
-			item.TargetSelf = true;
-			item.RequirePlayer = false;
+			target.TargetAllies = true;
+			target.TargetEnemies = true;
+			target.TargetSelf = true;
+			target.RequirePlayer = false;
 		}
 	}
 
@@ -85,11 +85,11 @@ internal static class Stratagems
 		{
 			return;
 		}
-		foreach (Burst2Flame.TargetInfo item in TargetsOf(a))
+		foreach (Burst2Flame.TargetInfo target in TargetsOf(a))
 		{
-			item.TargetAlliesBlast = true;
-			item.TargetEnemiesBlast = true;
-			item.TargetSelfBlast = true;
+			target.TargetAlliesBlast = true;
+			target.TargetEnemiesBlast = true;
+			target.TargetSelfBlast = true;
 		}
 		// Clearing the conditions lets the ground effect be placed on any cell.
 		a.GroundTargetConditions = "";
@@ -103,13 +103,13 @@ internal static class Stratagems
 
 	internal static void Pierce(Burst2Flame.ActionInfo a, int length)
 	{
-		foreach (Burst2Flame.TargetInfo item in TargetsOf(a))
+		foreach (Burst2Flame.TargetInfo target in TargetsOf(a))
 		{
-			item.UseSimpleTargetingBlast = false;
+			target.UseSimpleTargetingBlast = false;
 			// Hits cells within length of the caster, on the selected side, and less than 1.5
 			// hexes from the aim line.
-			item.BlastRange = Expr.Use($"Source.Cell != Cell && Cell.Distance(Source.Cell) <= {length} && Cell.IsSameHemisphere(Source.Cell, SelectedCell) && Cell.DistanceFromLine(Source.Cell, SelectedCell) < 3f/2f");
-			item.Blast = Expr.Use("Cell.Player != null");
+			target.BlastRange = Expr.Use($"Source.Cell != Cell && Cell.Distance(Source.Cell) <= {length} && Cell.IsSameHemisphere(Source.Cell, SelectedCell) && Cell.DistanceFromLine(Source.Cell, SelectedCell) < 3f/2f");
+			target.Blast = Expr.Use("Cell.Player != null");
 		}
 	}
 
@@ -135,21 +135,21 @@ internal static class Stratagems
 	{
 		// The strike is cloned from the beacon's current expire action and installed in its place,
 		// so later edits apply to the clone.
-		Burst2Flame.ActionInfo actionInfo = Factory.CloneAction(beacon.GroundActionOnExpire, strikeName);
-		beacon.GroundActionOnExpire = actionInfo;
+		Burst2Flame.ActionInfo strike = Factory.CloneAction(beacon.GroundActionOnExpire, strikeName);
+		beacon.GroundActionOnExpire = strike;
 		beacon.GroundDuration = Expr.Use(turns.ToString());
 		beacon.GroundIsInfinite = false;
 		AimAnywhere(beacon);
 		DangerClose(beacon);
-		Radius(actionInfo, strikeRadius);
-		DangerClose(actionInfo);
-		return actionInfo;
+		Radius(strike, strikeRadius);
+		DangerClose(strike);
+		return strike;
 	}
 
 	internal static Burst2Flame.ActionInfo Persistent(Burst2Flame.ActionInfo zone, string tickName, int radius, int turns, bool firstTickNow)
 	{
-		Burst2Flame.ActionInfo actionInfo = Factory.CloneAction(zone.ActionOnTurnStart, tickName);
-		zone.ActionOnTurnStart = actionInfo;
+		Burst2Flame.ActionInfo tick = Factory.CloneAction(zone.ActionOnTurnStart, tickName);
+		zone.ActionOnTurnStart = tick;
 		// When true, the first tick also runs on the turn the zone is placed.
 		zone.ActionOnTurnStartImmediately = firstTickNow;
 		zone.GroundDuration = Expr.Use(turns.ToString());
@@ -157,9 +157,9 @@ internal static class Stratagems
 		Radius(zone, radius);
 		AimAnywhere(zone);
 		DangerClose(zone);
-		Radius(actionInfo, radius);
-		DangerClose(actionInfo);
-		return actionInfo;
+		Radius(tick, radius);
+		DangerClose(tick);
+		return tick;
 	}
 
 	internal static void Barrage(Burst2Flame.ActionInfo a, int shells, int spread, int shellRadius, int turns, float interval)
@@ -187,10 +187,10 @@ internal static class Stratagems
 
 	internal static Burst2Flame.ActionInfo Mine(Burst2Flame.ActionInfo mine, string blastName, int blastRadius, string triggeredBy = null)
 	{
-		Burst2Flame.ActionInfo actionInfo = Factory.CloneAction(mine.GroundActionOnEnter, blastName);
-		mine.GroundActionOnEnter = actionInfo;
+		Burst2Flame.ActionInfo blast = Factory.CloneAction(mine.GroundActionOnEnter, blastName);
+		mine.GroundActionOnEnter = blast;
 		// Recorded so these blasts can be recognised as mine detonations.
-		MineBlasts.Add(actionInfo);
+		MineBlasts.Add(blast);
 		mine.GroundIsInfinite = true;
 		// One trigger per mine. The ground stays infinite until it is set off.
 		mine.GroundMaxNumTriggers = 1;
@@ -200,9 +200,9 @@ internal static class Stratagems
 		{
 			mine.GroundTargetConditions = Expr.Use(triggeredBy);
 		}
-		Radius(actionInfo, blastRadius);
-		DangerClose(actionInfo);
-		return actionInfo;
+		Radius(blast, blastRadius);
+		DangerClose(blast);
+		return blast;
 	}
 
 	internal static void Minefield(Burst2Flame.ActionInfo mine, int spread, int min, int max)
