@@ -165,7 +165,7 @@ internal static class Sfx
         /// </summary>
         private AudioMixerGroup _group;
         // "Take_1.ogg" is a pick from the set "Take".
-        private static readonly Regex Take = new Regex(@"^(.+)_\d+$");
+        private static readonly Regex NumberedClip = new Regex(@"^(.+)_\d+$");
 
         private void Awake()
         {
@@ -239,7 +239,7 @@ internal static class Sfx
             // Files numbered name_1, name_2 ... make up a set called name.
             Groups.Clear();
             foreach (var set in Clips.Keys
-                  .Select(k => new { k, m = Take.Match(k) })
+                  .Select(k => new { k, m = NumberedClip.Match(k) })
                   .Where(x => x.m.Success)
                   .GroupBy(x => x.m.Groups[1].Value))
             {

@@ -63,7 +63,7 @@ internal static class TestHero_LoadCharacters_Patch
     /// <summary>
     /// This reads the private field by name, so it breaks if that field is renamed.
     /// </summary>
-    private static readonly AccessTools.FieldRef<GameLogic, List<Character>> Mine =
+    private static readonly AccessTools.FieldRef<GameLogic, List<Character>> MyCharacters =
         AccessTools.FieldRefAccess<GameLogic, List<Character>>("AllMyCharacters");
 
     /// <summary>
@@ -71,7 +71,7 @@ internal static class TestHero_LoadCharacters_Patch
     /// </summary>
     private static void Postfix(GameLogic __instance)
     {
-        var all = Mine(__instance);
+        var all = MyCharacters(__instance);
         if (all == null) return;
         foreach (var c in all) TestHero.GrantAll(c);
     }
