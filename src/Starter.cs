@@ -58,7 +58,7 @@ namespace HelldiverTree
 
             // The preset is already in this array, so repeated getter calls add nothing and log
             // nothing more.
-            if (Preset != null && Array.IndexOf(presets, (CharacterPresetFile)Preset) >= 0) return; // done
+            if (Preset != null && Array.IndexOf(presets, Preset) >= 0) return; // done
 
             Registry.EnsureRegistered();
             // Returning without setting _failed leaves the next getter call free to retry once the
@@ -75,7 +75,7 @@ namespace HelldiverTree
             }
 
             // Append to the freshest presets array and remember it: other mods may rebuild it after us.
-            if (Array.IndexOf(presets, (CharacterPresetFile)Preset) < 0)
+            if (Array.IndexOf(presets, Preset) < 0)
             {
                 // The array is replaced, never resized in place, and the new one is written both
                 // to the caller's result and back into the game's field.
