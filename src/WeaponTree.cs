@@ -221,7 +221,7 @@ internal static class SkillTreeTab_Init_Patch
         var label = TreeUi.TabLabel(__instance);
         if (type == Registry.Tree && label != null)
         {
-            label.text = "Helldiver";
+            label.text = Registry.TreeName;
         }
     }
 }
@@ -249,7 +249,7 @@ internal static class Tooltip_ShowSkillTooltip_Patch
         {
             if (field != null && !string.IsNullOrEmpty(field.text) && Number.IsMatch(field.text))
             {
-                field.text = Number.Replace(field.text, "Helldiver");
+                field.text = Number.Replace(field.text, Registry.TreeName);
             }
         }
     }
