@@ -202,7 +202,7 @@ namespace HelldiverTree
             {
                 // Dispensing: the launcher rises out of the pod, recoils as each round goes and turns
                 // towards the cell of the last round fired.
-                float q = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_t - Open) / Quiet));
+                float q = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_t - Open) / 0.15f));
                 _kick = Mathf.MoveTowards(_kick, 0f, dt * 0.8f);
                 _launcher.localPosition = new Vector3(0f, 0.95f + 0.3f * q - _kick, 0f);
                 _launcher.rotation = Quaternion.Slerp(_launcher.rotation,
@@ -231,9 +231,9 @@ namespace HelldiverTree
                     // stays small.
                     if (Random.value < dt * 10f)
                     {
-                        _smoke.Add(new Vector3(Random.Range(-0.5f, 0.5f), Fall, Random.Range(-0.5f, 0.5f)),
+                        _smoke.Add(new Vector3(Random.Range(-0.5f, 0.5f), 0.1f, Random.Range(-0.5f, 0.5f)),
                                    new Vector3(Random.Range(-0.6f, 0.6f), 0.3f, Random.Range(-0.6f, 0.6f)),
-                                   0.6f, SinkFor, 0.6f, new Color(0.55f, 0.5f, 0.44f));
+                                   0.6f, 1.2f, 0.6f, new Color(0.55f, 0.5f, 0.44f));
                     }
                 }
             }
@@ -245,7 +245,7 @@ namespace HelldiverTree
         private void Touchdown()
         {
             _landed = true;
-            Sfx.Play("hellpod_impact", ChooseBy);
+            Sfx.Play("hellpod_impact", 0.7f);
 
             _pod.localPosition = new Vector3(0f, -Embed, 0f);
             if (_glow != null)  Destroy(_glow.gameObject);
@@ -257,7 +257,7 @@ namespace HelldiverTree
             {
                 float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / 9f;
                 Vector3 d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
-                _smoke.Add(d * 0.45f + Vector3.up * Embed, d * Random.Range(1.4f, 2.2f) + Vector3.up * Random.Range(0.2f, 0.5f),
+                _smoke.Add(d * 0.45f + Vector3.up * 0.12f, d * Random.Range(1.4f, 2.2f) + Vector3.up * Random.Range(0.2f, 0.5f),
                            Random.Range(0.8f, 1.1f), Random.Range(1.2f, 1.8f), 0.85f,
                            new Color(0.55f, 0.51f, 0.46f));
             }
@@ -324,9 +324,9 @@ namespace HelldiverTree
                 {
                     // Landed: one small bounce, and it is dropped if no beacon has taken it within 3s.
                     float t = _t - s.LandT;
-                    // One bounce Embed high over 0.18s; after that the sine is clamped at pi and
+                    // One bounce 0.12 high over 0.18s; after that the sine is clamped at pi and
                     // the mine rests on the target.
-                    s.T.position = s.Target + Vector3.up * (Embed * Mathf.Max(0f, Mathf.Sin(Mathf.Clamp01(t / 0.18f) * Mathf.PI)));
+                    s.T.position = s.Target + Vector3.up * (0.12f * Mathf.Max(0f, Mathf.Sin(Mathf.Clamp01(t / 0.18f) * Mathf.PI)));
                     // A shell no beacon has adopted within 3s of landing is dropped.
                     if (t > 3f) s.Drop();
                 }
@@ -353,9 +353,9 @@ namespace HelldiverTree
             s.T.position = muzzle;
             Mines.BuildMine(s.T, Kind, out _);
 
-            _smoke.Add(muzzle - _at + Vector3.up * Fall, new Vector3(dir.normalized.x, 0.6f, dir.normalized.z) * 0.8f,
+            _smoke.Add(muzzle - _at + Vector3.up * 0.1f, new Vector3(dir.normalized.x, 0.6f, dir.normalized.z) * 0.8f,
                        0.4f, 0.7f, 0.6f, new Color(0.75f, 0.75f, 0.72f));
-            _light.intensity = Mathf.Max(_light.intensity, Muzzle);
+            _light.intensity = Mathf.Max(_light.intensity, 1.5f);
         }
 
         private void Settle(MineShell s)

@@ -514,10 +514,10 @@ namespace HelldiverTree
             if (_can == null) return;
             var at = _can.position;
             for (var i = 0; i < 22; i++)
-                _sparks.Add(at, (Random.onUnitSphere + Vector3.up * 0.6f) * Random.Range(2f, 4.5f), Random.Range(IgniteFor, FlareFor), 0.035f);
+                _sparks.Add(at, (Random.onUnitSphere + Vector3.up * 0.6f) * Random.Range(2f, 4.5f), Random.Range(0.35f, 0.7f), 0.035f);
             for (var i = 0; i < 3; i++)
                 _slag.Add(at, new Vector3(Random.Range(-1f, 1f), Random.Range(0f, 1.2f), Random.Range(-1f, 1f)), Random.Range(0.06f, 0.1f), 3f);
-            _smoke.Add(at + Vector3.up * 0.2f, new Vector3(0f, 0.8f, 0f), FlareFor, 1.6f, 0.45f, Thermite.Smoke);
+            _smoke.Add(at + Vector3.up * 0.2f, new Vector3(0f, 0.8f, 0f), 0.7f, 1.6f, 0.45f, Thermite.Smoke);
         }
 
         private void LateUpdate()
@@ -550,7 +550,7 @@ namespace HelldiverTree
             var flaring = 1f - Mathf.Clamp01((_t - _flareAt) / FlareFor);
             var shot = Mathf.Max(igniting, flaring);
             var flicker = Mathf.PerlinNoise(_t * 14f, 0.3f);
-            var churn = Mathf.PerlinNoise(FlareFor, _t * 11f);
+            var churn = Mathf.PerlinNoise(0.7f, _t * 11f);
             // a white core at the top of the can and an orange halo around it
             var at = _can.TransformPoint(new Vector3(0f, 0.17f, 0f));
             _core.position = at;
@@ -574,14 +574,14 @@ namespace HelldiverTree
             for (var i = 0; i < spawns; i++)
             {
                 // mostly up and outward
-                var outward = (toward * 0.8f + Random.insideUnitSphere * 0.9f + Vector3.up * FlareFor).normalized;
+                var outward = (toward * 0.8f + Random.insideUnitSphere * 0.9f + Vector3.up * 0.7f).normalized;
                 _sparks.Add(at, outward * Random.Range(1.4f, 3.4f), Random.Range(0.3f, 0.65f));
             }
             if (_t >= _nextSmoke)
             {
                 _nextSmoke = _t + Random.Range(0.18f, 0.3f);
                 _smoke.Add(at + Vector3.up * 0.15f, new Vector3(Random.Range(-0.15f, 0.15f), Random.Range(0.6f, 0.9f), Random.Range(-0.15f, 0.15f)),
-                           Random.Range(IgniteFor, 0.55f), Random.Range(1.4f, 2f), 0.4f, Thermite.Smoke);
+                           Random.Range(0.35f, 0.55f), Random.Range(1.4f, 2f), 0.4f, Thermite.Smoke);
             }
             // slag drips off the bottom of the can
             if (_t >= _nextDrip)
