@@ -97,12 +97,12 @@ namespace HelldiverTree
             float live = Mathf.Clamp01((age - 0.5f) / 0.3f);
             // The random phase keeps nearby beacons from blinking together; the lamp is lit for
             // the first 12% of each 1.6s period.
-            float period = 1.6f, on = Mathf.Repeat(_t + _phase, period) / period;
+            float period = BlinkPeriod, on = Mathf.Repeat(_t + _phase, period) / period;
             float flash = on < 0.12f ? 1f : 0f;
 
             if (_block == null) _block = new MaterialPropertyBlock();
             _lamp.localScale = Vector3.one * (0.04f + 0.025f * flash * live);
-            _block.SetColor(ColorId, new Color(1f, 0.12f + 0.4f * flash * live, 0.05f + 0.2f * flash * live,
+            _block.SetColor(ColorId, new Color(Mines.LampRed.r, Mines.LampRed.g + 0.4f * flash * live, Mines.LampRed.b + 0.2f * flash * live,
                                                0.35f + 0.65f * Mathf.Max(flash * live, 0.3f * live)));
             _lampR.SetPropertyBlock(_block);
 
@@ -125,7 +125,7 @@ namespace HelldiverTree
 
             _fx.position = At;
             _fx.gameObject.SetActive(false);
-            _phase = Random.Range(0f, 1.6f);
+            _phase = Random.Range(0f, BlinkPeriod);
             // Looks for the round on its way to this cell, which the beacon may later take over.
             _shell = Mines.ShellFor(Kind, At);
         }

@@ -199,7 +199,7 @@ internal static class TurretShots
             if (i > 0 && i < n - 1)
             {
                 // The sine taper keeps the ends fixed and bends the middle most.
-                float taper = Mathf.Sin(t * 3.1415927f);
+                float taper = Mathf.Sin(t * Mathf.PI);
                 p += (((across * Random.Range(-1f, 1f)) + (sideways * Random.Range(-0.6f, 0.6f))) * kicked) * taper;
             }
             line.SetPosition(i, p);

@@ -64,7 +64,7 @@ internal class ThermiteBlast : EagleRun
     internal override void Begin(Vector3 at, int radius, int layer)
     {
         gameObject.layer = layer;
-        _blast = (radius + 0.5f) * 1.47f;
+        _blast = (radius + 0.5f) * Barrage380.HexWidth;
         _at = new Vector3(at.x, Barrage380.GroundY(at, at.y), at.z);
         // The fireball rises from where the detonation reports, or one unit above the ground spot
         // when none is found.
@@ -94,7 +94,7 @@ internal class ThermiteBlast : EagleRun
         for (int i = 0; i < Blobs; i++)
         {
             // A random heading around the vertical axis, a full turn in radians.
-            float a = Random.value * 3.1415927f * 2f;
+            float a = Random.value * Mathf.PI * 2f;
             float speed = Random.Range(1.2f, 4.2f);
             var vel = new Vector3(Mathf.Cos(a) * speed, Random.Range(2.5f, 5.5f), Mathf.Sin(a) * speed);
             _slag.Add(_core + (Random.insideUnitSphere * 0.15f), vel,
