@@ -21,7 +21,7 @@ internal class HellpodDrop : MonoBehaviour
     private const float Open = 1.1f;
     private const float FlapTime = 0.35f;
     private const float SinkFrom = 2.6f;
-    private const float Sink = 1f;
+    private const float SinkFor = 1f;
     private const float Life = 3.8f;
     private const float Embed = 0.15f;
     private const float Trail = 12f;
@@ -193,7 +193,7 @@ internal class HellpodDrop : MonoBehaviour
         // The hull settles and rocks once, then later sinks away.
         var s = Mathf.Clamp01((_t - Land) / 0.25f);
         var y = -Embed * (1f - 0.6f * s);
-        if (_t >= SinkFrom) y -= 2.4f * Mathf.SmoothStep(0f, 1f, (_t - SinkFrom) / Sink);
+        if (_t >= SinkFrom) y -= 2.4f * Mathf.SmoothStep(0f, 1f, (_t - SinkFrom) / SinkFor);
         _pod.localPosition = new Vector3(0f, y, 0f);
         _pod.localRotation = Quaternion.Euler(4f * (1f - s) * Mathf.Sin(_t * 40f), 0f, 0f);
         _impact.intensity = Mathf.MoveTowards(_impact.intensity, 0f, Time.deltaTime * 14f);

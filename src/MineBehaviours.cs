@@ -97,8 +97,8 @@ namespace HelldiverTree
             float live = Mathf.Clamp01((age - 0.5f) / 0.3f);
             // The random phase keeps nearby beacons from blinking together; the lamp is lit for
             // the first 12% of each 1.6s period.
-            float period = BlinkPeriod, on = Mathf.Repeat(_t + _phase, period) / period;
-            float flash = on < 0.12f ? 1f : 0f;
+            float period = BlinkPeriod, beat = Mathf.Repeat(_t + _phase, period) / period;
+            float flash = beat < 0.12f ? 1f : 0f;
 
             if (_block == null) _block = new MaterialPropertyBlock();
             _lamp.localScale = Vector3.one * (0.04f + 0.025f * flash * live);
@@ -108,7 +108,7 @@ namespace HelldiverTree
 
             // The ring grows over the first 40% of each period, then holds full size at zero alpha
             // until the next blink.
-            float e = Mathf.Clamp01(on / 0.4f);
+            float e = Mathf.Clamp01(beat / 0.4f);
             _pulse.localScale = new Vector3(0.15f + 0.45f * e, 1f, 0.15f + 0.45f * e);
             _block.SetColor(ColorId, new Color(Mines.LampRed.r, Mines.LampRed.g, Mines.LampRed.b, 0.35f * (1f - e) * live));
             _pulseR.SetPropertyBlock(_block);

@@ -72,7 +72,7 @@ internal class MineBlastRun : MonoBehaviour
                 _wave = Barrage380.Piece(transform, "Wave", Barrage380.Ring, _waveMat, new Vector3(0f, 0.1f, 0f), Vector3.one * 0.3f);
                 for (int i = 0; i < 28; i++)
                 {
-                    var d = Flat(Random.value * Mathf.PI * 2f);
+                    var d = Heading(Random.value * Mathf.PI * 2f);
                     _flecks.Add(_at + Vector3.up * 0.25f, (d + Vector3.up * Random.Range(0.1f, 0.6f)) * _r * Random.Range(2.5f, 4f),
                         Random.Range(0.35f, 0.7f), 0.03f, Shrapnel);
                 }
@@ -85,7 +85,7 @@ internal class MineBlastRun : MonoBehaviour
                 // Burning gel thrown up and out, sticking where it lands; a burst of fire at the mine.
                 for (int i = 0; i < 18; i++)
                 {
-                    var d = Flat(Random.value * Mathf.PI * 2f);
+                    var d = Heading(Random.value * Mathf.PI * 2f);
                     _flecks.Add(_at + Vector3.up * 0.2f, d * _r * Random.Range(0.4f, 1.1f) + Vector3.up * Random.Range(2f, 4f),
                         Random.Range(2.5f, 3.5f), 0.07f, Fire, true);
                 }
@@ -99,14 +99,14 @@ internal class MineBlastRun : MonoBehaviour
         }
     }
 
-    private static Vector3 Flat(float a) => new(Mathf.Cos(a), 0f, Mathf.Sin(a));
+    private static Vector3 Heading(float a) => new(Mathf.Cos(a), 0f, Mathf.Sin(a));
 
     /// <summary>A ring of puffs thrown out along the ground from the mine.</summary>
     private void Ring(int n, float size, float speed, Color color)
     {
         for (int i = 0; i < n; i++)
         {
-            var d = Flat((i + Random.value * 0.6f) * Mathf.PI * 2f / n);
+            var d = Heading((i + Random.value * 0.6f) * Mathf.PI * 2f / n);
             _smoke.Add(d * 0.3f + Vector3.up * 0.2f, d * speed * Random.Range(2f, 3f) + Vector3.up * 0.3f,
                 size * Random.Range(0.8f, 1.2f), Random.Range(1.5f, 2.2f), _kind == MineKind.Gas ? 0.5f : 0.8f, color);
         }
@@ -145,7 +145,7 @@ internal class MineBlastRun : MonoBehaviour
             {
                 // The cloud keeps billowing within the blast.
                 _nextPuff = _t + 0.15f;
-                var p = Flat(Random.value * Mathf.PI * 2f) * _r * Random.Range(0f, 0.8f) + Vector3.up * 0.3f;
+                var p = Heading(Random.value * Mathf.PI * 2f) * _r * Random.Range(0f, 0.8f) + Vector3.up * 0.3f;
                 _smoke.Add(p, new Vector3(Random.Range(-0.2f, 0.2f), 0.15f, Random.Range(-0.2f, 0.2f)), _r * 0.5f, 2f, 0.45f,
                     Color.Lerp(GasStrike.Olive, GasStrike.Gas, Random.value));
             }

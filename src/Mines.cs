@@ -42,10 +42,10 @@ internal static class Mines
         var tag = Tag(kind);
         try
         {
-            var mineFeel = mine.ActionVisualSet;
+            var trapSet = mine.ActionVisualSet;
             // The first non-null effect among end-target, apply and end-source is used, falling
             // back to SentryModel.Boom when the trap has none.
-            var source = new[] { mineFeel?.endEffectTarget, mineFeel?.applyEffect, mineFeel?.endEffectSource }
+            var source = new[] { trapSet?.endEffectTarget, trapSet?.applyEffect, trapSet?.endEffectSource }
                 .Select(v => v?.effect).FirstOrDefault(e => e != null) ?? SentryModel.Boom;
             if (source == null)
             {
@@ -55,11 +55,11 @@ internal static class Mines
 
             // Work is done on a copy of the source effect so the trap's original prefab is left as
             // it was.
-            var msg = Barrage380.Silenced(source, "HD_" + tag + " Call", false);
+            var callFx = Barrage380.Silenced(source, "HD_" + tag + " Call", false);
 
             // ---- Cast: the mine is called in where the effect lands.
             var f = mine.ActionVisualSet;
-            msg.AddComponent<MineCall>().Kind = kind;
+            callFx.AddComponent<MineCall>().Kind = kind;
 
             // The trap's visual set is copied rather than edited, so the shared asset keeps its
             // vanilla look; a blank set is made when there is none.
@@ -74,7 +74,7 @@ internal static class Mines
             set.projectileEffect ??= new ActionVisual();
             set.applyEffect = new ActionVisual();
             set.endEffectSource = new ActionVisual();
-            set.endEffectTarget = new ActionVisual { effect = msg, spawnPos = VisualEffectPosition.Target };
+            set.endEffectTarget = new ActionVisual { effect = callFx, spawnPos = VisualEffectPosition.Target };
             set.endEffectDelay = 0f;
             // The apply delay is given as an invariant-culture string, so a comma locale cannot
             // turn 2.2 into a different number.
@@ -102,26 +102,26 @@ internal static class Mines
             else Plugin.ModLog.LogWarning(tag + ": Spear Trap has no ground visual (game update?): no mine on the hex.");
 
             // ---- Blast.
-            var g = blast.ActionVisualSet;
+            var oldBlastSet = blast.ActionVisualSet;
             // The blast builds on the blast action's own effect, or on the cast's source when that
             // action has none.
-            var quench = Barrage380.Silenced(
-                new[] { g?.endEffectTarget, g?.applyEffect, g?.endEffectSource }.Select(v => v?.effect).FirstOrDefault(e => e != null)
+            var blastFx = Barrage380.Silenced(
+                new[] { oldBlastSet?.endEffectTarget, oldBlastSet?.applyEffect, oldBlastSet?.endEffectSource }.Select(v => v?.effect).FirstOrDefault(e => e != null)
                 ?? source, "HD_" + tag + " Blast", false);
-            var mb = quench.AddComponent<MineBlast>();
+            var mb = blastFx.AddComponent<MineBlast>();
             mb.Kind = kind; mb.Radius = blastRadius;
 
-            var wash = g != null ? UnityEngine.Object.Instantiate(g) : ScriptableObject.CreateInstance<ActionVisualSet>();
-            wash.name = "HD_" + tag + " Blast"; wash.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            wash.preCastEffect = new ActionVisual();
-            wash.startCastEffect = new ActionVisual();
-            wash.projectileEffect = new ActionVisual();
-            wash.applyEffect = new ActionVisual();
-            wash.endEffectSource = new ActionVisual();
-            wash.endEffectTarget = new ActionVisual { effect = quench, spawnPos = VisualEffectPosition.Target };
-            wash.endEffectDelay = 0f;
-            wash.shakeIntensity = ShakeIntensity.None;
-            blast.ActionVisualSet = wash;
+            var blastSet = oldBlastSet != null ? UnityEngine.Object.Instantiate(oldBlastSet) : ScriptableObject.CreateInstance<ActionVisualSet>();
+            blastSet.name = "HD_" + tag + " Blast"; blastSet.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            blastSet.preCastEffect = new ActionVisual();
+            blastSet.startCastEffect = new ActionVisual();
+            blastSet.projectileEffect = new ActionVisual();
+            blastSet.applyEffect = new ActionVisual();
+            blastSet.endEffectSource = new ActionVisual();
+            blastSet.endEffectTarget = new ActionVisual { effect = blastFx, spawnPos = VisualEffectPosition.Target };
+            blastSet.endEffectDelay = 0f;
+            blastSet.shakeIntensity = ShakeIntensity.None;
+            blast.ActionVisualSet = blastSet;
             blast.ActionVisualSetOverrides = Array.Empty<ActionVisualSetOverride>();
         }
         catch (Exception ex) { Plugin.ModLog.LogWarning($"{tag}: custom look failed, keeping the vanilla one: {ex}"); }

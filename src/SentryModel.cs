@@ -141,13 +141,13 @@ internal static class SentryModel
     /// <summary>White-hot orange, self-lit: muzzle flashes and the glow under a falling pod.</summary>
     internal static Material FlashFire => _flashFire ??= Mat("FlashFire", new Color(1f, 0.75f, 0.35f), 0f, 0f, new Color(1f, 0.6f, 0.2f) * 4f);
 
-    /// <summary>A lit "Standard" material: a is its smoothness, b its metallic; an emission other than black makes it glow.</summary>
-    internal static Material Mat(string name, Color color, float a = 0, float b = 0, Color emission = default)
+    /// <summary>A lit "Standard" material with the given smoothness and metallic; an emission other than black makes it glow.</summary>
+    internal static Material Mat(string name, Color color, float smoothness = 0, float metallic = 0, Color emission = default)
     {
         var mat = new Material(Shader.Find("Standard")) { name = "HD_" + name, hideFlags = HideFlags.DontUnloadUnusedAsset };
         mat.color = color;
-        mat.SetFloat("_Glossiness", a);
-        mat.SetFloat("_Metallic", b);
+        mat.SetFloat("_Glossiness", smoothness);
+        mat.SetFloat("_Metallic", metallic);
         if (emission.maxColorComponent > 0f)
         {
             mat.EnableKeyword("_EMISSION");

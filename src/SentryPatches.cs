@@ -41,7 +41,7 @@ internal static class Character_GetMultipleHitCells_Patch
         // shuffled. If fewer cells remain than count, all of them are kept.
         var open = __result.Distinct().Where(c => c != null && c.IsValid && c.IsWalkable).OrderBy(_ => Random.value).ToList();
         // Int Random.Range excludes its maximum, so +1 makes the upper bound inclusive.
-        int count = Random.Range(range.Item1, range.Item2 + 1);
+        int count = Random.Range(range.Min, range.Max + 1);
         __result = open.Take(count).ToList();
     }
 }
@@ -80,9 +80,9 @@ internal static class GameLogic_AddGroundEffect_Mine_Patch
             }
 
             // catch someone already standing in the new mine's cells
-            foreach (var player in g.EffectedCells.ToList())
+            foreach (var cell in g.EffectedCells.ToList())
             {
-                var character = player != null && player.HasPlayer ? player.Player : null;
+                var character = cell != null && cell.HasPlayer ? cell.Player : null;
                 if (character != null && !character.IsDead && !g.EffectedPlayers.Contains(character) && g.IsValidTarget(character))
                 {
                     g.AddGroundEffectedPlayer(character);

@@ -191,7 +191,7 @@ internal static class TurretShots
         across.Normalize();
         var sideways = Vector3.Cross(across, along).normalized;
         // Bends are capped at 18% of the length, so a 5-unit shot bends at most 0.9.
-        float kicked = Mathf.Min(kink, along.magnitude * 0.18f);
+        float bend = Mathf.Min(kink, along.magnitude * 0.18f);
         for (int i = 0; i < n; i++)
         {
             float t = (float)i / (n - 1);
@@ -200,7 +200,7 @@ internal static class TurretShots
             {
                 // The sine taper keeps the ends fixed and bends the middle most.
                 float taper = Mathf.Sin(t * Mathf.PI);
-                p += (((across * Random.Range(-1f, 1f)) + (sideways * Random.Range(-0.6f, 0.6f))) * kicked) * taper;
+                p += (((across * Random.Range(-1f, 1f)) + (sideways * Random.Range(-0.6f, 0.6f))) * bend) * taper;
             }
             line.SetPosition(i, p);
         }

@@ -47,7 +47,7 @@ internal class ThermiteBlast : EagleRun
     private const float Life = 8f;
     private const int Blobs = 30;
     private const int SparkCount = 70;
-    private const int Puff = 10;
+    private const int PuffCount = 10;
 
     private Vector3 _at, _core;
     private float _blast, _t;
@@ -110,7 +110,7 @@ internal class ThermiteBlast : EagleRun
         }
 
         // A few quick molten puffs first, then the slow dirty column
-        for (int i = 0; i < Puff; i++)
+        for (int i = 0; i < PuffCount; i++)
         {
             // The first four puffs are short, bright bursts; the other six make the longer, darker
             // column.
