@@ -97,7 +97,7 @@ namespace HelldiverTree
             float live = Mathf.Clamp01((age - 0.5f) / 0.3f);
             // The random phase keeps nearby beacons from blinking together; the lamp is lit for
             // the first 12% of each 1.6s period.
-            float period = BlinkPeriod, beat = Mathf.Repeat(_t + _phase, period) / period;
+            float beat = Mathf.Repeat(_t + _phase, BlinkPeriod) / BlinkPeriod;
             float flash = beat < 0.12f ? 1f : 0f;
 
             if (_block == null) _block = new MaterialPropertyBlock();

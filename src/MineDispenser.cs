@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -214,11 +215,11 @@ namespace HelldiverTree
                 {
                     // Only checked while Accepting and once at least one shell exists; an empty
                     // list would make All true and Max throw.
-                    if (System.Linq.Enumerable.All(_shells, s => s.Landed || s.Gone))
+                    if (_shells.All(s => s.Landed || s.Gone))
                     {
                         // Measured from the latest landing time, not from now, so a round that
                         // landed long ago does not delay the dig-out any further.
-                        _sinkAt = System.Linq.Enumerable.Max(_shells, s => s.LandT) + HoldAfter;
+                        _sinkAt = _shells.Max(s => s.LandT) + HoldAfter;
                     }
                 }
                 if (_sinkAt > 0f && _t >= _sinkAt)
@@ -313,8 +314,7 @@ namespace HelldiverTree
                     float p = Mathf.Clamp01((_t - s.LaunchT) / (s.LandT - s.LaunchT));
                     // The arc adds 4*Arc*p*(1-p), which is zero at both ends and peaks at Arc half
                     // way.
-                    Vector3 pos = Vector3.Lerp(s.From, s.Target, p) + Vector3.up * (4f * s.Arc * p * (1f - p));
-                    s.T.position = pos;
+                    s.T.position = Vector3.Lerp(s.From, s.Target, p) + Vector3.up * (4f * s.Arc * p * (1f - p));
                     // Two full forward tumbles over the flight, ending level so Settle's rotation
                     // matches.
                     s.T.rotation = Quaternion.Euler(720f * p, s.Yaw, 0f);

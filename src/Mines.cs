@@ -58,12 +58,11 @@ internal static class Mines
             var callFx = Barrage380.Silenced(source, "HD_" + tag + " Call", false);
 
             // ---- Cast: the mine is called in where the effect lands.
-            var f = mine.ActionVisualSet;
             callFx.AddComponent<MineCall>().Kind = kind;
 
             // The trap's visual set is copied rather than edited, so the shared asset keeps its
             // vanilla look; a blank set is made when there is none.
-            var set = f != null ? UnityEngine.Object.Instantiate(f) : ScriptableObject.CreateInstance<ActionVisualSet>();
+            var set = trapSet != null ? UnityEngine.Object.Instantiate(trapSet) : ScriptableObject.CreateInstance<ActionVisualSet>();
             // DontUnloadUnusedAsset keeps the runtime set alive when Unity unloads assets nothing
             // in a scene refers to.
             set.name = "HD_" + tag + " Minefield"; set.hideFlags = HideFlags.DontUnloadUnusedAsset;

@@ -347,9 +347,8 @@ namespace HelldiverTree
                     var spill = 1f + 0.25f * Mathf.Clamp01(age / 0.3f);
                     // Max keeps the random stretch from landing and means the blob never shrinks
                     // while it spreads.
-                    var keep = new Vector3(Mathf.Max(g.T.localScale.x, g.Size * 1.3f * spill), 1f,
-                                           Mathf.Max(g.T.localScale.z, g.Size * spill));
-                    g.T.localScale = keep;
+                    g.T.localScale = new Vector3(Mathf.Max(g.T.localScale.x, g.Size * 1.3f * spill), 1f,
+                                                 Mathf.Max(g.T.localScale.z, g.Size * spill));
                 }
                 _block.SetColor(ColorId, c);
                 g.R.SetPropertyBlock(_block);

@@ -68,7 +68,7 @@ internal class ThermiteBlast : EagleRun
         _at = new Vector3(at.x, Barrage380.GroundY(at, at.y), at.z);
         // The fireball rises from where the detonation reports, or one unit above the ground spot
         // when none is found.
-        _core = Thermite.Detonating(at, 2.5f) ?? _at + (Vector3.up * 1f);
+        _core = Thermite.Detonating(at, 2.5f) ?? _at + Vector3.up;
         transform.position = _at;
         _sparks = new Sparks(transform);
         _slag = new Slag(transform);
