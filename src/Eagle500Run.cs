@@ -291,7 +291,7 @@ internal class Eagle500Run : EagleRun
         // The reticle exists here because Begin always builds it before the first Step.
         Destroy(_reticle!.gameObject);
         CameraController.instance?.Shake(ShakeIntensity.Large);
-        _flash = Barrage380.PointLight(transform, new Vector3(0f, ScreenLift, 0f),
+        _flash = Barrage380.PointLight(transform, new Vector3(0f, 2.5f, 0f),
             new Color(1f, 0.95f, 0.85f), _r * 1.8f, 9f);
         BuildCrater();
         _flashMat = Barrage380.Glow("500kgGroundFlash", new Color(1f, 0.7f, 0.35f, 0.7f),
@@ -319,11 +319,10 @@ internal class Eagle500Run : EagleRun
                 Random.Range(1.5f, 2.3f), Random.Range(1.6f, 2.3f), 0.9f,
                 new Color(0.4f, 0.32f, 0.24f));
         }
-        // MaxPull doubles as a count here: 16 ring puffs, evenly spaced with a jitter of up to 0.6
-        // of a slot.
-        for (int i = 0; i < MaxPull; i++)
+        // 16 ring puffs, evenly spaced with a jitter of up to 0.6 of a slot.
+        for (int i = 0; i < 16; i++)
         {
-            float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / MaxPull;
+            float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / 16f;
             Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
             _smoke!.Add(dir * 0.8f + Vector3.up * 0.3f,
                 dir * Random.Range(7f, 9.5f) + Vector3.up * Random.Range(0.2f, 0.6f),
@@ -374,8 +373,8 @@ internal class Eagle500Run : EagleRun
         _ash.SetParent(transform, false);
         for (int i = 0; i < 16; i++)
         {
-            // 16 heaps over MaxPull (16) slots give one full circle.
-            float bearing = (i + Random.Range(-0.3f, 0.3f)) * Mathf.PI * 2f / MaxPull;
+            // One heap per sixteenth of the circle, jittered by up to 0.3 of a slot.
+            float bearing = (i + Random.Range(-0.3f, 0.3f)) * Mathf.PI * 2f / 16f;
             float reach = _r * Random.Range(0.55f, 0.7f);
             Vector3 p = _at + new Vector3(Mathf.Cos(bearing), 0f, Mathf.Sin(bearing)) * reach;
             float size = Random.Range(1f, 1.6f);

@@ -99,8 +99,8 @@ namespace HelldiverTree
                 var s = Mathf.Clamp01((_t - Land) / 0.25f);
                 // Over 0.25 s after landing the pod rises from -Embed to -Embed·(1-0.6) = -0.06,
                 // while the 4° wobble fades to nothing; BlowOpen then snaps it to the same -0.06.
-                _pod.localPosition = new Vector3(0f, -Embed * (1f - StripeSteps * s), 0f);
-                _pod.localRotation = Quaternion.Euler(4f * (1f - s) * Mathf.Sin(_t * DropHeight), 0f, 0f);
+                _pod.localPosition = new Vector3(0f, -Embed * (1f - 0.6f * s), 0f);
+                _pod.localRotation = Quaternion.Euler(4f * (1f - s) * Mathf.Sin(_t * 40f), 0f, 0f);
                 if (_t >= Open) BlowOpen();
             }
             else Ticking();
@@ -112,7 +112,7 @@ namespace HelldiverTree
         {
             // Fade ramps over the first 0.6 s after opening so the ring, wash and lamp light come
             // up gradually rather than popping in.
-            var fade = Mathf.Clamp01((_t - Open) / StripeSteps);
+            var fade = Mathf.Clamp01((_t - Open) / 0.6f);
             var beat = Mathf.Repeat(_t - Open, BlinkPeriod) / BlinkPeriod;
             // The lamp pulses once in the first 30% of each 2 s period: sin² of a half-turn gives
             // a single smooth flash, then rests at zero for the other 1.4 s.
@@ -125,7 +125,7 @@ namespace HelldiverTree
             for (int i = 0; i < _dashes.Length; i++)
                 _dashRenderers[i].sharedMaterial = (i + step) / 3 % 2 == 0 ? _hazard : _hazardDim;
             _hazard.color = new Color(1f, 0.78f, 0.1f, Mathf.Lerp(0.75f, 0.9f, warn) * fade);
-            _hazardDim.color = new Color(0.06f, 0.05f, 0.04f, StripeSteps * fade);
+            _hazardDim.color = new Color(0.06f, 0.05f, 0.04f, 0.6f * fade);
             _wash.color = new Color(1f, 0.15f, 0.05f, Mathf.Lerp(0.05f, 0.08f, warn) * fade);
             // A thin trail of smoke until the thing is spent.
             if (_t >= _nextVent)
@@ -243,9 +243,9 @@ namespace HelldiverTree
             {
                 // Twelve dust puffs evenly spaced, each jittered by up to 0.6 of a slot so the
                 // ring of dust looks uneven.
-                float a = (i + Random.value * StripeSteps) * Mathf.PI * 2f / 12f;
+                float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / 12f;
                 var d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
-                _smoke.Add(d * 0.5f + Vector3.up * Embed, d * Random.Range(1.6f, 2.6f) + Vector3.up * Random.Range(0.2f, StripeSteps),
+                _smoke.Add(d * 0.5f + Vector3.up * Embed, d * Random.Range(1.6f, 2.6f) + Vector3.up * Random.Range(0.2f, 0.6f),
                     Random.Range(1f, 1.4f), Random.Range(1.4f, 2.2f), 0.9f, new Color(0.55f, 0.51f, 0.46f));
             }
             for (int i = 0; i < 4; i++)

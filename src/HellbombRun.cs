@@ -208,19 +208,17 @@ namespace HelldiverTree
             // The detonation itself + a low ground plume that rolls out under the wave.
             for (int i = 0; i < 14; i++)
             {
-                // The angle divides by Life (14) rather than by 14 puffs' count, but the values
-                // match: both are 14, giving one puff per 1/14 turn with up to 0.6 of a step of
-                // jitter.
-                float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / Life;
+                // One puff per 1/14 turn, with up to 0.6 of a step of jitter.
+                float a = (i + Random.value * 0.6f) * Mathf.PI * 2f / 14f;
                 Vector3 h = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 _smoke.Add(h * 1f + Vector3.up * 0.3f, h * Random.Range(9f, 12f) + Vector3.up * Random.Range(0.2f, 0.6f),
-                    Random.Range(SparkLife, 2.4f), Random.Range(2.4f, 3.2f), 0.85f, new Color(0.58f, 0.52f, 0.45f));
+                    Random.Range(1.8f, 2.4f), Random.Range(2.4f, 3.2f), 0.85f, new Color(0.58f, 0.52f, 0.45f));
             }
             // The fireball churning as it climbs.
             for (int i = 0; i < 4; i++)
                 _smoke.Add(new Vector3(Random.Range(-0.6f, 0.6f), 0.5f + 0.8f * i, Random.Range(-0.6f, 0.6f)),
                     new Vector3(Random.Range(-0.3f, 0.3f), Random.Range(0.8f, 1.1f), Random.Range(-0.3f, 0.3f)),
-                    Random.Range(1.2f, 1.6f), Random.Range(1.2f, SparkLife), 0.7f, new Color(1f, 0.5f, 0.15f));
+                    Random.Range(1.2f, 1.6f), Random.Range(1.2f, 1.8f), 0.7f, new Color(1f, 0.5f, 0.15f));
             // The column: rises and drifts.
             for (int i = 0; i < 7; i++)
                 _smoke.Add(new Vector3(Random.Range(-0.5f, 0.5f), 0.4f + 0.5f * i, Random.Range(-0.5f, 0.5f)),
@@ -263,7 +261,7 @@ namespace HelldiverTree
             }
 
             // A big second shake when the flame comes up; a third through the climb.
-            if (!_secondShake && k >= Charge) { _secondShake = true; CameraController.instance?.Shake(ShakeIntensity.Large); }
+            if (!_secondShake && k >= 0.45f) { _secondShake = true; CameraController.instance?.Shake(ShakeIntensity.Large); }
             if (!_thirdShake && k >= 0.9f) { _thirdShake = true; CameraController.instance?.Shake(ShakeIntensity.Medium); }
             if (!_cap && k >= CapAt) Cap();
 
@@ -328,9 +326,8 @@ namespace HelldiverTree
             // is hidden.
             _fire.localScale = Vector3.one * Mathf.Max(0.01f, _r * 0.52f * Mathf.Sqrt(dome) * (1f - 0.55f * rise));
             _fire.localPosition = new Vector3(0f, 0.8f + 2.8f * Mathf.SmoothStep(0f, 1f, rise), 0f);
-            // Multiplying k by Life gives a Perlin flicker of about 14 samples per second.
-            // Changing Life changes the flicker speed too.
-            float flick = 0.85f + 0.15f * Mathf.PerlinNoise(k * Life, 0.7f);
+            // Multiplying k by 14 gives a Perlin flicker of about 14 samples per second.
+            float flick = 0.85f + 0.15f * Mathf.PerlinNoise(k * 14f, 0.7f);
             _fireMat.color = new Color(1f, Mathf.Lerp(0.6f, 0.35f, fade) * flick, 0.15f * flick, 0.85f * (1f - fade));
             _fire.gameObject.SetActive(fade < 1f);
 
@@ -374,7 +371,7 @@ namespace HelldiverTree
             // = 0.4 to 2.9 s. Below 0.01 the light is turned off.
             _flash.intensity = Mathf.Lerp(10f, 3f, lf) * (1f - Mathf.Clamp01((k - 0.4f) / 2.5f));
             _flash.enabled = _flash.intensity > 0.01f;
-            _emberMat.color = new Color(1f, Charge, 0.1f, 0.9f * (1f - Mathf.Clamp01(k / 4f)));
+            _emberMat.color = new Color(1f, 0.45f, 0.1f, 0.9f * (1f - Mathf.Clamp01(k / 4f)));
             _embers.gameObject.SetActive(k < 4f);
             // The scorch holds full alpha until ScorchFade (3 s) before Life ends, then fades
             // linearly to 0 at _t = 14, the frame the object is destroyed.
@@ -399,7 +396,7 @@ namespace HelldiverTree
             for (int i = 0; i < 3; i++)
                 _smoke.Add(new Vector3(Random.Range(-1f, 1f), Random.Range(3.3f, 3.9f), Random.Range(-1f, 1f)),
                     new Vector3(Random.Range(-1f, 1f), 0.6f, Random.Range(-1f, 1f)),
-                    Random.Range(SparkLife, 2.4f), Random.Range(1.4f, 1.9f), 0.8f, new Color(1f, Charge, 0.12f));
+                    Random.Range(1.8f, 2.4f), Random.Range(1.4f, 1.9f), 0.8f, new Color(1f, 0.45f, 0.12f));
         }
 
         private void OnDestroy()

@@ -153,7 +153,7 @@ namespace HelldiverTree
                 float sputter = 0.85f + 0.15f * Mathf.PerlinNoise(_t * 6f, 0.3f);
                 // The light drops at most 18 per second after a burst's 7, but never below a floor
                 // that shrinks to zero at 7 s, the end of the run.
-                _glow.intensity = Mathf.Max(_glow.intensity - dt * 18f, JetGone * (1f - burst) * sputter);
+                _glow.intensity = Mathf.Max(_glow.intensity - dt * 18f, 2.6f * (1f - burst) * sputter);
                 if (_t > wallAt + 0.2f)
                     _glow.transform.position = Vector3.MoveTowards(_glow.transform.position,
                         _at + Vector3.up * 1.4f, dt * 6f);

@@ -86,7 +86,7 @@ namespace HelldiverTree
             _plunger.SetParent(Root, false);
             _plunger.gameObject.layer = Root.gameObject.layer;
             Barrage380.Piece(_plunger, "Rod", SentryModel.Prism(6), SentryModel.Steel, new Vector3(0f, 0.18f, 0f), new Vector3(0.022f, 0.1f, 0.022f));
-            Barrage380.Piece(_plunger, "Thumb", SentryModel.Prism(10), Stim.Body, new Vector3(0f, TipDepth, 0f), new Vector3(0.062f, 0.014f, 0.062f));
+            Barrage380.Piece(_plunger, "Thumb", SentryModel.Prism(10), Stim.Body, new Vector3(0f, 0.235f, 0f), new Vector3(0.062f, 0.014f, 0.062f));
 
             // Starts with the plunger up and the barrel full.
             Push(0f);

@@ -67,7 +67,7 @@ internal class SupplyRun : MonoBehaviour
 
         _beacon = new GameObject("Beacon").transform;
         _beacon.SetParent(transform, false);
-        Barrage380.Piece(_beacon, "Stake", SentryModel.Prism(8), SentryModel.Dark, new Vector3(0f, Embed, 0f), new Vector3(0.16f, 0.3f, 0.16f));
+        Barrage380.Piece(_beacon, "Stake", SentryModel.Prism(8), SentryModel.Dark, new Vector3(0f, 0.15f, 0f), new Vector3(0.16f, 0.3f, 0.16f));
         Barrage380.Piece(_beacon, "Collar", SentryModel.Prism(8), SentryModel.Trim, new Vector3(0f, 0.27f, 0f), new Vector3(0.19f, 0.04f, 0.19f));
         Barrage380.Piece(_beacon, "Lamp", SentryModel.Sphere, _lampMat, new Vector3(0f, 0.36f, 0f), Vector3.one * 0.14f);
 
@@ -228,11 +228,11 @@ internal class SupplyRun : MonoBehaviour
         _impact.intensity = 7f;
         CameraController.instance?.Shake(ShakeIntensity.Medium);
 
-        for (var i = 0; i < Motes; i++)
+        for (var i = 0; i < 16; i++)
         {
             // A slot is 22.5 deg, and the jitter is at most 0.6 of a slot, so the puffs stay in
             // order around the ring.
-            var a = (i + Random.value * 0.6f) * 2f * Mathf.PI / Motes;
+            var a = (i + Random.value * 0.6f) * 2f * Mathf.PI / 16f;
             var o = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
             _smoke.Add(o * 0.6f + Vector3.up * Embed, o * Random.Range(1.6f, 2.6f) + Vector3.up * Random.Range(0.2f, 0.5f),
                 Random.Range(0.9f, 1.3f), Random.Range(1.4f, 2f), 0.85f, new Color(0.55f, 0.51f, 0.46f));
@@ -273,11 +273,11 @@ internal class SupplyRun : MonoBehaviour
             // A quadratic in, then bounces back up to 10 deg.
             var p = (_t - MoteLife) / FlapTime;
             // p reaches 1 at 1.75 s. After that the rebound uses a 10 deg envelope that falls by a
-            // factor of e every third of a FlapTime, with Sink (1.5) as the frequency factor. The
+            // factor of e every third of a FlapTime, with 1.5 as the frequency factor. The
             // first rebound peaks at about 4.5 deg near p 1.2.
             var angle = p < 1f
                 ? 90f * p * p
-                : 90f - 10f * Mathf.Exp(-(p - 1f) * 3f) * Mathf.Abs(Mathf.Sin((p - 1f) * Mathf.PI * Sink));
+                : 90f - 10f * Mathf.Exp(-(p - 1f) * 3f) * Mathf.Abs(Mathf.Sin((p - 1f) * Mathf.PI * 1.5f));
             // One angle serves all four hinges, because each side group's Y turn already points it
             // outward.
             foreach (var h in _flaps) h.localRotation = Quaternion.Euler(angle, 0f, 0f);
