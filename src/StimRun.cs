@@ -22,7 +22,7 @@ internal class StimRun : EagleRun
 
 	private const float Inset = 0.07f;
 
-	private int _crossesLeft = 12;
+	private int _crossesLeft = Crosses;
 
 	private const int Crosses = 12;
 
@@ -74,7 +74,7 @@ internal class StimRun : EagleRun
 
 	private Transform _aura;
 
-	private readonly Transform[] _rings = new Transform[3];
+	private readonly Transform[] _rings = new Transform[RingCount];
 
 	private Material _glowMat;
 
@@ -84,7 +84,7 @@ internal class StimRun : EagleRun
 
 	private Material _auraMat;
 
-	private readonly Material[] _ringMats = new Material[3];
+	private readonly Material[] _ringMats = new Material[RingCount];
 
 	private Light _light;
 
@@ -118,7 +118,7 @@ internal class StimRun : EagleRun
 	internal override void Begin(Vector3 at, int radius, int layer)
 	{
 		gameObject.layer = layer;
-		Sfx.Play("stim", 1f, 0.26f);
+		Sfx.Play("stim", 1f, JabAt);
 		_floor = Barrage380.GroundY(at, at.y);
 		_feet = new Vector3(at.x, _floor, at.z);
 		Camera main = Camera.main;
@@ -129,7 +129,7 @@ internal class StimRun : EagleRun
 		facing = facing.sqrMagnitude > 0.0001f ? facing.normalized : Vector3.back;
 		// Randomly mirrors the approach side so repeated casts differ.
 		_side = Vector3.Cross(Vector3.up, facing) * ((Random.value < 0.5f) ? 1f : (-1f));
-		_chest = _feet + Vector3.up * 1.1f + facing * 0.26f;
+		_chest = _feet + Vector3.up * Stim.ChestHeight + facing * 0.26f;
 		_out = (facing + Vector3.up * 0.45f + _side * 0.5f).normalized;
 		_penRot = Quaternion.FromToRotation(Vector3.up, _out);
 		_pen = new Syringe(transform);
@@ -142,7 +142,7 @@ internal class StimRun : EagleRun
 		_flash = Barrage380.Piece(transform, "GroundFlash", Barrage380.Disc, _flashMat, _feet + Vector3.up * 0.05f, new Vector3(1.2f, 1f, 1.2f));
 		_auraMat = Barrage380.Glow("StimAura", Stim.Green, HellpodDrop.SmokeTex, 3062);
 		_aura = Barrage380.Piece(transform, "Aura", HellpodDrop.Quad, _auraMat, _feet + Vector3.up * 1.1f, new Vector3(1.4f, 2.6f, 1f));
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < RingCount; i++)
 		{
 			_ringMats[i] = Barrage380.Glow("StimRing", Stim.Green, null, 3063);
 			_rings[i] = Barrage380.Piece(transform, "Ring", Barrage380.Ring, _ringMats[i], _feet, Vector3.one * 0.6f);
@@ -175,7 +175,7 @@ internal class StimRun : EagleRun
 		{
 			FlyPen(deltaTime);
 		}
-		if (!_jabbed && _t >= 0.26f)
+		if (!_jabbed && _t >= JabAt)
 		{
 			_jabbed = true;
 			for (int i = 0; i < 2; i++)
@@ -185,7 +185,7 @@ internal class StimRun : EagleRun
 		}
 		// Healing fires at 0.55, partway through the press (0.28 to 0.58), so the burst starts
 		// before the plunger finishes.
-		if (!_healed && _t >= 0.55f)
+		if (!_healed && _t >= Stim.HealAt)
 		{
 			Heal();
 		}
@@ -205,7 +205,7 @@ internal class StimRun : EagleRun
 		{
 			// After healing the glow decays from 0.6. About 0.2 s later it is roughly 0.22, and it
 			// is hidden once it drops to 0.01 or below.
-			glow = 0.6f * Mathf.Exp(-(_t - 0.55f) * 5f);
+			glow = 0.6f * Mathf.Exp(-(_t - Stim.HealAt) * 5f);
 		}
 		_glow.gameObject.SetActive(glow > 0.01f);
 		_glow.position = _chest + _out * 0.03f;
@@ -221,7 +221,7 @@ internal class StimRun : EagleRun
 		}
 		UpdateMotes(main);
 		_puffs.Update(_t);
-		if (_t >= 6f)
+		if (_t >= Life)
 		{
 			Object.Destroy(gameObject);
 		}
@@ -231,28 +231,28 @@ internal class StimRun : EagleRun
 	{
 		Vector3 pos;
 		Quaternion rot = _penRot;
-		if (_t < 0.2f)
+		if (_t < ArriveAt)
 		{
-			float k = _t / 0.2f;
+			float k = _t / ArriveAt;
 			k = 1f - (1f - k) * (1f - k);
 			pos = Vector3.Lerp(_chest + _out * 0.6f + Vector3.up * 0.25f, _chest, k);
 			rot = Quaternion.AngleAxis(70f * (1f - k), _side) * _penRot;
 		}
-		else if (_t < 0.78f)
+		else if (_t < PullAt)
 		{
 			// The divisor is JabAt - ArriveAt (0.06). Sqrt eases the sink so the pen reaches the
 			// full Inset (0.07) depth at JabAt.
-			float k = Mathf.Clamp01((_t - 0.2f) / 0.059999987f);
-			pos = _chest - _out * 0.07f * Mathf.Sqrt(k);
-			if (_t > 0.28f && _t < 0.58f)
+			float k = Mathf.Clamp01((_t - ArriveAt) / 0.059999987f);
+			pos = _chest - _out * Inset * Mathf.Sqrt(k);
+			if (_t > PushFrom && _t < PushTo)
 			{
 				pos += Random.insideUnitSphere * 0.004f;
 			}
 		}
 		else
 		{
-			float k = Mathf.Clamp01((_t - 0.78f) / 0.08f);
-			pos = _chest - _out * Mathf.Lerp(0.07f, -0.08f, k);
+			float k = Mathf.Clamp01((_t - PullAt) / 0.08f);
+			pos = _chest - _out * Mathf.Lerp(Inset, -0.08f, k);
 			// Once the pull-out finishes, the pen is launched once; from then on Update calls
 			// FlyPen instead.
 			if (k >= 1f)
@@ -267,7 +267,7 @@ internal class StimRun : EagleRun
 		// exceeds 1.
 		_pen.Push((_t - PushFrom) / (PushTo - PushFrom));
 		_pen.Root.rotation = rot;
-		_pen.Root.position = pos + rot * Vector3.up * 0.235f;
+		_pen.Root.position = pos + rot * Vector3.up * Syringe.TipDepth;
 	}
 
 	private void FlyPen(float dt)
@@ -310,7 +310,7 @@ internal class StimRun : EagleRun
 		}
 		// Shrinks over the final second of Life. For example, at _t 5.5 the scale is 0.5; at 6 it
 		// is hidden.
-		float fade = Mathf.Clamp01(6f - _t);
+		float fade = Mathf.Clamp01(Life - _t);
 		root.localScale = Vector3.one * fade;
 		root.gameObject.SetActive(fade > 0f);
 	}
@@ -325,7 +325,7 @@ internal class StimRun : EagleRun
 		}
 		// Motes get a birth delay of up to 0.35 s, so they appear staggered rather than all in one
 		// frame.
-		for (int i = 0; i < 26; i++)
+		for (int i = 0; i < MoteCount; i++)
 		{
 			Transform piece = Barrage380.Piece(transform, "Mote", HellpodDrop.Quad, Stim.MoteMat, _feet, Vector3.one * 0.01f);
 			_motes.Add(new Mote
@@ -349,7 +349,7 @@ internal class StimRun : EagleRun
 
 	private void Burst(float dt, Camera cam)
 	{
-		float since = _t - 0.55f;
+		float since = _t - Stim.HealAt;
 		_light.intensity = 5f * Mathf.Exp(-since * 3f);
 		float wave = Mathf.Clamp01(since / 0.7f);
 		_ground.localScale = new Vector3(0.4f + 1.3f * wave, 1f, 0.4f + 1.3f * wave);
@@ -367,7 +367,7 @@ internal class StimRun : EagleRun
 		}
 		_auraMat.color = new Color(Stim.Green.r, Stim.Green.g, Stim.Green.b, 0.45f * aura);
 		_aura.gameObject.SetActive(aura > 0f);
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < RingCount; i++)
 		{
 			// Each ring starts 0.14 s after the previous one and is visible only while its
 			// progress lies strictly between 0 and 1.

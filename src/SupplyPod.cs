@@ -33,7 +33,7 @@ internal static class SupplyPod
 			if (val != null)
 			{
 				val.AddComponent<SupplyDrop>().Radius = radius;
-				Barrage380.TickVisual(drop, val, "HD_Resupply Pod Drop", 1.4f);
+				Barrage380.TickVisual(drop, val, "HD_Resupply Pod Drop", OpenAt);
 			}
 		}
 		catch (Exception ex)

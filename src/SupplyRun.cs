@@ -167,9 +167,9 @@ internal class SupplyRun : MonoBehaviour
         _t += Time.deltaTime;
 
         // Settle can call Open, so Heal runs in the same frame with k starting at 0. Opening
-        // happens at MoteLife, so k is the time since opening.
+        // happens at SupplyPod.OpenAt, so k is the time since opening.
         if (!_landed) Fall(); else Settle();
-        if (_opened) Heal(_t - MoteLife);
+        if (_opened) Heal(_t - SupplyPod.OpenAt);
         _smoke.Update(_t);
         // Destroy comes last, so the final frame is still animated.
         if (_t >= Life) Destroy(gameObject);
@@ -179,8 +179,8 @@ internal class SupplyRun : MonoBehaviour
     {
         // airburst ramps 0 to 1 over 0 to 0.3 s. open ramps 0 to 1 over 0.3 to 0.9 s, so at 0.6 s
         // open is 0.5.
-        var airburst = Mathf.Clamp01(_t / 0.3f);
-        var open = Mathf.Clamp01((_t - 0.3f) / (0.9f - 0.3f));
+        var airburst = Mathf.Clamp01(_t / SupplyPod.FallFrom);
+        var open = Mathf.Clamp01((_t - SupplyPod.FallFrom) / (SupplyPod.LandAt - SupplyPod.FallFrom));
 
         // At 0.3 s the width is 0.22 with a ±20% flicker. By touchdown it has narrowed to 0.22 *
         // 0.4 = 0.088.
@@ -195,7 +195,7 @@ internal class SupplyRun : MonoBehaviour
         _lampMat.color = strobe ? new Color(0.6f, 0.85f, 1f) : SupplyPod.Blue * 0.6f;
         _beamLight.intensity = strobe ? 4f : 1.5f;
 
-        if (_t < 0.3f) return;
+        if (_t < SupplyPod.FallFrom) return;
         if (!_pod.gameObject.activeSelf) _pod.gameObject.SetActive(true);
         // The fall eases in: at open 0.5, 75% of the height remains. The pod reaches 0 at 0.9 s.
         _pod.localPosition = new Vector3(0f, _height * (1f - open * open), 0f);
@@ -211,7 +211,7 @@ internal class SupplyRun : MonoBehaviour
         }
 
         // Touchdown sets _landed, so it runs once and Settle takes over from the next frame.
-        if (_t >= 0.9f) Touchdown();
+        if (_t >= SupplyPod.LandAt) Touchdown();
     }
 
     private void Touchdown()
@@ -247,9 +247,9 @@ internal class SupplyRun : MonoBehaviour
     private void Settle()
     {
         // 0.9 to 1.15 s: the hull settles and rocks once, later it sinks into the ground.
-        var bounce = Mathf.Clamp01((_t - 0.9f) / 0.25f);
+        var bounce = Mathf.Clamp01((_t - SupplyPod.LandAt) / 0.25f);
         // The hull starts Embed (0.15) deep and rises to 0.06 deep by 1.15 s.
-        var height = -0.15f * (1f - 0.6f * bounce);
+        var height = -Embed * (1f - 0.6f * bounce);
         // The hull sinks 2.4 over 1.5 s, finishing at 8.9 s, just before Life ends at 9.0.
         if (_t >= SinkFrom) height -= 2.4f * Mathf.SmoothStep(0f, 1f, (_t - SinkFrom) / Sink);
         _pod.localPosition = new Vector3(0f, height, 0f);
@@ -266,12 +266,12 @@ internal class SupplyRun : MonoBehaviour
         _capLamp.localScale = Vector3.one * (on ? 0.14f : 0.09f);
 
         // Open runs before the flap block below, so the flaps get an angle on the opening frame.
-        if (!_opened && _t >= MoteLife) Open();
+        if (!_opened && _t >= SupplyPod.OpenAt) Open();
 
         if (_opened)
         {
             // A quadratic in, then bounces back up to 10 deg.
-            var p = (_t - MoteLife) / FlapTime;
+            var p = (_t - SupplyPod.OpenAt) / FlapTime;
             // p reaches 1 at 1.75 s. After that the rebound uses a 10 deg envelope that falls by a
             // factor of e every third of a FlapTime, with 1.5 as the frequency factor. The
             // first rebound peaks at about 4.5 deg near p 1.2.
