@@ -99,7 +99,7 @@ namespace HelldiverTree
             _t += Time.deltaTime;
             if (!_boom)
             {
-                float p = Mathf.Clamp01(_t / 1.5f);
+                float p = Mathf.Clamp01(_t / Hellbomb.FuseAt);
                 // The telemetry ping beaconing down: beep faster, ping brighter, screen hotter.
                 float rate = Mathf.Lerp(0.5f, 0.15f, p);
                 // The beep is on for the first half of each period. The period shrinks from 0.5 s
@@ -116,7 +116,7 @@ namespace HelldiverTree
                 // The charge sphere grows only over the last Charge (0.45) s of the 1.5 s
                 // countdown. At _t = 1.05 chg is 0, at 1.275 it is 0.5 (scale 0.4), and at 1.5 it
                 // is 1 (scale 1.6).
-                float chg = Mathf.Clamp01((_t - (1.5f - Charge)) / Charge); // the final charge-up before it lands
+                float chg = Mathf.Clamp01((_t - (Hellbomb.FuseAt - Charge)) / Charge); // the final charge-up before it lands
                 _charge.gameObject.SetActive(chg > 0f);
                 _charge.localScale = Vector3.one * Mathf.Max(0.01f, 1.6f * chg * chg);
                 _chargeMat.color = new Color(1f, 0.95f, 0.85f, 0.9f * chg);
@@ -127,9 +127,9 @@ namespace HelldiverTree
                 // Detonate runs once, because it sets _boom and later frames go to Blast. The
                 // countdown is a fixed 1.5 s and Blast gets time measured from that mark, so k
                 // starts at about 0 on the frame after detonation.
-                if (_t >= 1.5f) Detonate();
+                if (_t >= Hellbomb.FuseAt) Detonate();
             }
-            else Blast(_t - 1.5f);
+            else Blast(_t - Hellbomb.FuseAt);
             _smoke.Update(_t);
             if (_t >= Life) Destroy(gameObject);
         }

@@ -44,7 +44,7 @@ namespace HelldiverTree
             Sfx.Say("vo_eagle");
             Sfx.Play("eagle_flyby");
             Sfx.EndAt("napalm_incoming", 1.34f);
-            Pilot(1.5f);
+            Pilot(Napalm.ImpactAt);
             BuildJet();
             foreach (Transform part in GetComponentsInChildren<Transform>(true))
                 part.gameObject.layer = layer;
@@ -129,7 +129,7 @@ namespace HelldiverTree
         {
             // The beacon fades out between 1.5 s and 2 s; once its Update returns false it is
             // dropped and never updated again.
-            if (_beacon != null && !_beacon.Update(_t, 1f - Mathf.Clamp01((_t - 1.5f) / 0.5f))) _beacon = null;
+            if (_beacon != null && !_beacon.Update(_t, 1f - Mathf.Clamp01((_t - Napalm.ImpactAt) / 0.5f))) _beacon = null;
             UpdateJet();
             UpdateCanisters();
             UpdateSplashes(dt);
@@ -149,7 +149,7 @@ namespace HelldiverTree
 
             if (_glow != null)
             {
-                float burst = Mathf.Clamp01((_t - 1.5f) / 5.5f);
+                float burst = Mathf.Clamp01((_t - Napalm.ImpactAt) / 5.5f);
                 float sputter = 0.85f + 0.15f * Mathf.PerlinNoise(_t * 6f, 0.3f);
                 // The light drops at most 18 per second after a burst's 7, but never below a floor
                 // that shrinks to zero at 7 s, the end of the run.
