@@ -100,16 +100,16 @@ internal class Eagle500Run : EagleRun
     private Vector3 JetAt(float t)
     {
         // Before the drop (t < Over - Lead = 1.0) the jet eases down from Level + ScreenLift to
-        // Level; in0 falls from 1 to 0 quadratically, so at t = 0 the jet is 8 units up and at t =
+        // Level; descend falls from 1 to 0 quadratically, so at t = 0 the jet is 8 units up and at t =
         // 1.0 it is 5.5.
-        float in0 = Mathf.Clamp01(1f - t / (Over - Lead));
+        float descend = Mathf.Clamp01(1f - t / (Over - Lead));
         // After the drop the jet climbs away quadratically; at t = 2.0 it is 5.5 + 5 * 1 = 10.5
         // units up.
-        float @out = Mathf.Max(0f, t - (Over - Lead));
+        float sinceDrop = Mathf.Max(0f, t - (Over - Lead));
         // The jet crosses the target's vertical line at t = Over, 0.3 s after the bomb is
         // released, so the bomb is let go short of the mark.
         return _at + _pull + _dir * (Speed * (t - Over))
-               + Vector3.up * (Level + ScreenLift * in0 * in0 + Climb * @out * @out);
+               + Vector3.up * (Level + ScreenLift * descend * descend + Climb * sinceDrop * sinceDrop);
     }
 
     private void BuildReticle()
@@ -347,10 +347,10 @@ internal class Eagle500Run : EagleRun
         for (int i = 0; i < 18; i++)
         {
             float bearing = Random.value * Mathf.PI * 2f;
-            float own = Random.Range(0.2f, 1.1f);
+            float dist = Random.Range(0.2f, 1.1f);
             Barrage380.Piece(rubble, "Rock" + i, i % 3 == 0 ? SentryModel.Prism(6) : SentryModel.Cube,
                 i % 2 == 0 ? SentryModel.Dark : SentryModel.Armor,
-                new Vector3(Mathf.Cos(bearing) * own, 0.2f, Mathf.Sin(bearing) * own),
+                new Vector3(Mathf.Cos(bearing) * dist, 0.2f, Mathf.Sin(bearing) * dist),
                 Vector3.one * Random.Range(0.14f, 0.38f), Random.rotation);
         }
         // Scrap takes the rubble pieces as a template; the holder itself is removed right after.

@@ -46,18 +46,18 @@ internal class EagleStrike : MonoBehaviour
         // The first non-null effect is taken, in the order endEffectTarget, applyEffect,
         // endEffectSource. If the set is null or none of them has an effect, SentryModel.Boom is
         // used.
-        GameObject keep = new ActionVisual[] { src?.endEffectTarget, src?.applyEffect, src?.endEffectSource }
+        GameObject effect = new ActionVisual[] { src?.endEffectTarget, src?.applyEffect, src?.endEffectSource }
             .Select(v => v?.effect).FirstOrDefault(e => e != null) ?? SentryModel.Boom;
         // Boom itself can be null, and the strike is then left unchanged.
-        if (keep == null)
+        if (effect == null)
         {
             Plugin.ModLog.LogWarning($"{label}: no effect to build the run on: it keeps Meteor's look.");
             return false;
         }
 
-        GameObject trigger = Barrage380.Silenced(keep, runName);
-        EagleStrike burst = trigger.AddComponent<EagleStrike>();
-        burst.Kind = kind; burst.Radius = radius;
+        GameObject trigger = Barrage380.Silenced(effect, runName);
+        EagleStrike launcher = trigger.AddComponent<EagleStrike>();
+        launcher.Kind = kind; launcher.Radius = radius;
 
         // The strike's set is copied rather than edited, so the original asset and anything else
         // using it keep their visuals.
@@ -105,8 +105,8 @@ internal abstract class EagleRun : MonoBehaviour
         {
             GUIManager gui = GUIManager.instance;
             if (gui == null) return false;
-            GUIState bar = gui.CurrentGuiState;
-            return bar != GUIState.HighGuard && bar != GUIState.DebugMenu;
+            GUIState state = gui.CurrentGuiState;
+            return state != GUIState.HighGuard && state != GUIState.DebugMenu;
         }
     }
 }

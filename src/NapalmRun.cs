@@ -86,11 +86,11 @@ namespace HelldiverTree
                 float release = 1.34f + 0.08f * k;
                 Canister c = new Canister
                 {
-                    T = CanisterModel(_eagle.Root, bay[k], rot), K = k,
+                    T = CanisterModel(_eagle.Root, bay[k], rot), Index = k,
                     Release = release - 0.55f,
-                    S = Mathf.Lerp(-0.8f, 0.8f, k / 4f) * _r,
+                    Offset = Mathf.Lerp(-0.8f, 0.8f, k / 4f) * _r,
                 };
-                Vector3 g = _at + _dir * c.S;
+                Vector3 g = _at + _dir * c.Offset;
                 // Only x and z follow the flight line; the height comes from the ground under each
                 // spot.
                 c.To = new Vector3(g.x, Ground(g), g.z);
@@ -143,8 +143,8 @@ namespace HelldiverTree
             {
                 _nextWall = _t + 0.09f;
                 float tail = Random.Range(-0.85f, 0.85f) * _r;
-                Vector3 c = Vector3.Cross(Vector3.up, _dir);
-                Fire(_dir * tail + c * Random.Range(-0.8f, 0.8f), 1f);
+                Vector3 side = Vector3.Cross(Vector3.up, _dir);
+                Fire(_dir * tail + side * Random.Range(-0.8f, 0.8f), 1f);
             }
 
             if (_glow != null)
@@ -229,11 +229,11 @@ namespace HelldiverTree
             Vector3 local = c.To - _at;
             // The first canister starts the shake and the sound; the middle one adds a stronger
             // shake.
-            if (c.K == 0) CameraController.instance?.Shake(ShakeIntensity.Medium);
-            if (c.K == 2) CameraController.instance?.Shake(ShakeIntensity.Large);
-            if (c.K == 0) Sfx.Play("napalm_impact");
+            if (c.Index == 0) CameraController.instance?.Shake(ShakeIntensity.Medium);
+            if (c.Index == 2) CameraController.instance?.Shake(ShakeIntensity.Large);
+            if (c.Index == 0) Sfx.Play("napalm_impact");
 
-            if (c.K == 1 || c.K == 3)
+            if (c.Index == 1 || c.Index == 3)
             {
                 // Only the second and fourth canisters call into the game's explosion, not all
                 // five.
@@ -249,17 +249,17 @@ namespace HelldiverTree
 
             // A gel splash, four flames, three smoke puffs and four gel blobs.
             Material gel = Barrage380.Glow("NapalmSplash", new Color(1f, 0.55f, 0.15f, 0.85f), HellpodDrop.SmokeTex, 3050);
-            Transform ex = Barrage380.Piece(transform, "Splash", SentryModel.Sphere, gel,
+            Transform splash = Barrage380.Piece(transform, "Splash", SentryModel.Sphere, gel,
                 local + Vector3.up * 0.2f, Vector3.one * 0.05f, Quaternion.LookRotation(_dir, Vector3.up));
             // Sizes are set each frame in UpdateSplashes; the small start scale only shows before
             // the first update.
-            _splashes.Add(new Splash { T = ex, M = gel, Born = _t });
+            _splashes.Add(new Splash { T = splash, M = gel, Born = _t });
 
-            Vector3 ex2 = Vector3.Cross(Vector3.up, _dir);
+            Vector3 side = Vector3.Cross(Vector3.up, _dir);
             for (int i = 0; i < 4; i++)
-                Fire(local + ex2 * Random.Range(-0.7f, 0.7f) + _dir * Random.Range(-0.4f, 0.9f), 1.25f);
+                Fire(local + side * Random.Range(-0.7f, 0.7f) + _dir * Random.Range(-0.4f, 0.9f), 1.25f);
             for (int i = 0; i < 3; i++)
-                _smoke.Add(local + Vector3.up * (0.6f + 0.4f * i) + ex2 * Random.Range(-0.6f, 0.6f),
+                _smoke.Add(local + Vector3.up * (0.6f + 0.4f * i) + side * Random.Range(-0.6f, 0.6f),
                     new Vector3(Random.Range(-0.3f, 0.3f), Random.Range(0.9f, 1.5f), Random.Range(-0.3f, 0.3f)) + _dir * 0.4f,
                     Random.Range(1.7f, 2.4f), Random.Range(3f, 4f), 0.75f, new Color(0.07f, 0.06f, 0.05f));
 
@@ -268,7 +268,7 @@ namespace HelldiverTree
             {
                 Transform t = Barrage380.Piece(transform, "Gel", SentryModel.Sphere,
                     Napalm.Hot, local + Vector3.up * 0.3f, Vector3.one * 0.2f);
-                Vector3 v = _dir * Random.Range(2.5f, 6f) + ex2 * Random.Range(-3f, 3f)
+                Vector3 v = _dir * Random.Range(2.5f, 6f) + side * Random.Range(-3f, 3f)
                     + Vector3.up * Random.Range(3f, 5.5f);
                 _blobs.Add(new Blob { T = t, V = v, Ground = c.To.y, Size = Random.Range(0.14f, 0.26f) });
             }
@@ -358,9 +358,9 @@ namespace HelldiverTree
         private sealed class Canister
         {
             public Transform T;
-            public int K;
+            public int Index;
             public float Release;
-            public float S;
+            public float Offset;
             public Vector3 From, To, Last;
             public bool Dropped;
         }
