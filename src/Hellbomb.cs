@@ -62,9 +62,9 @@ namespace HelldiverTree
 
                 // the beacon keeps no visual overrides
                 beacon.ActionVisualSetOverrides = Array.Empty<ActionVisualSetOverride>();
-                var silent = detonation.ActionVisualSet;
+                var original = detonation.ActionVisualSet;
                 // the blast is built on the detonation's own effect, or the barrel blast when it has none
-                var effect = new[] { silent?.endEffectTarget, silent?.applyEffect, silent?.endEffectSource }.Select(v => v?.effect).FirstOrDefault(e => e != null) ?? SentryModel.Boom;
+                var effect = new[] { original?.endEffectTarget, original?.applyEffect, original?.endEffectSource }.Select(v => v?.effect).FirstOrDefault(e => e != null) ?? SentryModel.Boom;
                 if (effect == null)
                 {
                     Plugin.ModLog.LogWarning("Hellbomb: no effect to build the blast on: it keeps the rune's look.");
@@ -73,7 +73,7 @@ namespace HelldiverTree
                 var boom = Barrage380.Silenced(effect, "HD_Hellbomb Blast");
                 boom.AddComponent<HellbombStrike>().Radius = blastRadius;
                 // its own copy: the shared visual set stays untouched
-                var blast = silent != null ? UnityEngine.Object.Instantiate(silent) : ScriptableObject.CreateInstance<ActionVisualSet>();
+                var blast = original != null ? UnityEngine.Object.Instantiate(original) : ScriptableObject.CreateInstance<ActionVisualSet>();
                 blast.name = "HD_Hellbomb Detonation";
                 blast.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 blast.preCastEffect = new ActionVisual();

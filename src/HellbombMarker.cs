@@ -196,16 +196,16 @@ namespace HelldiverTree
             _impact = Barrage380.PointLight(_fx, new Vector3(0f, 0.6f, 0f), new Color(1f, 0.75f, 0.45f), 7f, 0f);
 
             // The footprint: stripes round the blast zone, shown once the casing opens.
-            var quake = (Radius + 0.5f) * 1.47f;
+            var reach = (Radius + 0.5f) * 1.47f;
             // Each dash is 90% of its share of the circumference, leaving gaps: for radius 9.56,
             // 2π·9.56/60·0.9 ≈ 0.90 long.
-            var dash = 2f * Mathf.PI * quake / RingDashes * 0.9f;
+            var dash = 2f * Mathf.PI * reach / RingDashes * 0.9f;
             _dashes = new Transform[RingDashes];
             _dashRenderers = new MeshRenderer[RingDashes];
             for (int i = 0; i < RingDashes; i++)
             {
                 float a = i * 2f * Mathf.PI / RingDashes;
-                var p = At + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * quake;
+                var p = At + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * reach;
                 var d = Barrage380.Piece(_fx, "Hazard" + i, SentryModel.Cube, _hazardDim, Vector3.zero,
                     new Vector3(0.22f, 0.03f, dash));
                 // Each dash sits 0.06 above the sampled ground height, so the ring follows uneven
@@ -217,7 +217,7 @@ namespace HelldiverTree
                 _dashes[i] = d;
                 _dashRenderers[i] = d.GetComponent<MeshRenderer>();
             }
-            Barrage380.Piece(_fx, "Wash", Barrage380.Disc, _wash, new Vector3(0f, 0.05f, 0f), new Vector3(quake, 1f, quake));
+            Barrage380.Piece(_fx, "Wash", Barrage380.Disc, _wash, new Vector3(0f, 0.05f, 0f), new Vector3(reach, 1f, reach));
 
             // Every generated child takes the marker's layer so the effect renders and collides
             // like the marker itself.

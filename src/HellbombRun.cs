@@ -18,7 +18,7 @@ namespace HelldiverTree
         private float _r;
         private float _t;
         private float _yaw;
-        private bool _boom;
+        private bool _detonated;
         private bool _cap;
         private bool _secondShake;
         private bool _thirdShake;
@@ -95,9 +95,9 @@ namespace HelldiverTree
             // Once detonation starts the model is set to null on purpose, so a null model only
             // ends the run while still counting down, when the bomb parts were torn down from
             // outside.
-            if (_model == null && !_boom) { Destroy(gameObject); return; }
+            if (_model == null && !_detonated) { Destroy(gameObject); return; }
             _t += Time.deltaTime;
-            if (!_boom)
+            if (!_detonated)
             {
                 float p = Mathf.Clamp01(_t / Hellbomb.FuseAt);
                 // The telemetry ping beaconing down: beep faster, ping brighter, screen hotter.
@@ -124,7 +124,7 @@ namespace HelldiverTree
                 // after it or the charge-up glow is lost.
                 _model.Light.intensity += 8f * chg * chg;
                 _model.Light.color = Color.Lerp(new Color(1f, 0.15f, 0.08f), new Color(1f, 0.9f, 0.75f), chg);
-                // Detonate runs once, because it sets _boom and later frames go to Blast. The
+                // Detonate runs once, because it sets _detonated and later frames go to Blast. The
                 // countdown is a fixed 1.5 s and Blast gets time measured from that mark, so k
                 // starts at about 0 on the frame after detonation.
                 if (_t >= Hellbomb.FuseAt) Detonate();
@@ -136,7 +136,7 @@ namespace HelldiverTree
 
         private void Detonate()
         {
-            _boom = true;
+            _detonated = true;
             Sfx.Play("hellbomb_blast");
             // Dispose runs before the parent object is destroyed and before _model is nulled,
             // because OnDestroy only disposes a model that is still set. Keeping this order means
@@ -313,11 +313,11 @@ namespace HelldiverTree
             }
 
             // The fireball: throws light, climbs while it cools orange...
-            float b = Mathf.Clamp01(k / 0.12f);
-            float l = Mathf.Clamp01((k - 0.12f) / 0.5f);
-            _core.localScale = Vector3.one * Mathf.Max(0.01f, _r * 0.38f * Mathf.Sqrt(b) * (1f - l));
-            _coreMat.color = new Color(1f, 0.97f, 0.88f, 1f - l);
-            _core.gameObject.SetActive(l < 1f);
+            float grow = Mathf.Clamp01(k / 0.12f);
+            float coreFade = Mathf.Clamp01((k - 0.12f) / 0.5f);
+            _core.localScale = Vector3.one * Mathf.Max(0.01f, _r * 0.38f * Mathf.Sqrt(grow) * (1f - coreFade));
+            _coreMat.color = new Color(1f, 0.97f, 0.88f, 1f - coreFade);
+            _core.gameObject.SetActive(coreFade < 1f);
             float dome = Mathf.Clamp01(k / 0.35f);
             float rise = Mathf.Clamp01((k - 0.3f) / 2.2f);
             float fade = Mathf.Clamp01((k - 1.2f) / 1.6f);
