@@ -68,7 +68,7 @@ internal class StimRun : EagleRun
 
 	private Transform _glow;
 
-	private Transform _ground;
+	private Transform _wave;
 
 	private Transform _flash;
 
@@ -78,7 +78,7 @@ internal class StimRun : EagleRun
 
 	private Material _glowMat;
 
-	private Material _groundMat;
+	private Material _waveMat;
 
 	private Material _flashMat;
 
@@ -136,8 +136,8 @@ internal class StimRun : EagleRun
 		_puffs = new Puffs(transform);
 		_glowMat = Barrage380.Glow("StimGlow", Stim.Green, HellpodDrop.SmokeTex, 3064);
 		_glow = Barrage380.Piece(transform, "Glow", HellpodDrop.Quad, _glowMat, _chest, Vector3.one * 0.01f);
-		_groundMat = Barrage380.Glow("StimWave", Stim.Green, null, 3050);
-		_ground = Barrage380.Piece(transform, "Wave", Barrage380.Ring, _groundMat, _feet + Vector3.up * 0.06f, Vector3.one * 0.3f);
+		_waveMat = Barrage380.Glow("StimWave", Stim.Green, null, 3050);
+		_wave = Barrage380.Piece(transform, "Wave", Barrage380.Ring, _waveMat, _feet + Vector3.up * 0.06f, Vector3.one * 0.3f);
 		_flashMat = Barrage380.Glow("StimFlash", Stim.Green, HellpodDrop.SmokeTex, 3052);
 		_flash = Barrage380.Piece(transform, "GroundFlash", Barrage380.Disc, _flashMat, _feet + Vector3.up * 0.05f, new Vector3(1.2f, 1f, 1.2f));
 		_auraMat = Barrage380.Glow("StimAura", Stim.Green, HellpodDrop.SmokeTex, 3062);
@@ -148,7 +148,7 @@ internal class StimRun : EagleRun
 			_rings[i] = Barrage380.Piece(transform, "Ring", Barrage380.Ring, _ringMats[i], _feet, Vector3.one * 0.6f);
 		}
 		// The burst pieces stay hidden until Heal switches them on.
-		foreach (Transform piece in new Transform[3] { _ground, _flash, _aura }.Concat(_rings))
+		foreach (Transform piece in new Transform[3] { _wave, _flash, _aura }.Concat(_rings))
 		{
 			piece.gameObject.SetActive(false);
 		}
@@ -319,7 +319,7 @@ internal class StimRun : EagleRun
 	{
 		_healed = true;
 		_light.intensity = 5f;
-		foreach (Transform item in new Transform[3] { _ground, _flash, _aura }.Concat(_rings))
+		foreach (Transform item in new Transform[3] { _wave, _flash, _aura }.Concat(_rings))
 		{
 			item.gameObject.SetActive(true);
 		}
@@ -352,9 +352,9 @@ internal class StimRun : EagleRun
 		float since = _t - Stim.HealAt;
 		_light.intensity = 5f * Mathf.Exp(-since * 3f);
 		float wave = Mathf.Clamp01(since / 0.7f);
-		_ground.localScale = new Vector3(0.4f + 1.3f * wave, 1f, 0.4f + 1.3f * wave);
-		_groundMat.color = new Color(Stim.Green.r, Stim.Green.g, Stim.Green.b, 0.9f * (1f - wave));
-		_ground.gameObject.SetActive(wave < 1f);
+		_wave.localScale = new Vector3(0.4f + 1.3f * wave, 1f, 0.4f + 1.3f * wave);
+		_waveMat.color = new Color(Stim.Green.r, Stim.Green.g, Stim.Green.b, 0.9f * (1f - wave));
+		_wave.gameObject.SetActive(wave < 1f);
 		float flash = 1f - Mathf.Clamp01(since / 0.8f);
 		_flashMat.color = new Color(Stim.Green.r, Stim.Green.g, Stim.Green.b, 0.5f * flash * flash);
 		_flash.gameObject.SetActive(flash > 0f);
@@ -489,7 +489,7 @@ internal class StimRun : EagleRun
 		_puffs?.Clear();
 		// Only the per-instance materials created in Begin are destroyed here. The shared
 		// Stim.MoteMat and Stim.CrossMat are left alone.
-		foreach (Material material in new Material[4] { _glowMat, _groundMat, _flashMat, _auraMat }.Concat(_ringMats))
+		foreach (Material material in new Material[4] { _glowMat, _waveMat, _flashMat, _auraMat }.Concat(_ringMats))
 		{
 			if (material != null)
 			{

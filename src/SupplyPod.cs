@@ -28,12 +28,12 @@ internal static class SupplyPod
 		try
 		{
 			OrbitalPrecision.DressBeacon(beacon, "Supply", "Resupply Beacon", radius, Blue, true);
-			GameObject val = Barrage380.TickPrefab(drop, "HD_Resupply Pod", "Resupply");
+			GameObject tick = Barrage380.TickPrefab(drop, "HD_Resupply Pod", "Resupply");
 			// Without a prefab the drop keeps its default visual.
-			if (val != null)
+			if (tick != null)
 			{
-				val.AddComponent<SupplyDrop>().Radius = radius;
-				Barrage380.TickVisual(drop, val, "HD_Resupply Pod Drop", OpenAt);
+				tick.AddComponent<SupplyDrop>().Radius = radius;
+				Barrage380.TickVisual(drop, tick, "HD_Resupply Pod Drop", OpenAt);
 			}
 		}
 		catch (Exception ex)

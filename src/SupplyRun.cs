@@ -80,8 +80,8 @@ internal class SupplyRun : MonoBehaviour
 
         // This runs after BuildPod and includes inactive children, so the hidden pod's parts get
         // the layer too.
-        foreach (var transform in GetComponentsInChildren<Transform>(true))
-            transform.gameObject.layer = gameObject.layer;
+        foreach (var part in GetComponentsInChildren<Transform>(true))
+            part.gameObject.layer = gameObject.layer;
     }
 
     private void BuildPod()
@@ -177,18 +177,18 @@ internal class SupplyRun : MonoBehaviour
 
     private void Fall()
     {
-        // airburst ramps 0 to 1 over 0 to 0.3 s. open ramps 0 to 1 over 0.3 to 0.9 s, so at 0.6 s
-        // open is 0.5.
+        // airburst ramps 0 to 1 over 0 to 0.3 s. fall ramps 0 to 1 over 0.3 to 0.9 s, so at 0.6 s
+        // fall is 0.5.
         var airburst = Mathf.Clamp01(_t / SupplyPod.FallFrom);
-        var open = Mathf.Clamp01((_t - SupplyPod.FallFrom) / (SupplyPod.LandAt - SupplyPod.FallFrom));
+        var fall = Mathf.Clamp01((_t - SupplyPod.FallFrom) / (SupplyPod.LandAt - SupplyPod.FallFrom));
 
         // At 0.3 s the width is 0.22 with a ±20% flicker. By touchdown it has narrowed to 0.22 *
         // 0.4 = 0.088.
-        var width = Mathf.Lerp(0.07f, 0.22f, airburst * airburst) * (1f - 0.6f * open)
+        var width = Mathf.Lerp(0.07f, 0.22f, airburst * airburst) * (1f - 0.6f * fall)
                   * (1f + 0.2f * Mathf.Sin(_t * 40f));
         _beam.localScale = new Vector3(width, _beamLen, width);
         _beam.localPosition = new Vector3(0f, _beamLen * 0.5f + 0.3f, 0f);
-        _beamMat.color = Color.Lerp(Beam(0.45f), new Color(0.75f, 0.9f, 1f, 0.85f), airburst * (1f - open));
+        _beamMat.color = Color.Lerp(Beam(0.45f), new Color(0.75f, 0.9f, 1f, 0.85f), airburst * (1f - fall));
 
         // The period is 0.16 s with the lamp on for the first 0.08 s.
         var strobe = Mathf.Repeat(_t, 0.16f) < 0.08f;
@@ -197,8 +197,8 @@ internal class SupplyRun : MonoBehaviour
 
         if (_t < SupplyPod.FallFrom) return;
         if (!_pod.gameObject.activeSelf) _pod.gameObject.SetActive(true);
-        // The fall eases in: at open 0.5, 75% of the height remains. The pod reaches 0 at 0.9 s.
-        _pod.localPosition = new Vector3(0f, _height * (1f - open * open), 0f);
+        // The fall eases in: at fall 0.5, 75% of the height remains. The pod reaches 0 at 0.9 s.
+        _pod.localPosition = new Vector3(0f, _height * (1f - fall * fall), 0f);
 
         if (_t >= _nextPuff)
         {
