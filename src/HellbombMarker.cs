@@ -289,9 +289,7 @@ namespace HelldiverTree
             // Cleared before spawning so exactly one blast run starts per enable, however long the
             // object stays active.
             _pending = false;
-            var run = new GameObject("HD_HellbombBlast");
-            var b = run.AddComponent<HellbombRun>();
-            b.Begin(transform.position, Radius, gameObject.layer);
+            new GameObject("HD_HellbombBlast").AddComponent<HellbombRun>().Begin(transform.position, Radius, gameObject.layer);
         }
     }
 }

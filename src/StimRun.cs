@@ -391,8 +391,7 @@ internal class StimRun : EagleRun
 
 	private void AddCross()
 	{
-		GameObject cross = new GameObject("Cross");
-		Transform root = cross.transform;
+		Transform root = new GameObject("Cross").transform;
 		root.SetParent(transform, false);
 		root.gameObject.layer = gameObject.layer;
 		Transform bar = Barrage380.Piece(root, "Bar", SentryModel.Cube, Stim.CrossMat, Vector3.zero, new Vector3(1f, 0.32f, 0.02f));
