@@ -120,7 +120,7 @@ namespace HelldiverTree
                 _charge.gameObject.SetActive(chg > 0f);
                 _charge.localScale = Vector3.one * Mathf.Max(0.01f, 1.6f * chg * chg);
                 _chargeMat.color = new Color(1f, 0.95f, 0.85f, 0.9f * chg);
-                // This is added after line 106 set the base intensity, so this line must stay
+                // This is added after the base intensity is set above, so this line must stay
                 // after it or the charge-up glow is lost.
                 _model.Light.intensity += 8f * chg * chg;
                 _model.Light.color = Color.Lerp(new Color(1f, 0.15f, 0.08f), new Color(1f, 0.9f, 0.75f), chg);
