@@ -154,9 +154,9 @@ internal class RailcannonRun : EagleRun
 		// pieces and the arcs are created later and are not covered by this loop. The arcs set
 		// their layer themselves.
 		Transform[] componentsInChildren = GetComponentsInChildren<Transform>(true);
-		foreach (Transform val in componentsInChildren)
+		foreach (Transform child in componentsInChildren)
 		{
-			val.gameObject.layer = layer;
+			child.gameObject.layer = layer;
 		}
 		// Run one step now so the reticle and glint are placed before the first frame draws, not
 		// at the object's origin.
@@ -177,15 +177,15 @@ internal class RailcannonRun : EagleRun
 		_chevrons = new Transform[3];
 		for (int i = 0; i < 3; i++)
 		{
-			Transform val = new GameObject("Chevron" + i).transform;
-			val.SetParent(_reticle, false);
+			Transform chevron = new GameObject("Chevron" + i).transform;
+			chevron.SetParent(_reticle, false);
 			float[] array = new float[2] { -1f, 1f };
 			// Each chevron is two mirrored arms, at +144.5 and -144.5 degrees, that form a V.
-			foreach (float num in array)
+			foreach (float side in array)
 			{
-				Barrage380.Piece(val, "Arm", SentryModel.Cube, _reticleMat, new Vector3(0.15f * num, 0f, -0.21f), new Vector3(0.09f, 0.03f, 0.52f), Quaternion.Euler(0f, 144.5f * num, 0f));
+				Barrage380.Piece(chevron, "Arm", SentryModel.Cube, _reticleMat, new Vector3(0.15f * side, 0f, -0.21f), new Vector3(0.09f, 0.03f, 0.52f), Quaternion.Euler(0f, 144.5f * side, 0f));
 			}
-			_chevrons[i] = val;
+			_chevrons[i] = chevron;
 		}
 	}
 
@@ -256,36 +256,36 @@ internal class RailcannonRun : EagleRun
 
 	private void UpdateReticle()
 	{
-		float num = Mathf.Clamp01(_t / 0.95f);
-		float num2 = 1f - num;
+		float lockIn = Mathf.Clamp01(_t / 0.95f);
+		float remaining = 1f - lockIn;
 		// The chevrons close in from 1.7 * _r to 1.05 * _r. They also spin by an offset that
 		// starts at 300 degrees and falls off quadratically to 0 at lock time (0.95 s).
-		float num3 = Mathf.Lerp(1.7f, 1.05f, Mathf.SmoothStep(0f, 1f, num));
-		float num4 = 300f * num2 * num2;
-		bool num5 = _t >= 0.95f;
+		float reach = Mathf.Lerp(1.7f, 1.05f, Mathf.SmoothStep(0f, 1f, lockIn));
+		float spin = 300f * remaining * remaining;
+		bool locked = _t >= 0.95f;
 		// After lock the chevrons pulse in scale by plus or minus 12%.
-		float num6 = (num5 ? (1f + 0.12f * Mathf.Sin((_t - 0.95f) * 40f)) : 1f);
+		float pulse = (locked ? (1f + 0.12f * Mathf.Sin((_t - 0.95f) * 40f)) : 1f);
 		for (int i = 0; i < _chevrons.Length; i++)
 		{
-			float num7 = (90f + (float)i * 360f / 3f + num4) * Mathf.Deg2Rad;
-			Vector3 val = _at + new Vector3(Mathf.Cos(num7), 0f, Mathf.Sin(num7)) * _r * num3;
-			_chevrons[i].position = new Vector3(val.x, Ground(val) + 0.08f, val.z);
-			_chevrons[i].rotation = Quaternion.LookRotation(new Vector3(_at.x - val.x, 0f, _at.z - val.z), Vector3.up);
-			_chevrons[i].localScale = Vector3.one * num6;
+			float angle = (90f + (float)i * 360f / 3f + spin) * Mathf.Deg2Rad;
+			Vector3 spot = _at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * reach;
+			_chevrons[i].position = new Vector3(spot.x, Ground(spot) + 0.08f, spot.z);
+			_chevrons[i].rotation = Quaternion.LookRotation(new Vector3(_at.x - spot.x, 0f, _at.z - spot.z), Vector3.up);
+			_chevrons[i].localScale = Vector3.one * pulse;
 		}
-		float num8 = Mathf.Clamp01(_t / 0.15f);
-		if (!num5)
+		float fadeIn = Mathf.Clamp01(_t / 0.15f);
+		if (!locked)
 		{
 			// The blink period shortens from 0.3 s to 0.1 s as the lock approaches. The reticle is
 			// bright for 60% of each period, dim otherwise, and fades in over the first 0.15 s.
-			float num9 = Mathf.Lerp(0.3f, 0.1f, num);
-			bool flag = Mathf.Repeat(_t, num9) < num9 * 0.6f;
-			_reticleMat.color = new Color(Lock.r, Lock.g, Lock.b, num8 * (flag ? 0.95f : 0.35f));
+			float period = Mathf.Lerp(0.3f, 0.1f, lockIn);
+			bool bright = Mathf.Repeat(_t, period) < period * 0.6f;
+			_reticleMat.color = new Color(Lock.r, Lock.g, Lock.b, fadeIn * (bright ? 0.95f : 0.35f));
 			return;
 		}
 		// On lock the reticle flashes white and settles to solid red over 0.15 s.
-		float num10 = 1f - Mathf.Clamp01((_t - 0.95f) / 0.15f);
-		Color color = Color.Lerp(Lock, Color.white, num10);
+		float flash = 1f - Mathf.Clamp01((_t - 0.95f) / 0.15f);
+		Color color = Color.Lerp(Lock, Color.white, flash);
 		_reticleMat.color = new Color(color.r, color.g, color.b, 1f);
 	}
 
@@ -309,16 +309,16 @@ internal class RailcannonRun : EagleRun
 			}
 			// The charge builds over 0.3 to 1.23 s. A second term jumps to full over the 0.05 s
 			// before the slug launches.
-			float num = Mathf.Clamp01((_t - 0.3f) / 0.93f);
-			float num2 = Mathf.Clamp01((_t - 1.23f) / 0.05f);
-			float num3 = 0.8f + 0.2f * Mathf.PerlinNoise(_t * 30f, 0.7f);
-			float num4 = Mathf.Lerp(0.05f, 0.45f, num * num) * num3 + 0.9f * num2;
-			_glint.localScale = Vector3.one * num4;
+			float charge = Mathf.Clamp01((_t - 0.3f) / 0.93f);
+			float launch = Mathf.Clamp01((_t - 1.23f) / 0.05f);
+			float flicker = 0.8f + 0.2f * Mathf.PerlinNoise(_t * 30f, 0.7f);
+			float size = Mathf.Lerp(0.05f, 0.45f, charge * charge) * flicker + 0.9f * launch;
+			_glint.localScale = Vector3.one * size;
 			// The flare is a child of the glint, so it is divided by the glint scale to keep its
 			// own size. The 0.05 floor stops the division blowing up while the glint is tiny.
-			_flare.localScale = Vector3.one * (0.35f + 0.65f * num) / Mathf.Max(0.05f, num4) * (1f + num2);
-			Color color = Color.Lerp(Ion, Hot, num);
-			_glintMat.color = new Color(color.r, color.g, color.b, Mathf.Clamp01(num * 3f) * 0.95f);
+			_flare.localScale = Vector3.one * (0.35f + 0.65f * charge) / Mathf.Max(0.05f, size) * (1f + launch);
+			Color color = Color.Lerp(Ion, Hot, charge);
+			_glintMat.color = new Color(color.r, color.g, color.b, Mathf.Clamp01(charge * 3f) * 0.95f);
 		}
 	}
 
@@ -326,8 +326,8 @@ internal class RailcannonRun : EagleRun
 	{
 		// Slug progress: below 0 nothing exists yet, and 1 means it is on the ground. Values above
 		// 1 are clamped when placing it.
-		float num = (_t - 1.23f) / 0.07f;
-		if (!(num < 0f))
+		float fall = (_t - 1.23f) / 0.07f;
+		if (!(fall < 0f))
 		{
 			// The column, halo and slug are built lazily on the first frame of the fall.
 			if ((Object)(object)_column == (Object)null)
@@ -338,9 +338,9 @@ internal class RailcannonRun : EagleRun
 				_halo = Barrage380.Piece(base.transform, "Halo", SentryModel.Prism(8), _haloMat, Vector3.zero, Vector3.one * 0.01f);
 				_slug = Barrage380.Piece(base.transform, "Slug", SentryModel.Sphere, _columnMat, Vector3.zero, new Vector3(0.35f, 1.2f, 0.35f));
 			}
-			float num2 = Mathf.Lerp(_star, 0f, Mathf.Clamp01(num));
-			SetColumn(num2, 0.18f, 0.7f);
-			_slug.localPosition = new Vector3(0f, num2, 0f);
+			float height = Mathf.Lerp(_star, 0f, Mathf.Clamp01(fall));
+			SetColumn(height, 0.18f, 0.7f);
+			_slug.localPosition = new Vector3(0f, height, 0f);
 		}
 	}
 
@@ -348,15 +348,15 @@ internal class RailcannonRun : EagleRun
 	{
 		// The column top is fixed at Sky height (30). For example, bottom 0 gives height 30
 		// centred at 15. The prism is scaled in Y to the span and placed at its midpoint.
-		float num = 30f - bottom;
-		float num2 = bottom + num * 0.5f;
+		float span = 30f - bottom;
+		float middle = bottom + span * 0.5f;
 		Transform column = _column;
 		Transform halo = _halo;
-		Vector3 val = new Vector3(0f, num2, 0f);
+		Vector3 val = new Vector3(0f, middle, 0f);
 		halo.localPosition = val;
 		column.localPosition = val;
-		_column.localScale = new Vector3(width, num, width);
-		_halo.localScale = new Vector3(haloWidth, num, haloWidth);
+		_column.localScale = new Vector3(width, span, width);
+		_halo.localScale = new Vector3(haloWidth, span, haloWidth);
 	}
 
 	private void Impact()
@@ -397,30 +397,30 @@ internal class RailcannonRun : EagleRun
 		// jittered angles, and a stacked rising column.
 		for (int i = 0; i < 9; i++)
 		{
-			Vector2 val = Random.insideUnitCircle * 0.5f;
-			_smoke.Add(new Vector3(val.x * 0.3f, 0.4f, val.y * 0.3f), new Vector3(val.x, Random.Range(4.5f, 7.5f), val.y), Random.Range(0.9f, 1.4f), Random.Range(1.3f, 1.9f), 0.9f, new Color(0.38f, 0.31f, 0.25f));
+			Vector2 offset = Random.insideUnitCircle * 0.5f;
+			_smoke.Add(new Vector3(offset.x * 0.3f, 0.4f, offset.y * 0.3f), new Vector3(offset.x, Random.Range(4.5f, 7.5f), offset.y), Random.Range(0.9f, 1.4f), Random.Range(1.3f, 1.9f), 0.9f, new Color(0.38f, 0.31f, 0.25f));
 		}
 		for (int j = 0; j < 14; j++)
 		{
-			float num = ((float)j + Random.value * 0.6f) * (Mathf.PI * 2f) / 14f;
-			Vector3 val2 = new Vector3(Mathf.Cos(num), 0f, Mathf.Sin(num));
-			_smoke.Add(val2 * 0.5f + Vector3.up * 0.25f, val2 * Random.Range(5.5f, 7.5f) + Vector3.up * Random.Range(0.2f, 0.5f), Random.Range(1.3f, 1.8f), Random.Range(1.8f, 2.5f), 0.8f, new Color(0.58f, 0.54f, 0.5f));
+			float angle = ((float)j + Random.value * 0.6f) * (Mathf.PI * 2f) / 14f;
+			Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+			_smoke.Add(dir * 0.5f + Vector3.up * 0.25f, dir * Random.Range(5.5f, 7.5f) + Vector3.up * Random.Range(0.2f, 0.5f), Random.Range(1.3f, 1.8f), Random.Range(1.8f, 2.5f), 0.8f, new Color(0.58f, 0.54f, 0.5f));
 		}
 		for (int k = 0; k < 5; k++)
 		{
 			_smoke.Add(new Vector3(Random.Range(-0.3f, 0.3f), 0.5f + 0.5f * (float)k, Random.Range(-0.3f, 0.3f)), new Vector3(Random.Range(-0.2f, 0.2f), Random.Range(0.8f, 1.3f), Random.Range(-0.2f, 0.2f)), Random.Range(1.1f, 1.5f) + 0.1f * (float)k, Random.Range(3.5f, 4.5f), 0.75f, new Color(0.3f, 0.31f, 0.34f));
 		}
 		// The rubble group is only needed for the Scatter call and is destroyed right after it.
-		Transform val3 = new GameObject("Rubble").transform;
-		val3.SetParent(base.transform, false);
+		Transform rubble = new GameObject("Rubble").transform;
+		rubble.SetParent(base.transform, false);
 		for (int l = 0; l < 12; l++)
 		{
-			float num2 = Random.value * (Mathf.PI * 2f);
-			float num3 = Random.Range(0.15f, 0.6f);
-			Barrage380.Piece(val3, "Rock" + l, (l % 3 == 0) ? SentryModel.Prism(6) : SentryModel.Cube, (l % 2 == 0) ? SentryModel.Dark : SentryModel.Armor, new Vector3(Mathf.Cos(num2) * num3, 0.2f, Mathf.Sin(num2) * num3), Vector3.one * Random.Range(0.1f, 0.3f), Random.rotation);
+			float angle = Random.value * (Mathf.PI * 2f);
+			float dist = Random.Range(0.15f, 0.6f);
+			Barrage380.Piece(rubble, "Rock" + l, (l % 3 == 0) ? SentryModel.Prism(6) : SentryModel.Cube, (l % 2 == 0) ? SentryModel.Dark : SentryModel.Armor, new Vector3(Mathf.Cos(angle) * dist, 0.2f, Mathf.Sin(angle) * dist), Vector3.one * Random.Range(0.1f, 0.3f), Random.rotation);
 		}
-		Scrap.Scatter(val3, _at, _at.y, 1.6f);
-		Object.Destroy(((Component)val3).gameObject);
+		Scrap.Scatter(rubble, _at, _at.y, 1.6f);
+		Object.Destroy(((Component)rubble).gameObject);
 	}
 
 	private void BuildCoils()
@@ -430,10 +430,10 @@ internal class RailcannonRun : EagleRun
 		_coilAngle = new float[56];
 		for (int i = 0; i < 56; i++)
 		{
-			float num = ((float)i + 0.5f) / 56f * _star;
+			float height = ((float)i + 0.5f) / 56f * _star;
 			// One full turn per 0.8 units of height, so the coils form a helix up the beam.
-			_coilAngle[i] = num / 0.8f * (Mathf.PI * 2f);
-			_coils[i] = Barrage380.Piece(base.transform, "Coil" + i, SentryModel.Sphere, _coilMat, new Vector3(0f, num, 0f), Vector3.one * 0.2f);
+			_coilAngle[i] = height / 0.8f * (Mathf.PI * 2f);
+			_coils[i] = Barrage380.Piece(base.transform, "Coil" + i, SentryModel.Sphere, _coilMat, new Vector3(0f, height, 0f), Vector3.one * 0.2f);
 		}
 	}
 
@@ -444,11 +444,11 @@ internal class RailcannonRun : EagleRun
 		_sparkVel = new Vector3[22];
 		for (int i = 0; i < 22; i++)
 		{
-			float num = Random.value * (Mathf.PI * 2f);
-			Vector3 val = new Vector3(Mathf.Cos(num), 0f, Mathf.Sin(num));
+			float angle = Random.value * (Mathf.PI * 2f);
+			Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 			// Sparks leave in a random horizontal direction with an upward speed of 3 to 9.
-			_sparkVel[i] = val * Random.Range(4f, 10f) + Vector3.up * Random.Range(3f, 9f);
-			_sparks[i] = Barrage380.Piece(base.transform, "Spark" + i, SentryModel.Cube, _sparkMat, val * 0.2f + Vector3.up * 0.3f, new Vector3(0.05f, 0.05f, 0.3f));
+			_sparkVel[i] = dir * Random.Range(4f, 10f) + Vector3.up * Random.Range(3f, 9f);
+			_sparks[i] = Barrage380.Piece(base.transform, "Spark" + i, SentryModel.Cube, _sparkMat, dir * 0.2f + Vector3.up * 0.3f, new Vector3(0.05f, 0.05f, 0.3f));
 		}
 	}
 
@@ -459,23 +459,23 @@ internal class RailcannonRun : EagleRun
 		_arcEnd = new Vector3[6];
 		for (int i = 0; i < 6; i++)
 		{
-			GameObject val = new GameObject("Arc" + i)
+			GameObject arc = new GameObject("Arc" + i)
 			{
 				layer = base.gameObject.layer
 			};
-			val.transform.SetParent(base.transform, false);
-			LineRenderer val2 = val.AddComponent<LineRenderer>();
-			((Renderer)val2).sharedMaterial = _arcMat;
-			val2.useWorldSpace = true;
-			val2.positionCount = 8;
-			val2.numCapVertices = 2;
-			((Renderer)val2).shadowCastingMode = ShadowCastingMode.Off;
-			((Renderer)val2).receiveShadows = false;
+			arc.transform.SetParent(base.transform, false);
+			LineRenderer line = arc.AddComponent<LineRenderer>();
+			((Renderer)line).sharedMaterial = _arcMat;
+			line.useWorldSpace = true;
+			line.positionCount = 8;
+			line.numCapVertices = 2;
+			((Renderer)line).shadowCastingMode = ShadowCastingMode.Off;
+			((Renderer)line).receiveShadows = false;
 			// Arcs are spread evenly around the circle with up to 0.3 of a slot of jitter. Each
 			// reaches 60% to 105% of the footprint radius.
-			float num = ((float)i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / 6f;
-			_arcEnd[i] = new Vector3(Mathf.Cos(num), 0f, Mathf.Sin(num)) * _r * Random.Range(0.6f, 1.05f);
-			_arcs[i] = val2;
+			float angle = ((float)i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / 6f;
+			_arcEnd[i] = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * Random.Range(0.6f, 1.05f);
+			_arcs[i] = line;
 		}
 		JitterArcs();
 	}
@@ -485,17 +485,17 @@ internal class RailcannonRun : EagleRun
 		for (int i = 0; i < _arcs.Length; i++)
 		{
 			// Sideways direction for the zigzag, perpendicular to the arc in the ground plane.
-			Vector3 normalized = Vector3.Cross(Vector3.up, _arcEnd[i]).normalized;
+			Vector3 side = Vector3.Cross(Vector3.up, _arcEnd[i]).normalized;
 			for (int j = 0; j < 8; j++)
 			{
-				float num = (float)j / 7f;
-				Vector3 val = _at + _arcEnd[i] * num;
+				float along = (float)j / 7f;
+				Vector3 straight = _at + _arcEnd[i] * along;
 				// The end points get no sideways offset, so each arc stays anchored at the centre
 				// and at its end.
-				Vector3 val2 = normalized * ((j == 0 || j == 7) ? 0f : Random.Range(-0.35f, 0.35f));
-				Vector3 val3 = val + val2;
-				val3.y = Ground(val3) + 0.12f + ((j == 0) ? 0.2f : Random.Range(0f, 0.15f));
-				_arcs[i].SetPosition(j, val3);
+				Vector3 offset = side * ((j == 0 || j == 7) ? 0f : Random.Range(-0.35f, 0.35f));
+				Vector3 point = straight + offset;
+				point.y = Ground(point) + 0.12f + ((j == 0) ? 0.2f : Random.Range(0f, 0.15f));
+				_arcs[i].SetPosition(j, point);
 			}
 			((Renderer)_arcs[i]).enabled = (Random.value < 0.75f);
 		}
@@ -503,17 +503,17 @@ internal class RailcannonRun : EagleRun
 		_nextJitter = _t + 0.05f;
 	}
 
-	private void Blast(float k)
+	private void Blast(float since)
 	{
 		if ((Object)(object)_column != (Object)null)
 		{
-			float num = Mathf.Clamp01(k / 0.9f);
+			float thinning = Mathf.Clamp01(since / 0.9f);
 			// Over 0.9 s the column thins to nothing while the halo widens from 0.7 to 1.8, with
 			// sqrt making it widen quickly at first.
-			SetColumn(0f, 0.18f * (1f - num), Mathf.Lerp(0.7f, 1.8f, Mathf.Sqrt(num)));
-			_columnMat.color = new Color(Hot.r, Hot.g, Hot.b, 1f - num);
-			_haloMat.color = new Color(Ion.r, Ion.g, Ion.b, 0.4f * (1f - num));
-			if (num >= 1f)
+			SetColumn(0f, 0.18f * (1f - thinning), Mathf.Lerp(0.7f, 1.8f, Mathf.Sqrt(thinning)));
+			_columnMat.color = new Color(Hot.r, Hot.g, Hot.b, 1f - thinning);
+			_haloMat.color = new Color(Ion.r, Ion.g, Ion.b, 0.4f * (1f - thinning));
+			if (thinning >= 1f)
 			{
 				Done(ref _column);
 				Done(ref _halo);
@@ -521,21 +521,21 @@ internal class RailcannonRun : EagleRun
 		}
 		if (_coils != null)
 		{
-			float num2 = Mathf.Clamp01(k / 1.3f);
+			float coilsFade = Mathf.Clamp01(since / 1.3f);
 			// The coils are flung outward from radius 0.3 toward 1.4 along an exponential ease.
 			// They slowly rotate, shrink to 40% size and fade out over 1.3 s.
-			float num3 = 1f - Mathf.Exp(-k * 3f);
-			float num4 = 0.3f + 1.1f * num3;
-			float num5 = 0.2f * (1f - 0.6f * num2);
+			float fling = 1f - Mathf.Exp(-since * 3f);
+			float radius = 0.3f + 1.1f * fling;
+			float size = 0.2f * (1f - 0.6f * coilsFade);
 			for (int i = 0; i < _coils.Length; i++)
 			{
-				float num6 = _coilAngle[i] + k * 1.5f;
-				_coils[i].localPosition = new Vector3(Mathf.Cos(num6) * num4, _coils[i].localPosition.y, Mathf.Sin(num6) * num4);
-				_coils[i].localScale = Vector3.one * num5;
+				float angle = _coilAngle[i] + since * 1.5f;
+				_coils[i].localPosition = new Vector3(Mathf.Cos(angle) * radius, _coils[i].localPosition.y, Mathf.Sin(angle) * radius);
+				_coils[i].localScale = Vector3.one * size;
 			}
-			Color color = Color.Lerp(Hot, Ion, Mathf.Clamp01(k / 0.2f));
-			_coilMat.color = new Color(color.r, color.g, color.b, 0.9f * (1f - num2));
-			if (num2 >= 1f)
+			Color color = Color.Lerp(Hot, Ion, Mathf.Clamp01(since / 0.2f));
+			_coilMat.color = new Color(color.r, color.g, color.b, 0.9f * (1f - coilsFade));
+			if (coilsFade >= 1f)
 			{
 				for (int j = 0; j < _coils.Length; j++)
 				{
@@ -546,41 +546,41 @@ internal class RailcannonRun : EagleRun
 		}
 		if ((Object)(object)_core != (Object)null)
 		{
-			float num7 = Mathf.Clamp01(k / 0.06f);
-			float num8 = Mathf.Clamp01((k - 0.06f) / 0.3f);
+			float swell = Mathf.Clamp01(since / 0.06f);
+			float collapse = Mathf.Clamp01((since - 0.06f) / 0.3f);
 			// The core swells to 0.4 * _r within 0.06 s, then collapses and fades over the next
 			// 0.3 s. The 0.01 floor avoids a zero scale.
-			_core.localScale = Vector3.one * Mathf.Max(0.01f, _r * 0.4f * Mathf.Sqrt(num7) * (1f - num8));
-			_coreMat.color = new Color(Hot.r, Hot.g, Hot.b, 1f - num8);
-			if (num8 >= 1f)
+			_core.localScale = Vector3.one * Mathf.Max(0.01f, _r * 0.4f * Mathf.Sqrt(swell) * (1f - collapse));
+			_coreMat.color = new Color(Hot.r, Hot.g, Hot.b, 1f - collapse);
+			if (collapse >= 1f)
 			{
 				Done(ref _core);
 			}
 		}
 		if ((Object)(object)_flashDisc != (Object)null)
 		{
-			float num9 = Mathf.Clamp01(k / 0.3f);
-			Color color2 = Color.Lerp(new Color(0.9f, 0.95f, 1f), Ion, num9);
-			_flashMat.color = new Color(color2.r, color2.g, color2.b, 0.85f * (1f - num9));
-			if (num9 >= 1f)
+			float flashFade = Mathf.Clamp01(since / 0.3f);
+			Color flashColor = Color.Lerp(new Color(0.9f, 0.95f, 1f), Ion, flashFade);
+			_flashMat.color = new Color(flashColor.r, flashColor.g, flashColor.b, 0.85f * (1f - flashFade));
+			if (flashFade >= 1f)
 			{
 				Done(ref _flashDisc);
 			}
 		}
 		// Three rings with staggered speeds: a fast white shock, a slower ion ring and a slow dust
 		// ring, each reaching a different multiple of _r.
-		Wave(ref _wave, _waveMat, k / 0.28f, 1.45f, Color.white, 0.9f);
-		Wave(ref _ionWave, _ionMat, k / 0.7f, 1.2f, Ion, 0.7f);
-		Wave(ref _dust, _dustMat, k / 1.3f, 1.1f, new Color(0.6f, 0.55f, 0.5f), 0.45f);
-		UpdateSparks(k);
+		Wave(ref _wave, _waveMat, since / 0.28f, 1.45f, Color.white, 0.9f);
+		Wave(ref _ionWave, _ionMat, since / 0.7f, 1.2f, Ion, 0.7f);
+		Wave(ref _dust, _dustMat, since / 1.3f, 1.1f, new Color(0.6f, 0.55f, 0.5f), 0.45f);
+		UpdateSparks(since);
 		if (_arcs != null)
 		{
-			if (k >= 0.9f)
+			if (since >= 0.9f)
 			{
 				LineRenderer[] arcs = _arcs;
-				foreach (LineRenderer val in arcs)
+				foreach (LineRenderer arc in arcs)
 				{
-					Object.Destroy(((Component)val).gameObject);
+					Object.Destroy(((Component)arc).gameObject);
 				}
 				_arcs = null;
 			}
@@ -590,24 +590,24 @@ internal class RailcannonRun : EagleRun
 				{
 					JitterArcs();
 				}
-				float num10 = Mathf.Lerp(0.09f, 0.025f, k / 0.9f);
+				float width = Mathf.Lerp(0.09f, 0.025f, since / 0.9f);
 				LineRenderer[] arcs = _arcs;
-				foreach (LineRenderer val2 in arcs)
+				foreach (LineRenderer arc in arcs)
 				{
-					val2.widthMultiplier = num10;
+					arc.widthMultiplier = width;
 				}
 				// The arc fade starts at 0.54 s and reaches zero at 0.9 s, the same moment the
 				// arcs are destroyed.
-				_arcMat.color = new Color(0.8f, 0.92f, 1f, 1f - Mathf.Clamp01((k - 0.54f) / 0.36f));
+				_arcMat.color = new Color(0.8f, 0.92f, 1f, 1f - Mathf.Clamp01((since - 0.54f) / 0.36f));
 			}
 		}
 		if ((Object)(object)_light != (Object)null)
 		{
-			float num11 = Mathf.Clamp01(k / 0.25f);
-			_light.color = Color.Lerp(Hot, Ion, num11);
+			float settle = Mathf.Clamp01(since / 0.25f);
+			_light.color = Color.Lerp(Hot, Ion, settle);
 			// The light falls from 10 to 3 over 0.25 s, then a second factor takes it to 0 by 1.05
 			// s, when it is removed.
-			_light.intensity = Mathf.Lerp(10f, 3f, num11) * (1f - Mathf.Clamp01((k - 0.25f) / 0.8f));
+			_light.intensity = Mathf.Lerp(10f, 3f, settle) * (1f - Mathf.Clamp01((since - 0.25f) / 0.8f));
 			if (_light.intensity <= 0.01f)
 			{
 				Object.Destroy(((Component)_light).gameObject);
@@ -616,14 +616,14 @@ internal class RailcannonRun : EagleRun
 		}
 		if ((Object)(object)_molten != (Object)null)
 		{
-			float num12 = Mathf.Clamp01(k / 4f);
+			float cool = Mathf.Clamp01(since / 4f);
 			// The molten ground cools from white to orange in its first second, then to dark red
 			// over the remaining 3 s. Its alpha follows 1 - s squared, so it stays bright longer
 			// before fading.
-			Color color3 = ((num12 < 0.25f) ? Color.Lerp(Hot, new Color(1f, 0.6f, 0.15f), num12 / 0.25f) : Color.Lerp(new Color(1f, 0.6f, 0.15f), new Color(0.6f, 0.08f, 0.03f), (num12 - 0.25f) / 0.75f));
-			float num13 = 0.85f + 0.15f * Mathf.PerlinNoise(_t * 6f, 0.2f);
-			_moltenMat.color = new Color(color3.r, color3.g, color3.b, 0.95f * (1f - num12 * num12) * num13);
-			if (num12 >= 1f)
+			Color moltenColor = ((cool < 0.25f) ? Color.Lerp(Hot, new Color(1f, 0.6f, 0.15f), cool / 0.25f) : Color.Lerp(new Color(1f, 0.6f, 0.15f), new Color(0.6f, 0.08f, 0.03f), (cool - 0.25f) / 0.75f));
+			float flicker = 0.85f + 0.15f * Mathf.PerlinNoise(_t * 6f, 0.2f);
+			_moltenMat.color = new Color(moltenColor.r, moltenColor.g, moltenColor.b, 0.95f * (1f - cool * cool) * flicker);
+			if (cool >= 1f)
 			{
 				Done(ref _molten);
 			}
@@ -639,8 +639,8 @@ internal class RailcannonRun : EagleRun
 			s = Mathf.Clamp01(s);
 			// Ease-out expansion: radius = 0.3 + _r * reach * (1 - (1 - s)^2), so the ring is fast
 			// at first and slows near its final size.
-			float num = 0.3f + _r * reach * (1f - (1f - s) * (1f - s));
-			ring.localScale = new Vector3(num, 1f, num);
+			float radius = 0.3f + _r * reach * (1f - (1f - s) * (1f - s));
+			ring.localScale = new Vector3(radius, 1f, radius);
 			mat.color = new Color(c.r, c.g, c.b, alpha * (1f - s));
 			if (s >= 1f)
 			{
@@ -649,13 +649,13 @@ internal class RailcannonRun : EagleRun
 		}
 	}
 
-	private void UpdateSparks(float k)
+	private void UpdateSparks(float since)
 	{
 		if (_sparks == null)
 		{
 			return;
 		}
-		if (k >= 1.6f)
+		if (since >= 1.6f)
 		{
 			for (int i = 0; i < _sparks.Length; i++)
 			{
@@ -667,31 +667,31 @@ internal class RailcannonRun : EagleRun
 		float deltaTime = Time.deltaTime;
 		for (int j = 0; j < _sparks.Length; j++)
 		{
-			Vector3 val = _sparkVel[j];
+			Vector3 vel = _sparkVel[j];
 			// Gravity of 14 units per second squared, with simple Euler steps each frame.
-			val.y -= 14f * deltaTime;
-			Vector3 val2 = _sparks[j].position + val * deltaTime;
-			float num = Ground(val2) + 0.03f;
+			vel.y -= 14f * deltaTime;
+			Vector3 pos = _sparks[j].position + vel * deltaTime;
+			float floor = Ground(pos) + 0.03f;
 			// A spark bounces only while moving downward, so it cannot stick under the ground. A
 			// bounce keeps half of the horizontal speed and 30% of the vertical speed.
-			if (val2.y < num && val.y < 0f)
+			if (pos.y < floor && vel.y < 0f)
 			{
-				val2.y = num;
-				val = new Vector3(val.x * 0.5f, (0f - val.y) * 0.3f, val.z * 0.5f);
+				pos.y = floor;
+				vel = new Vector3(vel.x * 0.5f, (0f - vel.y) * 0.3f, vel.z * 0.5f);
 			}
-			_sparks[j].position = val2;
-			if (val.sqrMagnitude > 0.0001f)
+			_sparks[j].position = pos;
+			if (vel.sqrMagnitude > 0.0001f)
 			{
-				_sparks[j].rotation = Quaternion.LookRotation(val);
+				_sparks[j].rotation = Quaternion.LookRotation(vel);
 			}
 			// The spark is stretched along its travel direction in proportion to speed, with its
 			// length kept between 0.06 and 0.35.
-			_sparks[j].localScale = new Vector3(0.05f, 0.05f, Mathf.Clamp(val.magnitude * 0.04f, 0.06f, 0.35f));
-			_sparkVel[j] = val;
+			_sparks[j].localScale = new Vector3(0.05f, 0.05f, Mathf.Clamp(vel.magnitude * 0.04f, 0.06f, 0.35f));
+			_sparkVel[j] = vel;
 		}
-		float num2 = Mathf.Clamp01(k / 1.6f);
-		Color color = Color.Lerp(new Color(1f, 0.95f, 0.8f), new Color(1f, 0.4f, 0.08f), num2);
-		_sparkMat.color = new Color(color.r, color.g, color.b, 1f - num2 * num2);
+		float fade = Mathf.Clamp01(since / 1.6f);
+		Color color = Color.Lerp(new Color(1f, 0.95f, 0.8f), new Color(1f, 0.4f, 0.08f), fade);
+		_sparkMat.color = new Color(color.r, color.g, color.b, 1f - fade * fade);
 	}
 
 	private static void Done(ref Transform part)
@@ -711,11 +711,11 @@ internal class RailcannonRun : EagleRun
 			_reticleMat, _glintMat, _columnMat, _haloMat, _coreMat, _coilMat, _flashMat, _waveMat, _ionMat, _dustMat,
 			_sparkMat, _arcMat, _moltenMat, _scorchMat
 		};
-		foreach (Material val in array)
+		foreach (Material mat in array)
 		{
-			if ((Object)(object)val != (Object)null)
+			if ((Object)(object)mat != (Object)null)
 			{
-				Object.Destroy((Object)(object)val);
+				Object.Destroy((Object)(object)mat);
 			}
 		}
 	}
