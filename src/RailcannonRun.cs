@@ -138,7 +138,7 @@ internal class RailcannonRun : EagleRun
 		_at = at;
 		// Footprint radius from the integer radius: radius 2 gives (2 + 0.5) * 1.47 = 3.675.
 		// Reticle, arcs, waves and light all scale from this.
-		_r = ((float)radius + 0.5f) * 1.47f;
+		_r = (radius + 0.5f) * 1.47f;
 		base.gameObject.layer = layer;
 		base.transform.position = at;
 		// Height of the sky glint above the target. The coils and the falling slug both run from
@@ -267,7 +267,7 @@ internal class RailcannonRun : EagleRun
 		float pulse = (locked ? (1f + 0.12f * Mathf.Sin((_t - 0.95f) * 40f)) : 1f);
 		for (int i = 0; i < _chevrons.Length; i++)
 		{
-			float angle = (90f + (float)i * 360f / 3f + spin) * Mathf.Deg2Rad;
+			float angle = (90f + i * 360f / 3f + spin) * Mathf.Deg2Rad;
 			Vector3 spot = _at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * reach;
 			_chevrons[i].position = new Vector3(spot.x, Ground(spot) + 0.08f, spot.z);
 			_chevrons[i].rotation = Quaternion.LookRotation(new Vector3(_at.x - spot.x, 0f, _at.z - spot.z), Vector3.up);
@@ -291,21 +291,21 @@ internal class RailcannonRun : EagleRun
 
 	private void UpdateGlint()
 	{
-		if (!((Object)(object)_glint == (Object)null))
+		if (!(_glint == null))
 		{
 			// The glint outlives impact by 0.12 s, so it is still visible as the slug lands.
 			if (_t >= 1.42f)
 			{
-				Object.Destroy(((Component)_glint).gameObject);
+				Object.Destroy(_glint.gameObject);
 				_glint = null;
 				return;
 			}
 			Camera main = Camera.main;
-			if ((Object)(object)main != (Object)null)
+			if (main != null)
 			{
 				// The flare cross is turned to face the camera so that it always reads as a flat
 				// star.
-				_flare.rotation = ((Component)main).transform.rotation;
+				_flare.rotation = main.transform.rotation;
 			}
 			// The charge builds over 0.3 to 1.23 s. A second term jumps to full over the 0.05 s
 			// before the slug launches.
@@ -330,7 +330,7 @@ internal class RailcannonRun : EagleRun
 		if (!(fall < 0f))
 		{
 			// The column, halo and slug are built lazily on the first frame of the fall.
-			if ((Object)(object)_column == (Object)null)
+			if (_column == null)
 			{
 				_columnMat = Barrage380.Glow("RailColumn", Hot, null, 3055);
 				_haloMat = Barrage380.Glow("RailHalo", new Color(Ion.r, Ion.g, Ion.b, 0.4f), null, 3054);
@@ -362,13 +362,13 @@ internal class RailcannonRun : EagleRun
 	private void Impact()
 	{
 		_hit = true;
-		if ((Object)(object)_slug != (Object)null)
+		if (_slug != null)
 		{
-			Object.Destroy(((Component)_slug).gameObject);
+			Object.Destroy(_slug.gameObject);
 			_slug = null;
 		}
 		// The reticle is destroyed here, and UpdateReticle never runs again because _hit is set.
-		Object.Destroy(((Component)_reticle).gameObject);
+		Object.Destroy(_reticle.gameObject);
 		CameraController.instance?.Shake(ShakeIntensity.Large);
 		Hellbomb.GameBoom(new Vector3(_at.x, Ground(_at), _at.z), Sfx.Play("rail_impact"));
 		// The point light reaches 2.4 times the footprint radius.
@@ -402,13 +402,13 @@ internal class RailcannonRun : EagleRun
 		}
 		for (int j = 0; j < 14; j++)
 		{
-			float angle = ((float)j + Random.value * 0.6f) * (Mathf.PI * 2f) / 14f;
+			float angle = (j + Random.value * 0.6f) * (Mathf.PI * 2f) / 14f;
 			Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 			_smoke.Add(dir * 0.5f + Vector3.up * 0.25f, dir * Random.Range(5.5f, 7.5f) + Vector3.up * Random.Range(0.2f, 0.5f), Random.Range(1.3f, 1.8f), Random.Range(1.8f, 2.5f), 0.8f, new Color(0.58f, 0.54f, 0.5f));
 		}
 		for (int k = 0; k < 5; k++)
 		{
-			_smoke.Add(new Vector3(Random.Range(-0.3f, 0.3f), 0.5f + 0.5f * (float)k, Random.Range(-0.3f, 0.3f)), new Vector3(Random.Range(-0.2f, 0.2f), Random.Range(0.8f, 1.3f), Random.Range(-0.2f, 0.2f)), Random.Range(1.1f, 1.5f) + 0.1f * (float)k, Random.Range(3.5f, 4.5f), 0.75f, new Color(0.3f, 0.31f, 0.34f));
+			_smoke.Add(new Vector3(Random.Range(-0.3f, 0.3f), 0.5f + 0.5f * k, Random.Range(-0.3f, 0.3f)), new Vector3(Random.Range(-0.2f, 0.2f), Random.Range(0.8f, 1.3f), Random.Range(-0.2f, 0.2f)), Random.Range(1.1f, 1.5f) + 0.1f * k, Random.Range(3.5f, 4.5f), 0.75f, new Color(0.3f, 0.31f, 0.34f));
 		}
 		// The rubble group is only needed for the Scatter call and is destroyed right after it.
 		Transform rubble = new GameObject("Rubble").transform;
@@ -420,7 +420,7 @@ internal class RailcannonRun : EagleRun
 			Barrage380.Piece(rubble, "Rock" + l, (l % 3 == 0) ? SentryModel.Prism(6) : SentryModel.Cube, (l % 2 == 0) ? SentryModel.Dark : SentryModel.Armor, new Vector3(Mathf.Cos(angle) * dist, 0.2f, Mathf.Sin(angle) * dist), Vector3.one * Random.Range(0.1f, 0.3f), Random.rotation);
 		}
 		Scrap.Scatter(rubble, _at, _at.y, 1.6f);
-		Object.Destroy(((Component)rubble).gameObject);
+		Object.Destroy(rubble.gameObject);
 	}
 
 	private void BuildCoils()
@@ -430,7 +430,7 @@ internal class RailcannonRun : EagleRun
 		_coilAngle = new float[56];
 		for (int i = 0; i < 56; i++)
 		{
-			float height = ((float)i + 0.5f) / 56f * _star;
+			float height = (i + 0.5f) / 56f * _star;
 			// One full turn per 0.8 units of height, so the coils form a helix up the beam.
 			_coilAngle[i] = height / 0.8f * (Mathf.PI * 2f);
 			_coils[i] = Barrage380.Piece(base.transform, "Coil" + i, SentryModel.Sphere, _coilMat, new Vector3(0f, height, 0f), Vector3.one * 0.2f);
@@ -465,15 +465,15 @@ internal class RailcannonRun : EagleRun
 			};
 			arc.transform.SetParent(base.transform, false);
 			LineRenderer line = arc.AddComponent<LineRenderer>();
-			((Renderer)line).sharedMaterial = _arcMat;
+			line.sharedMaterial = _arcMat;
 			line.useWorldSpace = true;
 			line.positionCount = 8;
 			line.numCapVertices = 2;
-			((Renderer)line).shadowCastingMode = ShadowCastingMode.Off;
-			((Renderer)line).receiveShadows = false;
+			line.shadowCastingMode = ShadowCastingMode.Off;
+			line.receiveShadows = false;
 			// Arcs are spread evenly around the circle with up to 0.3 of a slot of jitter. Each
 			// reaches 60% to 105% of the footprint radius.
-			float angle = ((float)i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / 6f;
+			float angle = (i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / 6f;
 			_arcEnd[i] = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * Random.Range(0.6f, 1.05f);
 			_arcs[i] = line;
 		}
@@ -488,7 +488,7 @@ internal class RailcannonRun : EagleRun
 			Vector3 side = Vector3.Cross(Vector3.up, _arcEnd[i]).normalized;
 			for (int j = 0; j < 8; j++)
 			{
-				float along = (float)j / 7f;
+				float along = j / 7f;
 				Vector3 straight = _at + _arcEnd[i] * along;
 				// The end points get no sideways offset, so each arc stays anchored at the centre
 				// and at its end.
@@ -497,7 +497,7 @@ internal class RailcannonRun : EagleRun
 				point.y = Ground(point) + 0.12f + ((j == 0) ? 0.2f : Random.Range(0f, 0.15f));
 				_arcs[i].SetPosition(j, point);
 			}
-			((Renderer)_arcs[i]).enabled = (Random.value < 0.75f);
+			_arcs[i].enabled = (Random.value < 0.75f);
 		}
 		// Arcs are re-rolled every 0.05 s rather than every frame.
 		_nextJitter = _t + 0.05f;
@@ -505,7 +505,7 @@ internal class RailcannonRun : EagleRun
 
 	private void Blast(float since)
 	{
-		if ((Object)(object)_column != (Object)null)
+		if (_column != null)
 		{
 			float thinning = Mathf.Clamp01(since / 0.9f);
 			// Over 0.9 s the column thins to nothing while the halo widens from 0.7 to 1.8, with
@@ -539,12 +539,12 @@ internal class RailcannonRun : EagleRun
 			{
 				for (int j = 0; j < _coils.Length; j++)
 				{
-					Object.Destroy(((Component)_coils[j]).gameObject);
+					Object.Destroy(_coils[j].gameObject);
 				}
 				_coils = null;
 			}
 		}
-		if ((Object)(object)_core != (Object)null)
+		if (_core != null)
 		{
 			float swell = Mathf.Clamp01(since / 0.06f);
 			float collapse = Mathf.Clamp01((since - 0.06f) / 0.3f);
@@ -557,7 +557,7 @@ internal class RailcannonRun : EagleRun
 				Done(ref _core);
 			}
 		}
-		if ((Object)(object)_flashDisc != (Object)null)
+		if (_flashDisc != null)
 		{
 			float flashFade = Mathf.Clamp01(since / 0.3f);
 			Color flashColor = Color.Lerp(new Color(0.9f, 0.95f, 1f), Ion, flashFade);
@@ -580,7 +580,7 @@ internal class RailcannonRun : EagleRun
 				LineRenderer[] arcs = _arcs;
 				foreach (LineRenderer arc in arcs)
 				{
-					Object.Destroy(((Component)arc).gameObject);
+					Object.Destroy(arc.gameObject);
 				}
 				_arcs = null;
 			}
@@ -601,7 +601,7 @@ internal class RailcannonRun : EagleRun
 				_arcMat.color = new Color(0.8f, 0.92f, 1f, 1f - Mathf.Clamp01((since - 0.54f) / 0.36f));
 			}
 		}
-		if ((Object)(object)_light != (Object)null)
+		if (_light != null)
 		{
 			float settle = Mathf.Clamp01(since / 0.25f);
 			_light.color = Color.Lerp(Hot, Ion, settle);
@@ -610,11 +610,11 @@ internal class RailcannonRun : EagleRun
 			_light.intensity = Mathf.Lerp(10f, 3f, settle) * (1f - Mathf.Clamp01((since - 0.25f) / 0.8f));
 			if (_light.intensity <= 0.01f)
 			{
-				Object.Destroy(((Component)_light).gameObject);
+				Object.Destroy(_light.gameObject);
 				_light = null;
 			}
 		}
-		if ((Object)(object)_molten != (Object)null)
+		if (_molten != null)
 		{
 			float cool = Mathf.Clamp01(since / 4f);
 			// The molten ground cools from white to orange in its first second, then to dark red
@@ -634,7 +634,7 @@ internal class RailcannonRun : EagleRun
 
 	private void Wave(ref Transform ring, Material mat, float s, float reach, Color c, float alpha)
 	{
-		if (!((Object)(object)ring == (Object)null))
+		if (!(ring == null))
 		{
 			s = Mathf.Clamp01(s);
 			// Ease-out expansion: radius = 0.3 + _r * reach * (1 - (1 - s)^2), so the ring is fast
@@ -659,7 +659,7 @@ internal class RailcannonRun : EagleRun
 		{
 			for (int i = 0; i < _sparks.Length; i++)
 			{
-				Object.Destroy(((Component)_sparks[i]).gameObject);
+				Object.Destroy(_sparks[i].gameObject);
 			}
 			_sparks = null;
 			return;
@@ -696,7 +696,7 @@ internal class RailcannonRun : EagleRun
 
 	private static void Done(ref Transform part)
 	{
-		Object.Destroy(((Component)part).gameObject);
+		Object.Destroy(part.gameObject);
 		part = null;
 	}
 
@@ -713,9 +713,9 @@ internal class RailcannonRun : EagleRun
 		};
 		foreach (Material mat in array)
 		{
-			if ((Object)(object)mat != (Object)null)
+			if (mat != null)
 			{
-				Object.Destroy((Object)(object)mat);
+				Object.Destroy(mat);
 			}
 		}
 	}
