@@ -153,8 +153,7 @@ internal class RailcannonRun : EagleRun
 		// Every child built so far is moved onto the requested layer. The column, the impact
 		// pieces and the arcs are created later and are not covered by this loop. The arcs set
 		// their layer themselves.
-		Transform[] componentsInChildren = GetComponentsInChildren<Transform>(true);
-		foreach (Transform child in componentsInChildren)
+		foreach (Transform child in GetComponentsInChildren<Transform>(true))
 		{
 			child.gameObject.layer = layer;
 		}
@@ -179,9 +178,8 @@ internal class RailcannonRun : EagleRun
 		{
 			Transform chevron = new GameObject("Chevron" + i).transform;
 			chevron.SetParent(_reticle, false);
-			float[] array = new float[2] { -1f, 1f };
 			// Each chevron is two mirrored arms, at +144.5 and -144.5 degrees, that form a V.
-			foreach (float side in array)
+			foreach (float side in new float[2] { -1f, 1f })
 			{
 				Barrage380.Piece(chevron, "Arm", SentryModel.Cube, _reticleMat, new Vector3(0.15f * side, 0f, -0.21f), new Vector3(0.09f, 0.03f, 0.52f), Quaternion.Euler(0f, 144.5f * side, 0f));
 			}
@@ -350,11 +348,7 @@ internal class RailcannonRun : EagleRun
 		// centred at 15. The prism is scaled in Y to the span and placed at its midpoint.
 		float span = 30f - bottom;
 		float middle = bottom + span * 0.5f;
-		Transform column = _column;
-		Transform halo = _halo;
-		Vector3 val = new Vector3(0f, middle, 0f);
-		halo.localPosition = val;
-		column.localPosition = val;
+		_column.localPosition = _halo.localPosition = new Vector3(0f, middle, 0f);
 		_column.localScale = new Vector3(width, span, width);
 		_halo.localScale = new Vector3(haloWidth, span, haloWidth);
 	}
@@ -577,8 +571,7 @@ internal class RailcannonRun : EagleRun
 		{
 			if (since >= 0.9f)
 			{
-				LineRenderer[] arcs = _arcs;
-				foreach (LineRenderer arc in arcs)
+				foreach (LineRenderer arc in _arcs)
 				{
 					Object.Destroy(arc.gameObject);
 				}
@@ -591,8 +584,7 @@ internal class RailcannonRun : EagleRun
 					JitterArcs();
 				}
 				float width = Mathf.Lerp(0.09f, 0.025f, since / 0.9f);
-				LineRenderer[] arcs = _arcs;
-				foreach (LineRenderer arc in arcs)
+				foreach (LineRenderer arc in _arcs)
 				{
 					arc.widthMultiplier = width;
 				}
@@ -706,12 +698,12 @@ internal class RailcannonRun : EagleRun
 		_beacon?.Dispose();
 		// Materials belonging to this strike are destroyed with it. Those made only at slug fall
 		// or impact may still be null if the strike ends earlier, hence the null checks.
-		Material[] array = new Material[14]
+		Material[] materials = new Material[14]
 		{
 			_reticleMat, _glintMat, _columnMat, _haloMat, _coreMat, _coilMat, _flashMat, _waveMat, _ionMat, _dustMat,
 			_sparkMat, _arcMat, _moltenMat, _scorchMat
 		};
-		foreach (Material mat in array)
+		foreach (Material mat in materials)
 		{
 			if (mat != null)
 			{
