@@ -173,8 +173,8 @@ internal class RailcannonRun : EagleRun
 		_reticle.SetParent(base.transform, false);
 		_reticleMat = Barrage380.Glow("RailReticle", new Color(Lock.r, Lock.g, Lock.b, 0f), null, 3050);
 		_ring = Barrage380.Piece(_reticle, "Ring", Barrage380.Ring, _reticleMat, new Vector3(0f, 0.07f, 0f), new Vector3(_r, 1f, _r));
-		_chevrons = new Transform[3];
-		for (int i = 0; i < 3; i++)
+		_chevrons = new Transform[Chevrons];
+		for (int i = 0; i < Chevrons; i++)
 		{
 			Transform chevron = new GameObject("Chevron" + i).transform;
 			chevron.SetParent(_reticle, false);
@@ -238,9 +238,9 @@ internal class RailcannonRun : EagleRun
 			Blast(_t - ImpactAt);
 		}
 		_smoke.Update(_t);
-		// Hard lifetime of 9 s, which matches Life. The scorch fade in Blast is timed to reach
+		// Hard lifetime of Life (9 s). The scorch fade in Blast is timed to reach
 		// zero at this moment.
-		if (_t >= 9f)
+		if (_t >= Life)
 		{
 			Object.Destroy(base.gameObject);
 		}
@@ -250,22 +250,22 @@ internal class RailcannonRun : EagleRun
 	/// Impact at 1.3 s. The slug starts falling at 1.23 s and takes 0.07 s, so it reaches the
 	/// ground exactly at impact.
 	/// </summary>
-	private static float ImpactAt => 1.3f;
+	private static float ImpactAt => Railcannon.ImpactAt;
 
 	private void UpdateReticle()
 	{
-		float lockIn = Mathf.Clamp01(_t / 0.95f);
+		float lockIn = Mathf.Clamp01(_t / LockAt);
 		float remaining = 1f - lockIn;
 		// The chevrons close in from 1.7 * _r to 1.05 * _r. They also spin by an offset that
 		// starts at 300 degrees and falls off quadratically to 0 at lock time (0.95 s).
 		float reach = Mathf.Lerp(1.7f, 1.05f, Mathf.SmoothStep(0f, 1f, lockIn));
 		float spin = 300f * remaining * remaining;
-		bool locked = _t >= 0.95f;
+		bool locked = _t >= LockAt;
 		// After lock the chevrons pulse in scale by plus or minus 12%.
-		float pulse = (locked ? (1f + 0.12f * Mathf.Sin((_t - 0.95f) * 40f)) : 1f);
+		float pulse = (locked ? (1f + 0.12f * Mathf.Sin((_t - LockAt) * 40f)) : 1f);
 		for (int i = 0; i < _chevrons.Length; i++)
 		{
-			float angle = (90f + i * 360f / 3f + spin) * Mathf.Deg2Rad;
+			float angle = (90f + i * 360f / Chevrons + spin) * Mathf.Deg2Rad;
 			Vector3 spot = _at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * reach;
 			_chevrons[i].position = new Vector3(spot.x, Ground(spot) + 0.08f, spot.z);
 			_chevrons[i].rotation = Quaternion.LookRotation(new Vector3(_at.x - spot.x, 0f, _at.z - spot.z), Vector3.up);
@@ -282,7 +282,7 @@ internal class RailcannonRun : EagleRun
 			return;
 		}
 		// On lock the reticle flashes white and settles to solid red over 0.15 s.
-		float flash = 1f - Mathf.Clamp01((_t - 0.95f) / 0.15f);
+		float flash = 1f - Mathf.Clamp01((_t - LockAt) / 0.15f);
 		Color color = Color.Lerp(Lock, Color.white, flash);
 		_reticleMat.color = new Color(color.r, color.g, color.b, 1f);
 	}
@@ -307,7 +307,7 @@ internal class RailcannonRun : EagleRun
 			}
 			// The charge builds over 0.3 to 1.23 s. A second term jumps to full over the 0.05 s
 			// before the slug launches.
-			float charge = Mathf.Clamp01((_t - 0.3f) / 0.93f);
+			float charge = Mathf.Clamp01((_t - ChargeFrom) / 0.93f);
 			float launch = Mathf.Clamp01((_t - 1.23f) / 0.05f);
 			float flicker = 0.8f + 0.2f * Mathf.PerlinNoise(_t * 30f, 0.7f);
 			float size = Mathf.Lerp(0.05f, 0.45f, charge * charge) * flicker + 0.9f * launch;
@@ -324,7 +324,7 @@ internal class RailcannonRun : EagleRun
 	{
 		// Slug progress: below 0 nothing exists yet, and 1 means it is on the ground. Values above
 		// 1 are clamped when placing it.
-		float fall = (_t - 1.23f) / 0.07f;
+		float fall = (_t - 1.23f) / Draw;
 		if (!(fall < 0f))
 		{
 			// The column, halo and slug are built lazily on the first frame of the fall.
@@ -346,7 +346,7 @@ internal class RailcannonRun : EagleRun
 	{
 		// The column top is fixed at Sky height (30). For example, bottom 0 gives height 30
 		// centred at 15. The prism is scaled in Y to the span and placed at its midpoint.
-		float span = 30f - bottom;
+		float span = Sky - bottom;
 		float middle = bottom + span * 0.5f;
 		_column.localPosition = _halo.localPosition = new Vector3(0f, middle, 0f);
 		_column.localScale = new Vector3(width, span, width);
@@ -420,11 +420,11 @@ internal class RailcannonRun : EagleRun
 	private void BuildCoils()
 	{
 		_coilMat = Barrage380.Glow("RailCoil", new Color(Ion.r, Ion.g, Ion.b, 0.9f), HellpodDrop.SmokeTex, 3056);
-		_coils = new Transform[56];
-		_coilAngle = new float[56];
-		for (int i = 0; i < 56; i++)
+		_coils = new Transform[Coils];
+		_coilAngle = new float[Coils];
+		for (int i = 0; i < Coils; i++)
 		{
-			float height = (i + 0.5f) / 56f * _star;
+			float height = (i + 0.5f) / Coils * _star;
 			// One full turn per 0.8 units of height, so the coils form a helix up the beam.
 			_coilAngle[i] = height / 0.8f * (Mathf.PI * 2f);
 			_coils[i] = Barrage380.Piece(base.transform, "Coil" + i, SentryModel.Sphere, _coilMat, new Vector3(0f, height, 0f), Vector3.one * 0.2f);
@@ -434,9 +434,9 @@ internal class RailcannonRun : EagleRun
 	private void BuildSparks()
 	{
 		_sparkMat = Barrage380.Glow("RailSpark", new Color(1f, 0.95f, 0.8f, 1f), null, 3050);
-		_sparks = new Transform[22];
-		_sparkVel = new Vector3[22];
-		for (int i = 0; i < 22; i++)
+		_sparks = new Transform[Sparks];
+		_sparkVel = new Vector3[Sparks];
+		for (int i = 0; i < Sparks; i++)
 		{
 			float angle = Random.value * (Mathf.PI * 2f);
 			Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
@@ -449,9 +449,9 @@ internal class RailcannonRun : EagleRun
 	private void BuildArcs()
 	{
 		_arcMat = Barrage380.Glow("RailArc", new Color(0.8f, 0.92f, 1f, 1f), null, 3057);
-		_arcs = new LineRenderer[6];
-		_arcEnd = new Vector3[6];
-		for (int i = 0; i < 6; i++)
+		_arcs = new LineRenderer[Arcs];
+		_arcEnd = new Vector3[Arcs];
+		for (int i = 0; i < Arcs; i++)
 		{
 			GameObject arc = new GameObject("Arc" + i)
 			{
@@ -461,13 +461,13 @@ internal class RailcannonRun : EagleRun
 			LineRenderer line = arc.AddComponent<LineRenderer>();
 			line.sharedMaterial = _arcMat;
 			line.useWorldSpace = true;
-			line.positionCount = 8;
+			line.positionCount = ArcPoints;
 			line.numCapVertices = 2;
 			line.shadowCastingMode = ShadowCastingMode.Off;
 			line.receiveShadows = false;
 			// Arcs are spread evenly around the circle with up to 0.3 of a slot of jitter. Each
 			// reaches 60% to 105% of the footprint radius.
-			float angle = (i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / 6f;
+			float angle = (i + Random.Range(-0.3f, 0.3f)) * (Mathf.PI * 2f) / Arcs;
 			_arcEnd[i] = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * _r * Random.Range(0.6f, 1.05f);
 			_arcs[i] = line;
 		}
@@ -480,13 +480,13 @@ internal class RailcannonRun : EagleRun
 		{
 			// Sideways direction for the zigzag, perpendicular to the arc in the ground plane.
 			Vector3 side = Vector3.Cross(Vector3.up, _arcEnd[i]).normalized;
-			for (int j = 0; j < 8; j++)
+			for (int j = 0; j < ArcPoints; j++)
 			{
 				float along = j / 7f;
 				Vector3 straight = _at + _arcEnd[i] * along;
 				// The end points get no sideways offset, so each arc stays anchored at the centre
 				// and at its end.
-				Vector3 offset = side * ((j == 0 || j == 7) ? 0f : Random.Range(-0.35f, 0.35f));
+				Vector3 offset = side * ((j == 0 || j == ArcPoints - 1) ? 0f : Random.Range(-0.35f, 0.35f));
 				Vector3 point = straight + offset;
 				point.y = Ground(point) + 0.12f + ((j == 0) ? 0.2f : Random.Range(0f, 0.15f));
 				_arcs[i].SetPosition(j, point);
@@ -501,7 +501,7 @@ internal class RailcannonRun : EagleRun
 	{
 		if (_column != null)
 		{
-			float thinning = Mathf.Clamp01(since / 0.9f);
+			float thinning = Mathf.Clamp01(since / ColumnGone);
 			// Over 0.9 s the column thins to nothing while the halo widens from 0.7 to 1.8, with
 			// sqrt making it widen quickly at first.
 			SetColumn(0f, 0.18f * (1f - thinning), Mathf.Lerp(0.7f, 1.8f, Mathf.Sqrt(thinning)));
@@ -515,7 +515,7 @@ internal class RailcannonRun : EagleRun
 		}
 		if (_coils != null)
 		{
-			float coilsFade = Mathf.Clamp01(since / 1.3f);
+			float coilsFade = Mathf.Clamp01(since / CoilsGone);
 			// The coils are flung outward from radius 0.3 toward 1.4 along an exponential ease.
 			// They slowly rotate, shrink to 40% size and fade out over 1.3 s.
 			float fling = 1f - Mathf.Exp(-since * 3f);
@@ -569,7 +569,7 @@ internal class RailcannonRun : EagleRun
 		UpdateSparks(since);
 		if (_arcs != null)
 		{
-			if (since >= 0.9f)
+			if (since >= ArcsGone)
 			{
 				foreach (LineRenderer arc in _arcs)
 				{
@@ -583,7 +583,7 @@ internal class RailcannonRun : EagleRun
 				{
 					JitterArcs();
 				}
-				float width = Mathf.Lerp(0.09f, 0.025f, since / 0.9f);
+				float width = Mathf.Lerp(0.09f, 0.025f, since / ArcsGone);
 				foreach (LineRenderer arc in _arcs)
 				{
 					arc.widthMultiplier = width;
@@ -608,7 +608,7 @@ internal class RailcannonRun : EagleRun
 		}
 		if (_molten != null)
 		{
-			float cool = Mathf.Clamp01(since / 4f);
+			float cool = Mathf.Clamp01(since / MoltenGone);
 			// The molten ground cools from white to orange in its first second, then to dark red
 			// over the remaining 3 s. Its alpha follows 1 - s squared, so it stays bright longer
 			// before fading.
@@ -621,7 +621,7 @@ internal class RailcannonRun : EagleRun
 			}
 		}
 		// The scorch stays at full strength until 6.5 s, then fades to 0 by the 9 s lifetime.
-		_scorchMat.color = new Color(0.06f, 0.055f, 0.06f, 0.92f * Mathf.Clamp01((9f - _t) / 2.5f));
+		_scorchMat.color = new Color(0.06f, 0.055f, 0.06f, 0.92f * Mathf.Clamp01((Life - _t) / ScorchFade));
 	}
 
 	private void Wave(ref Transform ring, Material mat, float s, float reach, Color c, float alpha)
@@ -647,7 +647,7 @@ internal class RailcannonRun : EagleRun
 		{
 			return;
 		}
-		if (since >= 1.6f)
+		if (since >= SparksGone)
 		{
 			for (int i = 0; i < _sparks.Length; i++)
 			{
@@ -661,7 +661,7 @@ internal class RailcannonRun : EagleRun
 		{
 			Vector3 vel = _sparkVel[j];
 			// Gravity of 14 units per second squared, with simple Euler steps each frame.
-			vel.y -= 14f * deltaTime;
+			vel.y -= Gravity * deltaTime;
 			Vector3 pos = _sparks[j].position + vel * deltaTime;
 			float floor = Ground(pos) + 0.03f;
 			// A spark bounces only while moving downward, so it cannot stick under the ground. A
@@ -681,7 +681,7 @@ internal class RailcannonRun : EagleRun
 			_sparks[j].localScale = new Vector3(0.05f, 0.05f, Mathf.Clamp(vel.magnitude * 0.04f, 0.06f, 0.35f));
 			_sparkVel[j] = vel;
 		}
-		float fade = Mathf.Clamp01(since / 1.6f);
+		float fade = Mathf.Clamp01(since / SparksGone);
 		Color color = Color.Lerp(new Color(1f, 0.95f, 0.8f), new Color(1f, 0.4f, 0.08f), fade);
 		_sparkMat.color = new Color(color.r, color.g, color.b, 1f - fade * fade);
 	}
