@@ -43,7 +43,7 @@ namespace HelldiverTree
             d.y = 0f;
             // The burst counts only from 3 s before to 4 s after its time and within 1.47 × 8 ≈
             // 11.8 m on the ground plane; height is ignored.
-            if (age < -3f || age > 4f || d.magnitude > 1.47f * 8f)
+            if (age < -3f || age > 4f || d.magnitude > Barrage380.HexWidth * 8f)
                 return UnityEngine.Random.Range(0f, 0.3f);
             // Waits out the time until the burst, then the travel time at SpreadSpeed: 5.5 m away,
             // 0.5 s before impact gives 0.5 + 1 + up to 0.12 s.

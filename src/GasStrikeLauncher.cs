@@ -65,7 +65,7 @@ namespace HelldiverTree
             _at = at;
             // The blast radius is radius plus half a step in steps of 1.47 m: radius 3 gives 5.145
             // m.
-            _blast = (radius + 0.5f) * 1.47f;
+            _blast = (radius + 0.5f) * Barrage380.HexWidth;
             gameObject.layer = layer;
             transform.position = at;
             _from = ShellRun.StartPoint(at, 12f);
@@ -76,7 +76,7 @@ namespace HelldiverTree
             GasStrike.Bursts(at, Time.time + GasStrike.ImpactAt);
             Build();
             Sfx.Say("vo_orbital");
-            Sfx.EndAt("gas_whistle", 1f);
+            Sfx.EndAt("gas_whistle", GasStrike.ImpactAt);
         }
 
         private void Build()

@@ -186,7 +186,7 @@ namespace HelldiverTree
             _placed = true;
             // This must match the radius Build uses to size the wash disc and the segment lengths.
             // Otherwise segments would overlap or leave gaps when laid out at this _r.
-            _r = (Radius + 0.5f) * 1.47f;
+            _r = (Radius + 0.5f) * Barrage380.HexWidth;
             // _fx survives a disable, so only the first placement builds it. Later placements
             // reuse it and recompute the ground under it.
             if (_fx == null) Build();
@@ -267,7 +267,7 @@ namespace HelldiverTree
             for (int i = 0; i < _sweepMats.Length; i++) _sweepMats[i] = Barrage380.Glow("LaserSweep" + i, UnityEngine.Color.clear, null, 3050);
             // Build runs before the placement's _r is known to the pieces built here, so it
             // repeats Place's formula.
-            float r = (Radius + 0.5f) * 1.47f;
+            float r = (Radius + 0.5f) * Barrage380.HexWidth;
             _edgeMesh = new Mesh { name = "HD_LaserEdge" };
             _haloMesh = new Mesh { name = "HD_LaserHalo" };
             Barrage380.Piece(_fx, "Edge", _edgeMesh, _edge, Vector3.zero, Vector3.one);

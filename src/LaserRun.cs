@@ -77,7 +77,7 @@ namespace HelldiverTree
             _contact = at; // Scars, sparks, the sweep and the smoke all anchor here from the first frame.
             // Blast radius in metres from the integer radius, e.g. radius 2 gives (2 + 0.5) * 1.47
             // = 3.675 m; radius 0 still gives 0.735 m.
-            _blast = (blastRadius + 0.5f) * 1.47f;
+            _blast = (blastRadius + 0.5f) * Barrage380.HexWidth;
             _spin = Random.value < 0.5f ? 1f : -1f;
             gameObject.layer = layer;
             transform.position = at;
@@ -92,7 +92,7 @@ namespace HelldiverTree
 
             Build();
             // The charge sound is set to end at 0.9 s, the moment Update calls Fire.
-            Sfx.EndAt("laser_charge", 0.9f, 1f, 1f, null);
+            Sfx.EndAt("laser_charge", OrbitalLaser.BeamOn, 1f, 1f, null);
         }
 
         private void Build()
@@ -210,13 +210,13 @@ namespace HelldiverTree
 
                 // Fire destroys the charge pieces and nulls their materials, so the branch above
                 // must not run again; _on guards that.
-                if (_t >= 0.9f) Fire();
+                if (_t >= OrbitalLaser.BeamOn) Fire();
             }
             else if (!_off)
             {
                 // Beam time since Fire; slightly above zero on the first beam frame because Fire
                 // runs at the end of a charge frame.
-                float a = _t - 0.9f;
+                float a = _t - OrbitalLaser.BeamOn;
                 // Figure-eight sweep about the strike spot, one period over the 1.95 s burn.
                 float u = 2f * Mathf.PI * a / 1.95f;
                 // The X swing is 0.45x blast and the Z swing 0.22x; _spin mirrors the X path so
@@ -234,12 +234,12 @@ namespace HelldiverTree
                 // Smoke offset is local to the strike root, hence the subtraction of _at.
                 if (_t >= _nextSmoke) { _nextSmoke = _t + SmokeEvery; _smoke.Add(_contact - _at + Vector3.up * 0.3f, new Vector3(Random.Range(-0.3f, 0.3f), Random.Range(1.4f, 2.2f), Random.Range(-0.3f, 0.3f)), Random.Range(0.9f, 1.4f), Random.Range(1.8f, 2.6f), 0.7f, new Color(0.2f, 0.18f, 0.17f)); }
                 // 2.85 s = 0.9 s charge + 1.95 s burn.
-                if (_t >= 2.85f) _off = true;
+                if (_t >= OrbitalLaser.BeamOff) _off = true;
             }
             else
             {
                 // Shrink-out runs 300 ms from 2.85 s.
-                float d = Mathf.Clamp01((_t - 2.85f) / 0.3f);
+                float d = Mathf.Clamp01((_t - OrbitalLaser.BeamOff) / OrbitalLaser.ShutDown);
                 // _beam is nulled once destroyed so the shrink and destroy run only once.
                 if (_beam != null)
                 {
@@ -249,7 +249,7 @@ namespace HelldiverTree
                     if (d >= 1f) { Destroy(_beam.gameObject); _beam = null; Destroy(_flare.gameObject); } // Scars keep rendering.
                 }
                 // The scorch fades out over the strike's last 2 s, ending at 7.5 s.
-                float e = Mathf.Clamp01((7.5f - _t) / 2f);
+                float e = Mathf.Clamp01((OrbitalLaser.Life - _t) / 2f);
                 _scorchMat.color = new Color(0.05f, 0.04f, 0.035f, 0.75f * e);
             }
 
@@ -260,7 +260,7 @@ namespace HelldiverTree
             _smoke.Update(_t);
             // 7.5 s is also the zero point of the scar and scorch fades, so everything is
             // invisible when the object goes.
-            if (_t >= 7.5f) Destroy(gameObject);
+            if (_t >= OrbitalLaser.Life) Destroy(gameObject);
         }
 
         private void Fire()
@@ -332,7 +332,7 @@ namespace HelldiverTree
             // One block is reused for every scar; each SetPropertyBlock call copies the values to
             // that renderer, so the shared material stays untouched.
             if (_block == null) _block = new MaterialPropertyBlock();
-            float fade = Mathf.Clamp01((7.5f - _t) / 2f); // End-of-life fade rides on top.
+            float fade = Mathf.Clamp01((OrbitalLaser.Life - _t) / ScarFade); // End-of-life fade rides on top.
             foreach (Scar sc in _scars)
             {
                 float a = Mathf.Clamp01((_t - sc.Born) / ScarCool);

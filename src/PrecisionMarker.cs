@@ -121,7 +121,7 @@ internal class PrecisionMarker : MonoBehaviour
         At = transform.position;
 
         // With Radius 2 the ring radius is 2.5 * 1.47 = 3.675.
-        _r = (Radius + 0.5f) * 1.47f;
+        _r = (Radius + 0.5f) * Barrage380.HexWidth;
         Build();
         _fx.gameObject.SetActive(true);
         for (int i = 0; i < 5; i++)

@@ -77,7 +77,7 @@ internal class PrecisionRun : MonoBehaviour
     {
         var marker = OrbitalPrecision.Claim(near, false);
         _at = marker != null ? marker.At : near;
-        _r = (radius + 0.5f) * 1.47f;
+        _r = (radius + 0.5f) * Barrage380.HexWidth;
 
         gameObject.layer = layer;
         transform.position = _at;
@@ -88,7 +88,7 @@ internal class PrecisionRun : MonoBehaviour
 
         _smoke = new Puffs(transform);
         Build();
-        Sfx.EndAt("orbital_whistle", 1f, 1f, 1f, "precision_whistle");
+        Sfx.EndAt("orbital_whistle", OrbitalPrecision.ImpactAt, 1f, 1f, "precision_whistle");
     }
 
     private void Build()
@@ -149,7 +149,7 @@ internal class PrecisionRun : MonoBehaviour
 
         _t += Time.deltaTime;
         if (!_hit) LockOn();
-        else Blast(_t - 1f);
+        else Blast(_t - OrbitalPrecision.ImpactAt);
 
         _smoke.Update(_t);
         if (_t >= Life) Destroy(gameObject);
@@ -170,8 +170,8 @@ internal class PrecisionRun : MonoBehaviour
         _lamp.localScale = Vector3.one * (on ? 0.2f : 0.12f);
         _lockLight.intensity = on ? 4f : 1.5f;
 
-        float ramp = Mathf.Clamp01(_t / 0.35f);
-        float fade = Mathf.Clamp01((_t - 0.35f) / 0.65f);
+        float ramp = Mathf.Clamp01(_t / OrbitalPrecision.FireAt);
+        float fade = Mathf.Clamp01((_t - OrbitalPrecision.FireAt) / 0.65f);
         // The beam widens from 0.07 to 0.26 over 0.35 s, then thins to 40% by 1 s, with a small 40
         // rad/s flicker.
         float width = Mathf.Lerp(0.07f, 0.26f, ramp * ramp) * (1f - 0.6f * fade) * (1f + 0.2f * Mathf.Sin(_t * 40f));
@@ -189,7 +189,7 @@ internal class PrecisionRun : MonoBehaviour
         _glint.localScale = Vector3.one * 2.2f * ga;
         _glintMat.color = new Color(1f, 0.95f, 0.9f, ga);
 
-        if (!_fired && _t >= 0.35f)
+        if (!_fired && _t >= OrbitalPrecision.FireAt)
         {
             _fired = true;
             _shell.gameObject.SetActive(true);
@@ -197,7 +197,7 @@ internal class PrecisionRun : MonoBehaviour
 
         if (_fired)
         {
-            float n = Mathf.Clamp01((_t - 0.35f) / 0.65f);
+            float n = Mathf.Clamp01((_t - OrbitalPrecision.FireAt) / 0.65f);
             // Pow 1.4 makes the shell accelerate, reaching the target exactly at n = 1, which is
             // _t = 1 s.
             _shell.position = Vector3.LerpUnclamped(_from, _at, Mathf.Pow(n, 1.4f));
@@ -218,7 +218,7 @@ internal class PrecisionRun : MonoBehaviour
             }
         }
 
-        if (_t >= 1f) Impact();
+        if (_t >= OrbitalPrecision.ImpactAt) Impact();
     }
 
     private void Impact()

@@ -138,7 +138,7 @@ internal class RailcannonRun : EagleRun
 		_at = at;
 		// Footprint radius from the integer radius: radius 2 gives (2 + 0.5) * 1.47 = 3.675.
 		// Reticle, arcs, waves and light all scale from this.
-		_r = (radius + 0.5f) * 1.47f;
+		_r = (radius + 0.5f) * Barrage380.HexWidth;
 		base.gameObject.layer = layer;
 		base.transform.position = at;
 		// Height of the sky glint above the target. The coils and the falling slug both run from

@@ -51,7 +51,7 @@ class ShellRun : MonoBehaviour
         _c = Spec(light);
         _at = at;
         // Hex radius to world units: a radius of 2 gives (2 + 0.5) * 1.47 = 3.675.
-        _blast = (blastRadius + 0.5f) * 1.47f;
+        _blast = (blastRadius + 0.5f) * Barrage380.HexWidth;
         gameObject.layer = layer;
         transform.position = at;
         _from = StartPoint(at);
