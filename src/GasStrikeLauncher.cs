@@ -94,8 +94,7 @@ namespace HelldiverTree
             _shell = new GameObject("Shell").transform;
             _shell.SetParent(transform, false);
             _shell.localScale = Vector3.one * ShellSize;
-            // The body's height reuses the sink duration constant, 1.5, as its Y scale.
-            Barrage380.Piece(_shell, "Body", SentryModel.Prism(12), SentryModel.Armor, new(0f, 0.9f, 0f), new(0.42f, SinkFor, 0.42f));
+            Barrage380.Piece(_shell, "Body", SentryModel.Prism(12), SentryModel.Armor, new(0f, 0.9f, 0f), new(0.42f, 1.5f, 0.42f));
             Barrage380.Piece(_shell, "Band", SentryModel.Prism(12), SentryModel.Trim, new(0f, 0.45f, 0f), new(0.45f, 0.1f, 0.45f));
             Barrage380.Piece(_shell, "Band2", SentryModel.Prism(12), GasStrike.Band, new(0f, 0.62f, 0f), new(0.45f, 0.1f, 0.45f));
             Barrage380.Piece(_shell, "Cap", SentryModel.Prism(12), SentryModel.Steel, new(0f, 1.6f, 0f), new(0.3f, 0.1f, 0.3f));
@@ -221,7 +220,7 @@ namespace HelldiverTree
             _nextVent = _t + 0.3f;
 
             _flash = Barrage380.PointLight(transform, new(0f, 1.2f, 0f), GasStrike.Gas, _blast * 2f, 6f);
-            _glow = Barrage380.PointLight(transform, new(0f, SinkFor, 0f), GasStrike.Gas, _blast * 1.6f, 0f);
+            _glow = Barrage380.PointLight(transform, new(0f, 1.5f, 0f), GasStrike.Gas, _blast * 1.6f, 0f);
             _coreMat = Barrage380.Glow("GasCore", Color.clear, texture: HellpodDrop.SmokeTex);
             _core = Barrage380.Piece(transform, "Core", SentryModel.Sphere, _coreMat, new(0f, 0.5f, 0f), Vector3.one * 0.01f);
             _waveMat = Barrage380.Glow("GasWave", Color.clear);
@@ -230,11 +229,10 @@ namespace HelldiverTree
             // The air burst rolls a broad cover outward.
             for (int i = 0; i < Roll; i++)
             {
-                // ShellSize is reused here as a jitter fraction and speed bound, not as a size.
-                float a = (i + Random.value * ShellSize) * Mathf.PI * 2 / Roll;
+                float a = (i + Random.value * 0.7f) * Mathf.PI * 2 / Roll;
                 var d = new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
-                _gas.Add(d * 0.5f + Vector3.up * 0.35f, d * (_blast * 2.5f) * Random.Range(ShellSize, 0.95f) + Vector3.up * Random.Range(0.05f, 0.2f),
-                    Random.Range(1.6f, 2.4f), Random.Range(3f, 4.2f), ShellSize,
+                _gas.Add(d * 0.5f + Vector3.up * 0.35f, d * (_blast * 2.5f) * Random.Range(0.7f, 0.95f) + Vector3.up * Random.Range(0.05f, 0.2f),
+                    Random.Range(1.6f, 2.4f), Random.Range(3f, 4.2f), 0.7f,
                     Color.Lerp(GasStrike.Gas, GasStrike.Olive, Random.value));
             }
             // Then the smaller plume bursting upward.

@@ -102,9 +102,8 @@ namespace HelldiverTree
             }
             float head = ang0 * Mathf.Deg2Rad;                    // the leading tip rides the rim
             var tipAt = new Vector3(Mathf.Cos(head), 0f, Mathf.Sin(head)) * _r;
-            // EmberEvery (0.1) here is only a small vertical lift so the tip sits above the outer
-            // segment.
-            _tip.localPosition = new Vector3(tipAt.x, Height(head, SweepSegs - 1) + EmberEvery, tipAt.z);
+            // A small vertical lift of 0.1 so the tip sits above the outer segment.
+            _tip.localPosition = new Vector3(tipAt.x, Height(head, SweepSegs - 1) + 0.1f, tipAt.z);
             _tip.localScale = Vector3.one * 0.22f * ramp;
             float pulse = 0.5f + 0.5f * Mathf.Sin(_t * 2.2f);         // the uplink breathes
             _edge.color = Tint((0.75f + 0.2f * Mathf.Sin(_t * 3f)) * ramp, 1.1f);

@@ -161,9 +161,9 @@ namespace HelldiverTree
                 // Ease-out: at p = 0.5, q = 0.75, so the ring does most of its closing early.
                 float q = 1f - (1f - p) * (1f - p);
                 bool full = p >= 1f;
-                // Fade-in over the first SmokeEvery (0.12 s) so nothing pops in at full strength
+                // Fade-in over the first 0.12 s so nothing pops in at full strength
                 // on the first frame.
-                float s = Mathf.Clamp01(_t / SmokeEvery);
+                float s = Mathf.Clamp01(_t / 0.12f);
                 bool bright = full || Random.value < 0.8f; // Flickers 80/20 until charged.
 
                 _aimMat.color = new Color(1f, 0.25f, 0.08f, (bright ? 0.55f : 0.2f) * s);
