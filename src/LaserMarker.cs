@@ -145,17 +145,17 @@ namespace HelldiverTree
             }
         }
 
-        void Embers(float a)
+        void Embers(float ramp)
         {
             // This check runs at most once per frame, so a frame longer than 0.1s still spawns
             // only one ember. Nothing spawns while ramp is 0.
-            if (_t >= _nextEmber && a > 0f)                       // a mote per 0.1s somewhere inside the ring
+            if (_t >= _nextEmber && ramp > 0f)                    // a mote per 0.1s somewhere inside the ring
             {
                 _nextEmber = _t + EmberEvery;
                 // The square root of a uniform value spreads embers evenly over the disc's area
                 // instead of bunching them at the centre.
-                float rand = UnityEngine.Random.value * 2f * Mathf.PI, rd = Mathf.Sqrt(UnityEngine.Random.value) * _r;
-                var delta = new Vector3(Mathf.Cos(rand) * rd, 0f, Mathf.Sin(rand) * rd);
+                float angle = UnityEngine.Random.value * 2f * Mathf.PI, dist = Mathf.Sqrt(UnityEngine.Random.value) * _r;
+                var delta = new Vector3(Mathf.Cos(angle) * dist, 0f, Mathf.Sin(angle) * dist);
                 Vector3 at = _fx.position + delta;
                 delta.y = Barrage380.GroundY(at, _fx.position.y) - _fx.position.y + 0.1f; // motes start on the ground
                 var mote = Barrage380.Piece(_fx, "Ember", SentryModel.Cube, EmberMat, delta, Vector3.one * 0.06f, UnityEngine.Random.rotation);

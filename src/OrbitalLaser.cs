@@ -21,12 +21,12 @@ namespace HelldiverTree
             {
                 // The zone's ground visual is cloned, silenced and marked
                 // with the laser's target marker.
-                GameObject z = zone.GroundEffectPrefabOnOrigin ?? zone.GroundEffect;
+                GameObject ground = zone.GroundEffectPrefabOnOrigin ?? zone.GroundEffect;
                 // Both fields are tried; without either the zone keeps its look and only a warning
                 // is logged.
-                if (z != null)
+                if (ground != null)
                 {
-                    GameObject ring = Barrage380.Silenced(z, "HD_Laser Target Zone", false);
+                    GameObject ring = Barrage380.Silenced(ground, "HD_Laser Target Zone", false);
                     ring.AddComponent<LaserMarker>().Radius = zoneRadius;
                     zone.GroundEffectPrefabOnOrigin = ring;
                     // The plain ground effect is silenced too, so the clone on the origin does not

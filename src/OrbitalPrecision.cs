@@ -24,12 +24,12 @@ namespace HelldiverTree
             try
             {
                 DressBeacon(beacon, "Precision", "Orbital Precision Strike Beacon", blastRadius, Red, false);
-                var painted = Barrage380.TickPrefab(strike, "HD_Precision Shell", "Precision Strike");
+                var shell = Barrage380.TickPrefab(strike, "HD_Precision Shell", "Precision Strike");
                 // TickPrefab reports its own failure, so returning here adds no second warning and
                 // keeps the vanilla shell.
-                if (painted == null) return;                               // its own message already fired
-                painted.AddComponent<PrecisionStrike>().Radius = blastRadius;
-                Barrage380.TickVisual(strike, painted, "HD_Orbital Precision Strike Shell", ImpactAt);
+                if (shell == null) return;                                 // its own message already fired
+                shell.AddComponent<PrecisionStrike>().Radius = blastRadius;
+                Barrage380.TickVisual(strike, shell, "HD_Orbital Precision Strike Shell", ImpactAt);
             }
             catch (Exception ex) { Plugin.ModLog.LogWarning($"Precision Strike: custom look failed, keeping the vanilla one: {ex}"); }
         }
@@ -44,15 +44,15 @@ namespace HelldiverTree
             {
                 // The origin visual is preferred. The hex is copied for the marker only when the
                 // origin visual is missing.
-                var v = Barrage380.Silenced(beaconVis ?? hex, "HD_" + tag + " Beacon");
-                var tw = v.AddComponent<PrecisionMarker>();
-                tw.Radius = radius; tw.Tint = tint; tw.Supply = supply;
+                var copy = Barrage380.Silenced(beaconVis ?? hex, "HD_" + tag + " Beacon");
+                var marker = copy.AddComponent<PrecisionMarker>();
+                marker.Radius = radius; marker.Tint = tint; marker.Supply = supply;
                 if (beaconVis != null)
                 {
-                    beacon.GroundEffectPrefabOnOrigin = v;
+                    beacon.GroundEffectPrefabOnOrigin = copy;
                     if (hex != null) beacon.GroundEffect = Barrage380.Silenced(hex, "HD_" + tag + " Hex");
                 }
-                else beacon.GroundEffect = v;
+                else beacon.GroundEffect = copy;
             }
             else Plugin.ModLog.LogWarning(tag + ": Rune of Exploding has no ground visual (game update?): no beacon on the hex.");
             SkillBook.Quiet(beacon, quietName);

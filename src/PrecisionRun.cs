@@ -298,23 +298,23 @@ internal class PrecisionRun : MonoBehaviour
         Destroy(rubble.gameObject);
     }
 
-    private void Blast(float k)
+    private void Blast(float since)
     {
         // Second, lighter shake 0.25 s after impact.
-        if (!_secondShake && k >= 0.25f)
+        if (!_secondShake && since >= 0.25f)
         {
             _secondShake = true;
             CameraController.instance?.Shake(ShakeIntensity.Low);
         }
 
-        float vt = Mathf.Clamp01(k / 0.22f);
+        float vt = Mathf.Clamp01(since / 0.22f);
         // Each layer is hidden once its curve reaches the end rather than left at zero scale or
         // alpha.
         _spike.gameObject.SetActive(vt < 1f);
         _spike.localScale = new Vector3(ShellSize * (1f - vt) + 0.05f, 12f, ShellSize * (1f - vt) + 0.05f);
         _spikeMat.color = new Color(1f, 0.97f, 0.9f, 1f - vt);
 
-        float ft = Mathf.Clamp01(k / 0.16f), grow = Mathf.Clamp01((k - 0.16f) / 0.8f);
+        float ft = Mathf.Clamp01(since / 0.16f), grow = Mathf.Clamp01((since - 0.16f) / 0.8f);
         // The fireball swells as sqrt over 0.16 s, then halves while it rises 2.4 units over the
         // next 0.8 s.
         float fr = _r * 0.8f * Mathf.Sqrt(ft) * (1f - 0.5f * grow);
@@ -322,31 +322,31 @@ internal class PrecisionRun : MonoBehaviour
         _fire.localPosition = new Vector3(0f, 0.5f + 2.4f * grow, 0f);
         _fireMat.color = new Color(1f, Mathf.Lerp(0.6f, 0.35f, grow), 0.15f, 0.85f * (1f - grow));
         _fire.gameObject.SetActive(grow < 1f);
-        _core.localScale = Vector3.one * Mathf.Max(0f, fr * 0.6f * (1f - Mathf.Clamp01(k / 0.3f)));
+        _core.localScale = Vector3.one * Mathf.Max(0f, fr * 0.6f * (1f - Mathf.Clamp01(since / 0.3f)));
         _core.localPosition = _fire.localPosition;
-        _core.gameObject.SetActive(k < 0.3f);
+        _core.gameObject.SetActive(since < 0.3f);
 
-        float wt = Mathf.Clamp01(k / 0.35f);
+        float wt = Mathf.Clamp01(since / 0.35f);
         _wave.localScale = new Vector3(0.5f + _r * 1.25f * wt, 1f, 0.5f + _r * 1.25f * wt);
         _waveMat.color = new Color(1f, 0.9f, 0.75f, 0.85f * (1f - wt));
         _wave.gameObject.SetActive(wt < 1f);
 
-        float ut = Mathf.Clamp01(k / 1.1f);
+        float ut = Mathf.Clamp01(since / 1.1f);
         _dust.localScale = new Vector3(0.5f + _r * 1.1f * ut, 1f, 0.5f + _r * 1.1f * ut);
         _dustMat.color = new Color(0.6f, 0.53f, 0.45f, 0.5f * (1f - ut));
         _dust.gameObject.SetActive(ut < 1f);
 
-        float pt = Mathf.Clamp01(k / 0.3f);
+        float pt = Mathf.Clamp01(since / 0.3f);
         _flash.color = Color.Lerp(new Color(1f, 0.95f, 0.85f), new Color(1f, 0.5f, 0.2f), pt);
         // The flash drops from 10 to 3 by 0.3 s, then fades to zero over 1.5 s, disabling the
         // light at about 1.8 s.
-        _flash.intensity = Mathf.Lerp(10f, 3f, pt) * (1f - Mathf.Clamp01((k - 0.3f) / 1.5f));
+        _flash.intensity = Mathf.Lerp(10f, 3f, pt) * (1f - Mathf.Clamp01((since - 0.3f) / 1.5f));
         _flash.enabled = _flash.intensity > 0.01f;
 
-        _emberMat.color = new Color(1f, 0.45f, 0.1f, 0.9f * (1f - Mathf.Clamp01(k / 3.5f)));
-        _embers.gameObject.SetActive(k < 3.5f);
+        _emberMat.color = new Color(1f, 0.45f, 0.1f, 0.9f * (1f - Mathf.Clamp01(since / 3.5f)));
+        _embers.gameObject.SetActive(since < 3.5f);
 
-        // Uses the total _t, not k, so the fade is tied to Life.
+        // Uses the total _t, not since, so the fade is tied to Life.
         _scorchMat.color = new Color(0.06f, 0.05f, 0.04f, 0.9f * Mathf.Clamp01((Life - _t) / ScorchFade));
     }
 

@@ -196,7 +196,6 @@ class ShellRun : MonoBehaviour
         Destroy(_shell.gameObject);
         Destroy(_reticle.gameObject);
         Destroy(_reticleMat);
-        var at = _at.y;
         CameraController.instance?.Shake(_c.Shake);
         // Reference comparison against the shared light spec, which works because Spec hands out
         // the same two instances.
@@ -234,7 +233,7 @@ class ShellRun : MonoBehaviour
                 i % 2 == 0 ? SentryModel.Dark : SentryModel.Armor, new Vector3(Mathf.Cos(a) * r, 0.2f, Mathf.Sin(a) * r),
                 Vector3.one * UnityEngine.Random.Range(0.12f, 0.32f) * scale, UnityEngine.Random.rotation);
         }
-        Scrap.Scatter(rubble, _at, at, _c.Throw);
+        Scrap.Scatter(rubble, _at, _at.y, _c.Throw);
         // Scatter is given the rocks and the container is then destroyed, so any rocks that
         // outlast the run must have been taken out of it.
         Destroy(rubble.gameObject);
