@@ -87,7 +87,7 @@ namespace HelldiverTree
             // enable.
             if (!_placed) { Place(); Sfx.Play("beacon"); Sfx.Say("vo_orbital"); }  // once per placement, not every frame
             if (_fx == null) return;
-            _t = _t + Time.deltaTime;
+            _t += Time.deltaTime;
             float ramp = Mathf.Clamp01(_t / FadeIn);
             // The leading wedge's angle in degrees goes 0→360 every SweepPeriod. For example, at
             // _t = 4.5 it is (1.5 % 1) * 360 = 180.

@@ -76,10 +76,9 @@ internal class PrecisionMarker : MonoBehaviour
 
         /* Settling in: it bounces once when it lands and the beam grows out of
            it. */
-        const float T = Bounce;
         // The stake bounces once and settles: at _t = 0 it sits 0.5 up, and the height reaches
-        // zero when _t hits Bounce, so the envelope (1 - _t / T) ends the motion without a jump.
-        float drop = _t < T ? Mathf.Abs(Mathf.Cos(_t / T * Mathf.PI * 1.5f)) * 0.5f * (1 - _t / T) : 0;
+        // zero when _t hits Bounce, so the envelope (1 - _t / Bounce) ends the motion without a jump.
+        float drop = _t < Bounce ? Mathf.Abs(Mathf.Cos(_t / Bounce * Mathf.PI * 1.5f)) * 0.5f * (1 - _t / Bounce) : 0;
         _stake.localPosition = new Vector3(0, drop, 0);
         // The beam waits 0.21 s before growing, then eases over BeamGrow seconds to full height.
         float grow = Mathf.SmoothStep(0, 1, Mathf.Clamp01((_t - 0.21f) / BeamGrow));
