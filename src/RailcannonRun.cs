@@ -289,7 +289,7 @@ internal class RailcannonRun : EagleRun
 
 	private void UpdateGlint()
 	{
-		if (!(_glint == null))
+		if (_glint != null)
 		{
 			// The glint outlives impact by 0.12 s, so it is still visible as the slug lands.
 			if (_t >= 1.42f)
@@ -626,7 +626,7 @@ internal class RailcannonRun : EagleRun
 
 	private void Wave(ref Transform ring, Material mat, float s, float reach, Color c, float alpha)
 	{
-		if (!(ring == null))
+		if (ring != null)
 		{
 			s = Mathf.Clamp01(s);
 			// Ease-out expansion: radius = 0.3 + _r * reach * (1 - (1 - s)^2), so the ring is fast
